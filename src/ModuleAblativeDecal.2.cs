@@ -310,9 +310,9 @@ namespace AblatorDecals
                 : 0.88f;
 
             // Streak style per finish and tile shape.
-            var style = !(black || ceramic) ? StreakStyle.Ceramic
+            var style = !(black || ceramic) ? StreakStyle.Soot
                 : Shape == TileShape.Square ? StreakStyle.SquareBlack
-                : StreakStyle.HexBlackBeta;
+                : StreakStyle.HexBlack;
             float streakAlpha = style == StreakStyle.SquareBlack ? 0.9f : 0.96f;
             Texture2D streakTex = null;
             Shader overlayShader = null;

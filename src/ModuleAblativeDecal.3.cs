@@ -229,7 +229,7 @@ namespace AblatorDecals
                 s.AtlasRows = texture.Rows;
                 s.AtlasRandomRotation = texture.RandomRotation;
             }
-            else s.UvMode = textureAcross ? UvMode.Square : UvMode.World;
+            else s.UvMode = textureAcross ? UvMode.Across : UvMode.Window;
             return s;
         }
 

@@ -143,7 +143,7 @@ namespace AblatorDecals
 
 		private static TileResult PremadeCover(Part p, TileShape shape)
 		{
-			if (p?.partInfo == null || shape != TileShape.Hexagonal && shape != TileShape.Square) return null;
+			if (p?.partInfo == null || shape != TileShape.Hex && shape != TileShape.Square) return null;
 			string path = System.IO.Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "AblatorDecals",
 				"Covers", p.partInfo.name.Replace('.', '_') + "_" + shape + ".bin");
 			if (premadeCovers.TryGetValue(path, out TileResult r)) return r;
@@ -293,6 +293,37 @@ namespace AblatorDecals
 					$"rcs={r} hatches={h} windows={w} on [{string.Join(", ", parts.Select(q => q.partInfo?.name))}]");
 			}
 			return keep.Count > 0 ? keep.ToArray() : null;
+		}
+
+		/// <summary>
+		/// The tile centres the older decals on these parts already placed, in this part's local
+		/// space. A tile's back face is a fan of its own over the hull, so each connected set of
+		/// back triangles is one tile, centred at the mean of its corners. Returns null when there
+		/// are none.
+		/// </summary>
+		private Vector3[] Occupied(Part[] parts)
+		{
+			List<Vector3> centres = new List<Vector3>();
+			foreach (ModuleAblativeDecal m in ShipDecals())
+			{
+				if (m.part.persistentId >= part.persistentId || m.lastResult == null
+					|| !(m.targets ?? m.lastTargets).Intersect(parts).Any()) continue;
+				Matrix4x4 toPart = part.partTransform.worldToLocalMatrix * m.part.partTransform.localToWorldMatrix;
+				foreach (PartTiles pt in m.lastResult.Parts)
+				{
+					int[] root = Enumerable.Range(0, pt.Vertices.Length).ToArray();
+					int Find(int i) => root[i] == i ? i : root[i] = Find(root[i]);
+					int[] back = pt.BackTriangles;
+					for (int i = 0; i + 2 < back.Length; i += 3)
+					{
+						root[Find(back[i + 1])] = Find(back[i]);
+						root[Find(back[i + 2])] = Find(back[i]);
+					}
+					foreach (IGrouping<int, int> tile in back.Distinct().GroupBy(Find))
+						centres.Add(toPart.MultiplyPoint3x4(tile.Aggregate(Vector3.zero, (c, v) => c + pt.Vertices[v]) / tile.Count()));
+				}
+			}
+			return centres.Count > 0 ? centres.ToArray() : null;
 		}
 
 		/// <summary>

@@ -13,7 +13,7 @@ namespace AblatorDecals
         SurfaceInput Collect(Part[] parts, Matrix4x4[] poses, Part[] gear, Vector3 u, Vector3 v)
         {
             Matrix4x4 toPart = part.partTransform.worldToLocalMatrix;
-            var inArea = parts.Select(p => InArea(p)).ToArray();
+            var inArea = parts.Select(p => InFootprint(p, u, v)).ToArray();
             int meshSig = ComputeMeshSig(parts);
             // This is recorded before the cache check, so it updates on cache hits as well.
             lastMeshSig = meshSig;
@@ -93,6 +93,36 @@ namespace AblatorDecals
                 Transform[] all = null; Vector3[] at0 = null, at0x = null; Quaternion[] rt0 = null;
                 bool was = false;
                 float wasT = 0f, wasW = 0f;
+                Part bayPart = null;
+                // The doors are the transforms whose local pose differs from the other sampled end;
+                // each is taken in the pose it shows now, the end taken as closed.
+                void AddDoors(Vector3[] otherP, Quaternion[] otherR)
+                {
+                    doors.Clear();
+                    for (int i = 0; i < all.Length; i++)
+                    {
+                        Quaternion q = all[i].localRotation, o = otherR[i];
+                        if ((all[i].localPosition - otherP[i]).sqrMagnitude < 1e-10f && Mathf.Abs(q.x * o.x + q.y * o.y + q.z * o.z + q.w * o.w) > 0.99999f) continue;
+                        doors.Add(new Body { Part = bayPart, T = all[i], ToDecal = toPart * all[i].localToWorldMatrix, ToWorld = all[i].localToWorldMatrix, Inward = true });
+                    }
+                }
+                // How badly the doors cover the bay in the current pose: the mean distance by which
+                // their vertices stand outside the box of the bay's other meshes. Closed doors lie
+                // on the bay's hull; open ones swing out of it.
+                float CoveringError()
+                {
+                    Matrix4x4 toBay = bayPart.partTransform.worldToLocalMatrix;
+                    List<Vector3> hull = new List<Vector3>(), door = new List<Vector3>();
+                    foreach (var mf in bayPart.FindModelComponents<MeshFilter>())
+                    {
+                        if (mf.sharedMesh == null || !mf.sharedMesh.isReadable || mf.GetComponent<AblativeDecalTilesMarker>() != null) continue;
+                        Matrix4x4 m = toBay * mf.transform.localToWorldMatrix;
+                        (doors.Any(d => mf.transform.IsChildOf(d.T)) ? door : hull).AddRange(mf.sharedMesh.vertices.Select(m.MultiplyPoint3x4));
+                    }
+                    if (hull.Count == 0 || door.Count == 0) return 0f;
+                    Vector3 lo = hull.Aggregate(Vector3.Min), hi = hull.Aggregate(Vector3.Max);
+                    return door.Average(w => (w - Vector3.Max(lo, Vector3.Min(hi, w))).magnitude);
+                }
                 if (state != null)
                 {
                     all = parts[p].partTransform.GetComponentsInChildren<Transform>(true);
