@@ -27,12 +27,16 @@ namespace UnityEngine
             if (obj != null) obj.DestroyNow();
         }
 
-        // Carries out the queued Destroy calls; Frame.Step calls it at the end of each frame.
+        // Carries out the queued Destroy calls, also those made while destroying; Frame.Step calls
+        // it at the end of each frame.
         internal static void EndFrame()
         {
-            var queued = pendingDestroy.ToArray();
-            pendingDestroy.Clear();
-            foreach (Object o in queued) DestroyImmediate(o);
+            while (pendingDestroy.Count > 0)
+            {
+                Object o = pendingDestroy[0];
+                pendingDestroy.RemoveAt(0);
+                DestroyImmediate(o);
+            }
         }
 
         internal virtual void DestroyNow() { destroyed = true; }
