@@ -425,6 +425,7 @@ namespace AblatorDecals
             public bool atlas;
             public int cols, rows;
             public float scale;
+            public CoverRegion region;
         }
 
         // A plain visual skin: the part's own triangles that face the decal, lifted just off
@@ -525,6 +526,85 @@ namespace AblatorDecals
                 JointTriangles = new int[0], BackTriangles = new int[0], TileAreaVectors = new Vector3[0],
                 CoveredArea = 0f
             };
+        }
+
+        // Settings.Skin: a frame, door, gear or glued part gets a skin in place of tiles. Like
+        // BuildVisualSkin, but over this surface's wrapped faces, cut by the cuts, clip, decal
+        // limits and keep-out as the tiles would be, and binned per owner body with real areas,
+        // since flight shares the heat by them. Each body's skin counts as one tile.
+        TileResult RunSkin(TileResult result, List<TileOutline> outlines)
+        {
+            var st = new SkinState
+            {
+                s = S, weld = new Dictionary<(int, int, int), int>(), vn = new List<Vector3>(),
+                atlas = S.UvMode == UvMode.Atlas, cols = Math.Max(1, S.AtlasCols), rows = Math.Max(1, S.AtlasRows)
+            };
+            st.scale = st.atlas ? 1f / s : S.TextureScale > 0f ? 1f / S.TextureScale : 0.5f;
+            var kept = new List<(List<Vector3> poly, Vector3 cc, Vector3 fn, int owner, int[] at)>();
+            for (int t = 0; t < wrapIn.Length; t++)
+            {
+                if (!wrapIn[t] || !surface.Triangle(t, out Vector3 a, out Vector3 b, out Vector3 c, out Vector3 fn, out int owner)) continue;
+                // a gear's faces inside the hull around it stay bare
+                if (S.GearSkin && Enclosed((a + b + c) / 3f, fn)) continue;
+                foreach (var poly in SkinPolygons(a, b, c))
+                {
+                    Vector3 cc = Vector3.zero;
+                    foreach (var p in poly) cc += p;
+                    cc /= poly.Count;
+                    if (!InClip(cc, 0f) || InKeepOut(cc) || (S.LimitedTank && !Inside(cc, 0f))) continue;
+                    var at = new int[poly.Count];
+                    for (int k = 0; k < at.Length; k++) at[k] = Weld(poly[k], fn, ref st);
+                    kept.Add((poly, cc, fn, owner, at));
+                }
+            }
+            float lift = S.SurfaceOffset + Mathf.Min(S.Thickness, 0.006f);
+            float binCos = Mathf.Cos(S.BinAngleDeg * Mathf.Deg2Rad);
+            var accs = new Dictionary<int, Acc>();
+            var owners = new List<int>();
+            foreach (var (poly, cc, fn, owner, at) in kept)
+            {
+                if (!accs.TryGetValue(owner, out Acc acc)) { accs[owner] = acc = new Acc(); owners.Add(owner); }
+                int bin = -1; float bestDot = -2f;
+                for (int b = 0; b < acc.BinSum.Count; b++)
+                {
+                    float dot = Vector3.Dot(acc.BinSum[b].normalized, fn);
+                    if (dot > bestDot) { bestDot = dot; bin = b; }
+                }
+                if (bin < 0 || (bestDot < binCos && acc.BinSum.Count < Math.Max(1, S.MaxBins)))
+                {
+                    acc.Bins.Add(new List<int>()); acc.BinSum.Add(Vector3.zero); acc.BinArea.Add(0f);
+                    bin = acc.Bins.Count - 1;
+                }
+                int first = acc.V.Count;
+                var top = new Vector3[poly.Count];
+                for (int k = 0; k < top.Length; k++)
+                {
+                    Vector3 n = st.vn[at[k]].sqrMagnitude > 1e-20f ? st.vn[at[k]].normalized : fn;
+                    top[k] = poly[k] + n * lift;
+                    Add(acc, top[k], n, SkinUv(poly[k], fn, ref st));
+                }
+                float area = 0f;
+                for (int k = 1; k + 1 < top.Length; k++)
+                {
+                    area += 0.5f * Vector3.Cross(poly[k] - poly[0], poly[k + 1] - poly[0]).magnitude;
+                    Tri(acc, acc.Bins[bin], first, first + k, first + k + 1, fn);
+                }
+                acc.BinSum[bin] += fn * area; acc.BinArea[bin] += area; acc.AreaVecs.Add(fn * area);
+                acc.Covered += area; result.CoveredArea += area;
+                outlines?.Add(new TileOutline { Owner = owner, Virtual = true, Center = cc, N = fn, TopPoint = cc + fn * lift,
+                    Outline = top, Hull = poly.ToArray(), Area = area });
+            }
+            result.Parts = owners.ConvertAll(o => new PartTiles
+            {
+                Owner = o, Vertices = accs[o].V.ToArray(), Normals = accs[o].N.ToArray(), Uvs = accs[o].Uv.ToArray(),
+                BinTriangles = accs[o].Bins.ConvertAll(l => l.ToArray()).ToArray(),
+                BinNormals = accs[o].BinSum.ConvertAll(v => v.sqrMagnitude > 1e-12f ? v.normalized : decalN).ToArray(),
+                BinAreas = accs[o].BinArea.ToArray(), JointTriangles = new int[0], BackTriangles = new int[0],
+                TileAreaVectors = accs[o].AreaVecs.ToArray(), CoveredArea = accs[o].Covered
+            }).ToArray();
+            result.TileCount = owners.Count;
+            if (owners.Count > 0) result.OnSurface = true;
+            return result;
         }
     }
 }

@@ -73,7 +73,7 @@ namespace AblatorDecals
             {
                 if (!byOwner.TryGetValue(t.Owner, out var tile))
                     byOwner[t.Owner] = tile = new Tile { Shell = new List<SurfaceIndex.ShellTri>(), Owner = t.Owner,
-                        Body = t.Owner, State = TileState.Closed, Virtual = true };
+                        Body = t.Owner, State = State.Intact, Virtual = true };
                 tile.Shell.Add(t);
                 // Half the cross product is the facet's vector area. Summing it gives an
                 // area-weighted normal, and the area/3 vertex weights give an area-weighted
@@ -176,13 +176,15 @@ namespace AblatorDecals
         {
             if (HasClip && S.Regions != null && S.Regions.Length > 0)
                 foreach (var t in tiles)
-                    if (t.Shell == null && t.State > TileState.Empty && t.O != null
+                    if (t.Shell == null && t.State > State.Empty && t.O != null
                         && (Array.Exists(t.O, p => !InClip(To3(t, p), 0.05f * s)) || NarrowBand(t) || OverCrease(t)))
-                        t.State = TileState.Empty;
+                        t.State = State.Empty;
             var grid = new Dictionary<(int, int, int), List<Tile>>();
             float gc = s;
+            // the fill pass's own grid cell, gc on a side, as grid is keyed
+            (int, int, int) Cell(Vector3 q) => ((int)Math.Floor(q.x / gc), (int)Math.Floor(q.y / gc), (int)Math.Floor(q.z / gc));
             foreach (var t in tiles)
-                if (t.Shell == null && t.O != null && t.O.Length >= 3 && !t.Dead && (t.State > TileState.Empty || t.Lost))
+                if (t.Shell == null && t.O != null && t.O.Length >= 3 && !t.Dead && (t.State > State.Empty || t.Lost))
                 {
                     var k = ((int)Math.Floor(t.C.x / gc), (int)Math.Floor(t.C.y / gc), (int)Math.Floor(t.C.z / gc));
                     if (!grid.TryGetValue(k, out var l)) grid[k] = l = new List<Tile>();
@@ -238,6 +240,78 @@ namespace AblatorDecals
                 for (int i = 0; i <= m; i++) for (int j = 0; j + i <= m; j++)
                     field[Node(i, j)] = pa + (pb - pa) * i / m + (pc - pa) * j / m;
                 List<SurfaceIndex.ShellTri> list = null; Tile filler = null; int wanted = -1; Vector3 wantAt = default;
+                var keys = new List<long>();
+                // A node of the triangular field, row i holding m + 1 - i nodes.
+                int Node(int i, int j) => i * (m + 1) - i * (i - 1) / 2 + j;
+                // The key of an edge, the same from the sub-triangles on both its sides. The facet's
+                // own border meets the next facet, never a piece of this one, so it has none (-1).
+                long Key(int i0, int j0, int i1, int j1) => i0 == 0 && i1 == 0 || j0 == 0 && j1 == 0 || i0 + j0 == m && i1 + j1 == m
+                    ? -1 : LatticeKey(Math.Min(Node(i0, j0), Node(i1, j1)), Math.Max(Node(i0, j0), Node(i1, j1)));
+                // The drawn tile lying over p on this facet's side, or null.
+                Tile Over(Vector3 p)
+                {
+                    var (x, y, z) = Cell(p);
+                    for (int i = x - 1; i <= x + 1; i++) for (int j = y - 1; j <= y + 1; j++) for (int q = z - 1; q <= z + 1; q++)
+                        if (grid.TryGetValue((i, j, q), out var l))
+                            foreach (var t in l)
+                                if (Vector3.Dot(t.TileN, fn) > 0.5f && Math.Abs(Vector3.Dot(p - t.C, t.TileN)) < s && Under(t, p, tol)) return t;
+                    return null;
+                }
+                // Gathers what no tile lies over into the filler. A sub-triangle the tiles cover in
+                // part is cut along the pattern's cells first, then halved, and at depth 3 its centre
+                // decides. Halves keep their parent's edge keys, so an edge keyed by one piece only
+                // is where the filler meets a tile, and gets a wall.
+                void Emit(Vector3 a, Vector3 b, Vector3 c, long kab, long kbc, long kca, int depth)
+                {
+                    if (pieces >= MaxFillPieces) return;
+                    Vector3 cc = (a + b + c) / 3f;
+                    Vector3[] at = { a, b, c, cc };
+                    Tile[] over = Array.ConvertAll(at, Over);
+                    // a point past the clip or a cut is as good as covered: the fill stops there too
+                    int covered = 0;
+                    for (int q = 0; q < 4; q++) if (over[q] != null || !InClip(at[q], 0f)) covered++;
+                    if (covered == 4) return;
+                    Tile t0 = Array.Find(over, t => t != null);
+                    if (covered > 0 && depth == 0 && t0 != null)
+                    {
+                        // one lattice per facet, the first reaching tile's, so the cuts line up
+                        if (wanted < 0)
+                        {
+                            Vector2 P = pat.Position(t0.A, t0.B);
+                            wanted = t0.Region; wantAt = t0.C - t0.U * P.x - t0.V * P.y;
+                            cellTile.C = wantAt; cellTile.U = t0.U; cellTile.V = t0.V;
+                        }
+                        Vector2 a2 = To2(cellTile, a), e1 = To2(cellTile, b) - a2, e2 = To2(cellTile, c) - a2;
+                        float det = e1.x * e2.y - e1.y * e2.x;
+                        if (Math.Abs(det) > 1e-12f)
+                        {
+                            // each cell's piece goes back onto the facet through its place in a, b, c
+                            ForCells(a2, a2 + e1, a2 + e2, (i, j, poly) =>
+                            {
+                                var p3 = poly.ConvertAll(q => a + (b - a) * (((q - a2).x * e2.y - (q - a2).y * e2.x) / det)
+                                    + (c - a) * ((e1.x * (q - a2).y - e1.y * (q - a2).x) / det));
+                                for (int f = 1; f + 1 < p3.Count; f++) Emit(p3[0], p3[f], p3[f + 1], -1, -1, -1, 1);
+                            });
+                            return;
+                        }
+                    }
+                    if (covered > 0 && depth < 3)
+                    {
+                        Vector3 ab = (a + b) / 2f, bc = (b + c) / 2f, ca = (c + a) / 2f;
+                        Emit(a, ab, ca, kab, -1, kca, depth + 1); Emit(ab, b, bc, kab, kbc, -1, depth + 1);
+                        Emit(ca, bc, c, -1, kbc, kca, depth + 1); Emit(ab, bc, ca, -1, -1, -1, depth + 1);
+                        return;
+                    }
+                    float area = 0.5f * Vector3.Cross(b - a, c - a).magnitude;
+                    if (over[3] != null || !InClip(cc, 0f) || area < 1e-10f) return;
+                    if (filler == null)
+                        filler = new Tile { Shell = list = new List<SurfaceIndex.ShellTri>(), Owner = o, Body = o,
+                            State = State.Intact, Virtual = true, Filler = true };
+                    list.Add(new SurfaceIndex.ShellTri { Index = k, Owner = o, A = a, B = b, C = c, NA = fn, NB = fn, NC = fn });
+                    keys.Add(kab); keys.Add(kbc); keys.Add(kca);
+                    filler.Area += area; filler.Hit += cc * area;
+                    pieces++;
+                }
                 // Each row adds upward triangles and, except the last, downward ones, m squared in
                 // all.
                 for (int i = 0; i < m; i++) for (int j = 0; i + j < m; j++)
@@ -249,6 +323,15 @@ namespace AblatorDecals
                             Key(i + 1, j, i + 1, j + 1), Key(i + 1, j + 1, i, j + 1), Key(i, j + 1, i + 1, j), 0);
                 }
                 if (filler == null || list.Count == 0 || filler.Area <= 0f) continue;
+                var uses = new Dictionary<long, int>();
+                foreach (long e in keys) uses[e] = uses.TryGetValue(e, out int u) ? u + 1 : 1;
+                bool Open(int at) => keys[at] >= 0 && uses[keys[at]] == 1;
+                for (int q = 0; q < list.Count; q++)
+                {
+                    var st = list[q];
+                    st.OpenAB = Open(3 * q); st.OpenBC = Open(3 * q + 1); st.OpenCA = Open(3 * q + 2);
+                    list[q] = st;
+                }
                 if (tip)
                 {
                     foreach (var s0 in list.ToArray())
@@ -392,7 +475,7 @@ namespace AblatorDecals
             // At most four retries, ended early once Worst is within gapLimit. Later passes move
             // the cut toward the top: at pass 1, 2 and 3 it sits 0.8, 0.6 and 0.4 gapLimit below
             // it.
-            for (int pass = 0; pass < 4 && t.State > TileState.Empty && !t.Strip; pass++)
+            for (int pass = 0; pass < 4 && t.State > State.Empty && !t.Strip; pass++)
             {
                 float top = t.Htop - S.Thickness - S.SurfaceOffset;
                 if (t.Worst <= gapLimit) return;
@@ -411,7 +494,7 @@ namespace AblatorDecals
                 }
                 // Each retry starts again from the outline and tags saved before the first pass.
                 t.O = o; t.Tags = tags;
-                t.State = TileState.Closed;
+                t.State = State.Intact;
                 PlaceOnce(t);
             }
         }

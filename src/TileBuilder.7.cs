@@ -367,7 +367,7 @@ namespace AblatorDecals
                 {
                     if (sub.ts.Count <= 1) { groups.Add(sub.ts); continue; }
                     PatchFrame(sub.ts, out var ct2, out var U, out var V, out var N);
-                    var quads = sub.ts.ConvertAll(t => corners[t]);
+                    var quads = sub.ts.ConvertAll(t => corners.TryGetValue(t, out var q) ? q : corners[t] = TilePoints(t));
                     Vector3 mc = Vector3.zero, lo = Vector3.one * float.MaxValue, hi = -Vector3.one * float.MaxValue;
                     foreach (var t in sub.ts) { mc += t.Hit; lo = Vector3.Min(lo, t.Hit); hi = Vector3.Max(hi, t.Hit); }
                     mc /= sub.ts.Count;
@@ -457,7 +457,7 @@ namespace AblatorDecals
                             var b = polys[i];
                             float dx = Math.Max(Math.Max(b.lo.x - p.x, p.x - b.hi.x), 0f);
                             float dy = Math.Max(Math.Max(b.lo.y - p.y, p.y - b.hi.y), 0f);
-                            if (ColliderHull.Dist(b.p, p) - Mathf.Sqrt(dx * dx + dy * dy) <= tol) return true;
+                            if (ColliderHull.Distance(b.p, p) - Mathf.Sqrt(dx * dx + dy * dy) <= tol) return true;
                         }
                         return false;
                     };
@@ -472,9 +472,7 @@ namespace AblatorDecals
 
             var boxes = groups.ConvertAll(ts =>
             {
-                var ps = new List<Vector3>();
-                foreach (var point in ts) ps.AddRange(corners[point]);
-                return ColliderHull.RotatingCaliper(ps, 1.2f * s); // so near-coplanar tiles keep a volume
+                return FitBox(ts, corners); // so near-coplanar tiles keep a volume
             });
             return boxes.ToArray();
         }
@@ -483,6 +481,7 @@ namespace AblatorDecals
         {
             // Always returns at least one point; a tile without hull segments, or an empty
             // segment, contributes Hit.
+            if (t.SegHull == null) return new[] { t.Hit }; // a cap or filler tile: its shell has no hull segments
             var pts = new Vector3[Math.Max(1, t.SegHull.Length)];
             for (int i = 0; i < t.SegHull.Length; i++) pts[i] = t.SegHull[i].Length > 0 ? t.SegHull[i][0] : t.Hit;
             if (t.SegHull.Length == 0) pts[0] = t.Hit;

@@ -133,7 +133,7 @@ namespace AblatorDecals
 
             public bool[] Inside;
         }
-        static bool InKeepOutBox(Vector3 p, ref bn ctx)
+        static bool SkinKeptOut(Vector3 p, ref SkinState ctx)
         {
             if (ctx.s.KeepOut == null) return false;
             for (int i = 0; i + 3 < ctx.s.KeepOut.Length; i += 4)
@@ -150,7 +150,7 @@ namespace AblatorDecals
             }
             return false;
         }
-        private static int Weld(Vector3 p, Vector3 n, ref bn ctx)
+        private static int Weld(Vector3 p, Vector3 n, ref SkinState ctx)
         {
             // Positions snap to 0.0005 units; points in one cell share an index and their normals
             // are added without normalizing.
@@ -163,7 +163,7 @@ namespace AblatorDecals
         /// texture mirrors at each integer instead of jumping.
         /// </summary>
         internal static float Fold(float x) { float t = x - 2f * Mathf.Floor(x / 2f); return t > 1f ? 2f - t : t; }
-        private static Vector2 TriplanarUv(Vector3 p, Vector3 fn, ref bn ctx)
+        private static Vector2 SkinUv(Vector3 p, Vector3 fn, ref SkinState ctx)
         {
             var an = new Vector3(Math.Abs(fn.x), Math.Abs(fn.y), Math.Abs(fn.z));
             var k = an.x >= an.y && an.x >= an.z ? new Vector2(p.z, p.y) : an.y >= an.z ? new Vector2(p.x, p.z) : new Vector2(p.x, p.y);
@@ -173,7 +173,7 @@ namespace AblatorDecals
             return !ctx.atlas ? k : new Vector2((0.35f + 0.30f * Fold(k.x)) / ctx.cols, (0.35f + 0.30f * Fold(k.y)) / ctx.rows);
         }
         internal static Vector3 Axis(int i) { return i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward; }
-        private static Vector2 ToRegion(Vector3 p, ref br ctx) { return new Vector2(Vector3.Dot(ctx.region.A, p - ctx.region.O), Vector3.Dot(ctx.region.B, p - ctx.region.O)); }
+        private static Vector2 ToRegion(Vector3 p, ref SkinState ctx) { return new Vector2(Vector3.Dot(ctx.region.A, p - ctx.region.O), Vector3.Dot(ctx.region.B, p - ctx.region.O)); }
         internal static bool OnLine(Vector2 x, Vector2 a2, Vector2 b2)
         {
             var e = b2 - a2; float m = e.sqrMagnitude; if (m < 1e-14f) return false;

@@ -15,6 +15,12 @@ namespace AblatorDecals
             public Vector3[] Hull;
         }
 
+        // Tile.State: 0 empty, 1 whole, 2 partial (a piece of the cell).
+        private static class State
+        {
+            public const int Empty = 0, Intact = 1, Partial = 2;
+        }
+
         private struct Half
         {
             public Vector2 N;
