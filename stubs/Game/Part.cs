@@ -127,9 +127,12 @@ public class PartResource
     public double amount, maxAmount;
 }
 
-public class PartResourceList
+public class PartResourceList : IEnumerable<PartResource>
 {
     readonly List<PartResource> resources = new List<PartResource>();
+
+    public IEnumerator<PartResource> GetEnumerator() => resources.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
     public PartResource Get(string name) => resources.FirstOrDefault(r => r.resourceName == name);
 

@@ -42,6 +42,18 @@ public class PartModule : MonoBehaviour
         }
         OnLoad(node);
     }
+
+    // Writes the persistent [KSPField]s into the node, as the game saves a craft.
+    public void Save(ConfigNode node)
+    {
+        foreach (FieldInfo f in BaseFieldList.KspFields(GetType()).Where(f => f.GetCustomAttribute<KSPField>().isPersistant))
+        {
+            object v = f.GetValue(this);
+            node.values.Add(new KeyValuePair<string, string>(f.Name, v is Vector3 p
+                ? string.Join(",", new[] { p.x, p.y, p.z }.Select(c => c.ToString("R", CultureInfo.InvariantCulture)))
+                : Convert.ToString(v, CultureInfo.InvariantCulture)));
+        }
+    }
 }
 
 public class BaseField

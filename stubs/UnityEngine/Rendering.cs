@@ -66,11 +66,12 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
 
-        public static Shader Find(string name)
+        // Finds only the shaders the host ships, which the host (here, the example) adds.
+        public static Shader Find(string name) => name != null && shaders.TryGetValue(name, out Shader s) ? s : null;
+
+        public static void Add(string name)
         {
-            if (string.IsNullOrEmpty(name)) return null;
-            if (!shaders.TryGetValue(name, out Shader s)) shaders[name] = s = new Shader { name = name };
-            return s;
+            if (!shaders.ContainsKey(name)) shaders[name] = new Shader { name = name };
         }
 
         // Ids start at 1, so no property has the id 0.

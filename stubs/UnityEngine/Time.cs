@@ -38,6 +38,13 @@ namespace UnityEngine
             Object.EndFrame();
         }
 
+        // Loading a scene: every object of the last scene is destroyed.
+        public static void LoadScene()
+        {
+            foreach (GameObject g in GameObject.live.Where(g => g.transform.parent == null).ToArray()) Object.Destroy(g);
+            Object.EndFrame();
+        }
+
         static MonoBehaviour[] Live() => GameObject.live.Where(g => !g.destroyed && g.activeInHierarchy)
             .SelectMany(g => g.components.OfType<MonoBehaviour>()).Where(b => !b.destroyed).ToArray();
     }
