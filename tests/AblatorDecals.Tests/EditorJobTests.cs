@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using AblatorDecals.Example;
@@ -78,7 +79,6 @@ namespace AblatorDecals.Tests
             ModuleAblativeDecal m = Decal(ship[1]);
             var finish = ship[1].FindModuleImplementing<ModuleAblativeDecalFinish>();
             Assert.True(Built(m));
-            Assert.Equal(new[] { "Black", "Ceramic", "White", "Steel" }, ((UI_ChooseOption)m.Fields["finishUi"].uiControlEditor).options);
             int hex = m.tileCount;
             Change(m, "pattern", "Square");
             Assert.True(Craft.StepUntil(() => m.tileCount != hex));
@@ -86,6 +86,36 @@ namespace AblatorDecals.Tests
             Change(m, "finishUi", "White");
             Assert.Equal("White", finish.finish);
             Assert.True(Craft.StepUntil(() => TileTexture(ship[1]) == "AblatorDecals/Textures/SquareWhite"));
+        }
+
+        // The shipped data with its Steel textures turned off.
+        static void SteelOff()
+        {
+            string from = Path.Combine(KSPUtil.ApplicationRootPath, "GameData"), root = Path.Combine(Path.GetTempPath(), "AblatorDecalsSteelOff");
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(root, "GameData", Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                if (Path.GetFileName(file) == "Textures.cfg") File.WriteAllText(to, File.ReadAllText(file).Replace("finish = Steel", "finish = Steel\nenabled = false"));
+                else File.Copy(file, to, true);
+            }
+            KSPUtil.ApplicationRootPath = root;
+        }
+
+        [Theory]
+        [InlineData("Black", new[] { "Black", "Ceramic", "White" })]
+        [InlineData("Steel", new[] { "Black", "Ceramic", "White", "Steel" })]
+        public void The_finish_chooser_offers_the_enabled_finishes_and_keeps_a_slot_for_the_saved_one(string saved, string[] offered)
+        {
+            SteelOff();
+            Part[] ship = Craft.Editor(() =>
+            {
+                Part[] s = Coarse();
+                s[1].FindModuleImplementing<ModuleAblativeDecalFinish>().finish = saved;
+                return s;
+            });
+            Assert.Equal(offered, ((UI_ChooseOption)Decal(ship[1]).Fields["finishUi"].uiControlEditor).options);
+            Assert.Equal(saved, ship[1].FindModuleImplementing<ModuleAblativeDecalFinish>().finish);
         }
 
         [Fact]
@@ -335,6 +365,22 @@ namespace AblatorDecals.Tests
             Assert.Equal(-Craft.Radius, Box(-1f).transform.position.x, 4);
         }
 
+        [Fact]
+        public void A_flap_glued_to_the_tank_joins_the_cover_when_the_ship_reports_the_change()
+        {
+            Part[] ship = Craft.Editor(Coarse);
+            ModuleAblativeDecal m = Decal(ship[1]);
+            Assert.True(Built(m));
+            Part flap = Craft.MakePart("flap", Craft.Cylinder(0.2f, 0.3f, 8, 1));
+            flap.AddModule(Node("MODULE\n{\nname = ModuleControlSurface\n}"));
+            Craft.Attach(flap, ship[0], new Vector3(0.884f, 0.6f, 0.884f), new Vector3(1f, 0f, 1f));
+            EditorLogic.fetch.ship.parts.Add(flap);
+            Fire(ConstructionEventType.PartAttached, flap);
+            Assert.False(Craft.StepUntil(() => m.partsCovered == 2, 30));
+            GameEvents.onEditorShipModified.Fire(EditorLogic.fetch.ship);
+            Assert.True(Craft.StepUntil(() => m.partsCovered == 2));
+        }
+
         // The second decal is placed after the first, so it is the younger.
         static Part[] TwoDecalsOnTank()
         {
@@ -395,10 +441,12 @@ namespace AblatorDecals.Tests
             // A copy of the tank carries the tile object, but not the marker's owner.
             var copy = new GameObject("AblativeDecalTiles");
             copy.AddComponent<AblativeDecalTilesMarker>();
+            MeshRenderer tiles = copy.AddComponent<MeshRenderer>();
             copy.transform.SetParent(ship[0].transform.Find("model"), false);
             Frame.Step();
             Assert.True(copy == null);
-            Assert.DoesNotContain(ship[0].GetComponentsInChildren<Transform>(true), t => t.name == "AblativeDecalTiles");
+            // The tank's highlight no longer takes the copy's renderer.
+            Assert.DoesNotContain(tiles, ship[0].HighlightRenderer);
         }
     }
 }
