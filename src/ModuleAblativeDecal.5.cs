@@ -445,8 +445,8 @@ namespace AblatorDecals
 					stack.Push(c);
 				foreach (var col in pt.GetComponentsInChildren<Collider>(true))
 				{
-					var od = col.GetComponentInParent<ModuleAblativeDecal>();
-					if (od == this)
+					var od = col.GetComponentInParent<Part>();
+					if (od == part)
 						continue;
 					foreach (var tc in tiles)
 						Physics.IgnoreCollision(tc, col);
