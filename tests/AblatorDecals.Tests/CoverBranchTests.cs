@@ -19,7 +19,13 @@ namespace AblatorDecals.Tests
 
         // The game loads GameData once a run, and the module keeps the cover and window configs it
         // parsed; a test that loads its own GameData leaves them to be parsed again.
-        public void Dispose() { ParseConfigsAgain(); }
+        public void Dispose()
+        {
+            ParseConfigsAgain();
+            if (root != null) Directory.Delete(root, true);
+        }
+
+        string root;
 
         static void ParseConfigsAgain()
         {
@@ -295,11 +301,11 @@ namespace AblatorDecals.Tests
         }
 
         // A GameData root of the test's own: the shipped data, the cfg text and pre-made cover files.
-        static void GameRoot(string name, string cfg, params (string file, TileResult cover)[] covers)
+        void GameRoot(string cfg, params (string file, TileResult cover)[] covers)
         {
             string shipped = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "AblatorDecals");
-            string root = Path.Combine(Path.GetTempPath(), "AblatorDecalsTests", name), data = Path.Combine(root, "GameData", "AblatorDecals");
-            if (Directory.Exists(root)) Directory.Delete(root, true);
+            root = Path.Combine(Path.GetTempPath(), "AblatorDecalsTests-" + Guid.NewGuid().ToString("N"));
+            string data = Path.Combine(root, "GameData", "AblatorDecals");
             foreach (string f in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
             {
                 string to = Path.Combine(data, Path.GetRelativePath(shipped, f));
@@ -318,8 +324,8 @@ namespace AblatorDecals.Tests
         public void Rcs_thrusters_hatches_and_windows_of_the_parent_stay_bare()
         {
             Vector3 rcs = OnHull(45f, 0.6f), hatch = OnHull(-45f, -0.3f), window = OnHull(0f, -0.8f);
-            GameRoot("keepOut", "ABLATORDECAL_COVER { part = podTank\n keepRcs = true }\n" +
-                $"ABLATORDECAL_WINDOWS {{ part = podTank\n WINDOW {{ center = {window.x}, {window.y}, {window.z}\n size = 0.3, 0.3, 0.3 }} }}");
+            GameRoot("ABLATORDECAL_COVER { part = podTank\n keepRcs = true }\n" +
+                FormattableString.Invariant($"ABLATORDECAL_WINDOWS {{ part = podTank\n WINDOW {{ center = {window.x}, {window.y}, {window.z}\n size = 0.3, 0.3, 0.3 }} }}"));
             Part[] ship = Craft.Editor(() =>
             {
                 Part tank = Craft.MakeParent("podTank");
@@ -354,7 +360,7 @@ namespace AblatorDecals.Tests
                 JointTriangles = new int[0], BackTriangles = new int[0], TileAreaVectors = new[] { Vector3.right * 0.5f }, CoveredArea = 0.5f
             } } };
             // below y = -0.5 all round, and a square on the +X side about y = 0.5
-            GameRoot("cover", "ABLATORDECAL_COVER { part = coverTank\n PLANE { normal = 0, 1, 0\n point = 0, -0.5, 0 }\n" +
+            GameRoot("ABLATORDECAL_COVER { part = coverTank\n PLANE { normal = 0, 1, 0\n point = 0, -0.5, 0 }\n" +
                 " REGION { origin = 0, 0.5, 0\n u = 0, 0, 1\n v = 0, 1, 0\n loop = -0.3 -0.3, 0.3 -0.3, 0.3 0.3, -0.3 0.3\n domain = -1, 0, 0, 0, 0, 0 } }",
                 ("coverTank_Hex.bin", premade));
 
