@@ -17,34 +17,11 @@ namespace AblatorDecals.Tests
             ColliderPatchSize = 1f, Seed = -1, BinAngleDeg = 18f, MaxBins = 12, UvMode = UvMode.Window,
         };
 
-        // A capped cylinder along Y through 'centre', faces wound outward.
+        // The example's capped cylinder along Y, moved to 'centre'.
         public static (Vector3[] pos, int[] tri) Cylinder(float radius, float height, int sides, int rings, Vector3 centre)
         {
-            var pos = new List<Vector3>();
-            var tri = new List<int>();
-            for (int r = 0; r <= rings; r++)
-                for (int k = 0; k < sides; k++)
-                {
-                    float a = 2f * Mathf.PI * k / sides;
-                    pos.Add(centre + new Vector3(radius * Mathf.Sin(a), height * ((float)r / rings - 0.5f), radius * Mathf.Cos(a)));
-                }
-            for (int r = 0; r < rings; r++)
-                for (int k = 0; k < sides; k++)
-                {
-                    int a = r * sides + k, b = r * sides + (k + 1) % sides, c = a + sides, d = b + sides;
-                    tri.AddRange(new[] { a, b, d, a, d, c });
-                }
-            foreach (int end in new[] { 0, rings })
-            {
-                int mid = pos.Count;
-                pos.Add(centre + new Vector3(0f, height * ((float)end / rings - 0.5f), 0f));
-                for (int k = 0; k < sides; k++)
-                {
-                    int a = end * sides + k, b = end * sides + (k + 1) % sides;
-                    tri.AddRange(end == 0 ? new[] { mid, b, a } : new[] { mid, a, b });
-                }
-            }
-            return (pos.ToArray(), tri.ToArray());
+            Mesh m = AblatorDecals.Example.Craft.Cylinder(radius, height, sides, rings);
+            return (System.Array.ConvertAll(m.vertices, p => p + centre), m.triangles);
         }
 
         // An axis-aligned box of the given half size about 'centre', split into n by n quads a side.
