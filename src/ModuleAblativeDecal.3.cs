@@ -141,7 +141,7 @@ namespace AblatorDecals
                 ? GameDatabase.Instance.GetTexture(texture.Emissive, false) : null;
             if (glow != null)
             {
-                glow.wrapMode = texture.PlainOptions ? TextureWrapMode.Repeat : TextureWrapMode.Clamp;
+                glow.wrapMode = UseTileAtlas && !texture.PlainOptions ? TextureWrapMode.Clamp : TextureWrapMode.Repeat;
                 return glow;
             }
             if (flatGlow == null)

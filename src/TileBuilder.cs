@@ -128,7 +128,7 @@ namespace AblatorDecals
                 // is flagged in WrapOwner, the face must also lie in that owner's own wrap mask.
                 if (surface.Triangle(t, out a, out b, out c, out fn, out owner))
                     wrapIn[t] = S.Overlay
-                        ? !Obstacle(owner) && (ownerWrap == null || owner >= S.WrapOwner.Length || !S.WrapOwner[owner] || ownerWrap[t])
+                        ? !Obstacle(owner) && (ownerWrap == null || owner < 0 || owner >= S.WrapOwner.Length || !S.WrapOwner[owner] || ownerWrap[t])
                         : wrapIn[t] && !Obstacle(owner);
             }
 

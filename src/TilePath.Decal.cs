@@ -15,6 +15,7 @@ namespace AblatorDecals
         {
             foreach (var t in strips)
             {
+                var k = Copy(t);
                 var extended = false;
                 for (var end = 0; end < 2; end++)
                 {
@@ -57,7 +58,6 @@ namespace AblatorDecals
                 // A strip with neither end moved is not reshaped.
                 if (!extended) continue;
                 // Keep the reach only if the strip can still be shaped.
-                var k = Copy(t);
                 if (!Shape(t, false)) Restore(t, k);
             }
         }
@@ -69,14 +69,14 @@ namespace AblatorDecals
         {
             return new Tile
             {
-                O = t.O, Tags = t.Tags, Seg2 = t.Seg2, SegHull = t.SegHull, Area = t.Area,
+                O = t.O, SA = t.SA, SB = t.SB, Tags = t.Tags, Seg2 = t.Seg2, SegHull = t.SegHull, Area = t.Area,
                 MidArea = t.MidArea, TileN = t.TileN, Htop = t.Htop, Hit = t.Hit,
                 Owner = t.Owner, State = t.State
             };
         }
         private static void Restore(Tile t, Tile k)
         {
-            t.O = k.O; t.Tags = k.Tags; t.Seg2 = k.Seg2; t.SegHull = k.SegHull; t.Area = k.Area;
+            t.O = k.O; t.SA = k.SA; t.SB = k.SB; t.Tags = k.Tags; t.Seg2 = k.Seg2; t.SegHull = k.SegHull; t.Area = k.Area;
             t.MidArea = k.MidArea; t.TileN = k.TileN; t.Htop = k.Htop; t.Hit = k.Hit;
             t.Owner = k.Owner; t.State = k.State;
         }

@@ -146,6 +146,12 @@ namespace AblatorDecals.Tests
             Assert.Equal(0, part.Owner);
             Assert.NotEmpty(r.Colliders);
             Assert.All(part.Vertices, v => Assert.True(v.x > -0.3f - 0.001f, "on the obstacle: " + v));
+
+            // faces of no body (owner -1) beside owner wrap flags are tiled as any unflagged body's
+            TileSettings flagged = TileBuilder.OverlaySettings(TestMeshes.Settings());
+            flagged.WrapOwner = new[] { false };
+            TileResult free = TileBuilder.BuildOverlay(pos, tri, owner.Select(b => b - 1).ToArray(), new[] { true }, new[] { false }, flagged);
+            Assert.Equal(r.CoveredArea, free.CoveredArea, 3);
         }
 
         // A skin: lifted just off the surface it covers, binned by normal with real areas, and with
