@@ -522,14 +522,12 @@ namespace AblatorDecals
                 BuildStreaks(tex, shader, root, flow, belly, bellyPeak);
             else
             {
-                Vector3 fx = flow;
-                Vector3 bx = belly;
                 // Below 10° of drift in either direction and 0.25 of belly-peak change, the old
                 // UVs are kept.
-                if (Vector3.Angle(streakFlow, fx) > 10f
-                    || Vector3.Angle(streakBelly, bx) > 10f
+                if (Vector3.Angle(streakFlow, flow) > 10f
+                    || Vector3.Angle(streakBelly, belly) > 10f
                     || Mathf.Abs(streakBellyZ - bellyPeak) > 0.25f)
-                    ProjectStreaks(fx, bx, bellyPeak);
+                    ProjectStreaks(flow, belly, bellyPeak);
             }
             for (int i = 0; i < streakMats.Length; i++)
             {
