@@ -77,7 +77,7 @@ namespace AblatorDecals
             button = ApplicationLauncher.Instance.AddModApplication(
                 Open, Close, null, null, null, null,
                 ApplicationLauncher.AppScenes.VAB | ApplicationLauncher.AppScenes.SPH,
-                icon != null ? (Texture)icon : Texture2D.whiteTexture);
+                icon != null ? icon : Texture2D.whiteTexture);
         }
 
         private void OnDestroy()
