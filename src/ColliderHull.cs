@@ -90,13 +90,12 @@ namespace AblatorDecals
         public static Vector3[] Prism(List<Vector2> ring, Vector3 o, Vector3 right, Vector3 up,
                                       Vector3 n, float lo, float hi)
         {
-            // Reversed or too-thin bounds become exactly 0.002 thick around their midpoint. The
-            // 0.001 half-width has to stay at half of MinThick.
+            // Reversed or too-thin bounds become exactly MinThick thick around their midpoint.
             if (hi - lo < MinThick)
             {
                 float mid = (lo + hi) * 0.5f;
-                lo = mid - 0.001f;
-                hi = mid + 0.001f;
+                lo = mid - MinThick * 0.5f;
+                hi = mid + MinThick * 0.5f;
             }
             var v = new Vector3[2 * ring.Count];
             for (int i = 0; i < ring.Count; i++)
