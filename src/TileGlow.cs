@@ -35,11 +35,11 @@ namespace AblatorDecals
 
         // Effective facing: a fluid that is at least as hot as the tile keeps the tile's own
         // facing, a cooler one acts on every tile with at least a fixed share.
-        public static double EffectiveFacing(double fb, double extTemp, double tileTemp)
+        public static double EffectiveFacing(double facing, double extTemp, double tileTemp)
         {
-            // A NaN temperature also fails the comparison and keeps fb.
-            if (!(extTemp < tileTemp)) return fb;
-            return Math.Max(fb, 0.65);
+            // A NaN temperature also fails the comparison and keeps facing.
+            if (!(extTemp < tileTemp)) return facing;
+            return Math.Max(facing, 0.65);
         }
 
         // Temperature drawn for a bin's tiles: the lower of skin and shown temperature,
