@@ -346,7 +346,7 @@ namespace AblatorDecals
                         q[i] * scale,
                         targets[i].skinTemperature,
                         targets[i].skinMaxTemp)));
-                UnityEngine.Debug.Log("[AblatorDecals] " + PartName
+                Debug.Log("[AblatorDecals] " + PartName
                     + " mach=" + vessel.mach.ToString("F2")
                     + " facing=" + facing.ToString("F2")
                     + " blocked=" + blockedAvg.ToString("P1")
@@ -678,7 +678,7 @@ namespace AblatorDecals
             if (quietTime < 10)
                 return;
             heating = false;
-            UnityEngine.Debug.Log("[AblatorDecals] reentry summary "
+            Debug.Log("[AblatorDecals] reentry summary "
                 + PartName + " over " + targets.Length + " part(s): "
                 + "absorbed "
                 + (energyAbsorbed - energyAtStart).ToString("F1") + " MJ, "

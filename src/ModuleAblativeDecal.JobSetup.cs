@@ -1,13 +1,10 @@
 using UnityEngine;
-using Random = System.Random;
-using Logging = UnityEngine.Debug;
 using System.Collections.Generic;
 using System;
 using KSP.Localization;
 using KSP.UI.Screens;
 using System.Collections;
 using System.Linq;
-using System.Diagnostics;
 
 namespace AblatorDecals
 {
@@ -127,7 +124,7 @@ namespace AblatorDecals
                 if (warnedTexture != routeKey)
                 {
                     warnedTexture = routeKey;
-                    Logging.LogWarning("[AblatorDecals] no texture for pattern " + pattern + " and finish " + Finish +
+                    Debug.LogWarning("[AblatorDecals] no texture for pattern " + pattern + " and finish " + Finish +
                         " in Textures.cfg, using '" + (texture?.Url ?? "none") + "'");
                 }
             }
