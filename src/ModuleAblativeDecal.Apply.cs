@@ -198,7 +198,7 @@ namespace AblatorDecals
 				foreach (var h in hosts)
 					binTotal += h.BinCount;
 				Debug.Log("[AblatorDecals] build " + HighLogic.LoadedScene + " " + PartName + " " +
-					"parts=[" + string.Join(", ", System.Linq.Enumerable.Select(targets, p => p.partInfo.name)) + "] " +
+					"parts=[" + string.Join(", ", targets.Select(p => p.partInfo.name)) + "] " +
 					"onSurface=" + wrapped + " tiles=" + set.TileCount + " partial=" + set.PartialCount + " bins=" + binTotal + " colliders=" + set.Colliders.Length +
 					" covered=" + coveredArea.ToString("F2") + "m2 " +
 					"time=" + (job.Ms + sw.ElapsedMilliseconds) + "ms (core " + job.Ms + "ms) texture=" + (currentTexture != null ? currentTexture.name : "NONE") + " " +
@@ -364,7 +364,7 @@ namespace AblatorDecals
 		{
 			const int n = 6;
 			var v = new Vector3[n * 2];
-			var tri = new System.Collections.Generic.List<int>();
+			var tri = new List<int>();
 			for (int i = 0; i < n; i++)
 			{
 				float a = 2f * Mathf.PI / n * i;

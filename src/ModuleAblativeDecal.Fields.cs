@@ -284,7 +284,7 @@ namespace AblatorDecals
         {
             // The char layer per vessel, because every pod on a ship shows one result.
             public float Used;
-            public Vector3 Flow = ModuleAblativeDecal.DefaultFlow;
+            public Vector3 Flow = DefaultFlow;
             public Vector3 Belly = Vector3.forward;
             // Per vessel because every pod on a ship shows one result.
             public float BellyPeak;

@@ -271,7 +271,7 @@ namespace AblatorDecals
             Vector3 side = Vector3.Cross(n, sight);
             // Root or detached parts get no targets and no surface, so every part-based setting
             // stays empty.
-            bool attachedPart = base.part.parent != null && !detached;
+            bool attachedPart = part.parent != null && !detached;
             Part[] targets = attachedPart ? TargetParts() : new Part[0];
             var poses = Poses(targets);
             lastTargets = targets;
@@ -309,8 +309,8 @@ namespace AblatorDecals
                 // Set before the check, so a failed hull is not retried and the result is kept for
                 // later jobs.
                 smoothHullInit = true;
-                bool barrel = !bodies.Any(b => b.Part == base.part.parent && b.Flap) &&
-                    !base.part.parent.Modules.Cast<PartModule>().Any(m =>
+                bool barrel = !bodies.Any(b => b.Part == part.parent && b.Flap) &&
+                    !part.parent.Modules.Cast<PartModule>().Any(m =>
                         m.moduleName.Contains("Centrifuge") || m.moduleName.Contains("DeployableHabitat"));
                 smoothHull = barrel && SurfaceIndex.BuildSmoothHull(
                     surface.Pos, surface.Tri, surface.Owner, 0, s.TankAxis, s.TankCenter, false) != null;
@@ -430,7 +430,7 @@ namespace AblatorDecals
             }).ToArray();
             s.SmoothAxisLock = smoothHull && cover == null;
             // A premade cover is used only when there is no battle loss.
-            TileResult premade = cover != null && surface != null && battleLoss <= 0 ? PremadeCover(base.part.parent, Shape) : null;
+            TileResult premade = cover != null && surface != null && battleLoss <= 0 ? PremadeCover(part.parent, Shape) : null;
             return new BuildJob
             {
                 Settings = s,
@@ -457,15 +457,15 @@ namespace AblatorDecals
         Vector4? HeightCut(SurfaceInput surface, Vector3 n)
         {
             // 99.95 percent or more means full cover, so no plane is made.
-            if (coverHeight >= 99.95f || surface == null || base.part.parent == null) return null;
+            if (coverHeight >= 99.95f || surface == null || part.parent == null) return null;
             float lo = float.MaxValue, hi = float.MinValue;
             for (int k = 0; k < surface.Owner.Length; k++)
             {
                 int o = surface.Owner[k];
                 // Only triangles on the parent's own transform count; those of its other
                 // transforms or of other parts don't set the range.
-                if (o < 0 || o >= surface.Bodies.Length || surface.Bodies[o].Part != base.part.parent ||
-                    surface.Bodies[o].T != base.part.parent.partTransform) continue;
+                if (o < 0 || o >= surface.Bodies.Length || surface.Bodies[o].Part != part.parent ||
+                    surface.Bodies[o].T != part.parent.partTransform) continue;
                 for (int c = 0; c < 3; c++)
                 {
                     float h = Vector3.Dot(n, surface.Pos[surface.Tri[3 * k + c]]);
@@ -484,7 +484,7 @@ namespace AblatorDecals
         Matrix4x4[] Poses(Part[] parts)
         {
             // Maps each part's local space into this part's local space.
-            Matrix4x4 toPart = base.part.partTransform.worldToLocalMatrix;
+            Matrix4x4 toPart = part.partTransform.worldToLocalMatrix;
             return parts.Select(p => toPart * p.partTransform.localToWorldMatrix).ToArray();
         }
 
@@ -492,8 +492,8 @@ namespace AblatorDecals
         Cover CoverOfParent()
         {
             // No cover for a root or detached part, or when cockpitShape is off.
-            if (base.part.parent == null || detached || !cockpitShape) return null;
-            return CoverPlanes(base.part.parent);
+            if (part.parent == null || detached || !cockpitShape) return null;
+            return CoverPlanes(part.parent);
         }
     }
 }
