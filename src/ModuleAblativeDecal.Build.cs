@@ -466,8 +466,7 @@ namespace AblatorDecals
 									result = TileBuilder.Build(surface, job.Settings, centre, job.N, job.U, job.V);
 								}
 							}
-							TileResult merged = result ?? new TileResult { Parts = Array.Empty<PartTiles>(), Colliders = Array.Empty<TileBuilder.Box>() };
-							result = merged;
+							result = result ?? new TileResult { Parts = Array.Empty<PartTiles>(), Colliders = Array.Empty<TileBuilder.Box>() };
 							if (result.Parts == null) result.Parts = Array.Empty<PartTiles>();
 							if (result.Colliders == null) result.Colliders = Array.Empty<TileBuilder.Box>();
 							TileResult cover = new TileResult { Parts = result.Parts };

@@ -477,7 +477,7 @@ namespace AblatorDecals
                     // then wipes the colour KSP already set.
                     if (rs != null && rs.Remove(h.Renderer))
                         h.Renderer.SetPropertyBlock(
-                            (MaterialPropertyBlock)null);
+                            null);
                 }
                 if (!glowEnabled
                     || !h.HasGlow)
@@ -492,7 +492,7 @@ namespace AblatorDecals
                         Math.Max(0f, Vector3.Dot(
                             h.BinNormals[bi], decDir)), vg.FMax));
                     glowShownMax = Math.Max(glowShownMax,
-                        (double)Mathf.Max(new[]{
+                        Mathf.Max(new[]{
                             bc.r, bc.g, bc.b}));
                     jointSum += bc * (float)h.BinAreas[bi];
                     jointArea += h.BinAreas[bi];

@@ -322,7 +322,7 @@ namespace AblatorDecals
                 foreach (var q in surface.Pos) radius = Mathf.Max(radius, q.magnitude);
                 // Half the circumference of the farthest surface point from this part's origin
                 // plus two tiles; e.g. radius 1.25 and tileSize 0.25 give 3.93 + 0.5, about 4.43.
-                s.Width = s.Height = 3.1415927f * radius + 2f * tileSize;
+                s.Width = s.Height = Mathf.PI * radius + 2f * tileSize;
                 // This replaces any flap-only SeparateOwner set above.
                 s.SeparateOwner = bodies.Select(b => true).ToArray();
                 var lines = new List<Vector4>();

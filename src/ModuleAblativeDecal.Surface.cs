@@ -63,10 +63,9 @@ namespace AblatorDecals
                         continue;
                     }
                     hasIntake = true; ip = t.position;
-                    Vector3 f = t.forward; fwdUp = f.normalized; fr = float.MinValue;
+                    fwdUp = t.forward.normalized; fr = float.MinValue;
                     // furthest extent of the part's meshes along the intake direction
-                    var fp = parts[p];
-                    foreach (var mf in fp.FindModelComponents<MeshFilter>())
+                    foreach (var mf in parts[p].FindModelComponents<MeshFilter>())
                     {
                         var r = mf.GetComponent<Renderer>();
                         if (mf.sharedMesh == null || r == null || !r.enabled || mf.sharedMesh.isReadable == false || mf.GetComponent<AblativeDecalTilesMarker>() != null) continue;
