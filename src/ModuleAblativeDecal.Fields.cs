@@ -51,26 +51,26 @@ namespace AblatorDecals
         /// Persisted, with affectSymCounterparts set to None, so symmetric copies keep their own
         /// pattern. The same applies to every editor control below.
         /// </summary>
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_pattern", groupName = "ablatorTiles", groupDisplayName = "#LOC_AblatorDecals_group_tiles")]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_pattern", groupName = Grp, groupDisplayName = GrpName)]
         [UI_ChooseOption(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, options = new[] { "Hex", "Square" })]
         public string pattern = "Hex";
         /// <summary>
         /// Not persistent, so this field alone does not save the chosen finish. Its options match
         /// CanonicalFinishes in name and order.
         /// </summary>
-        [KSPField(guiActiveEditor = true, guiName = "#LOC_AblatorDecals_finish", groupName = "ablatorTiles", groupDisplayName = "#LOC_AblatorDecals_group_tiles")]
+        [KSPField(guiActiveEditor = true, guiName = "#LOC_AblatorDecals_finish", groupName = Grp, groupDisplayName = GrpName)]
         [UI_ChooseOption(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, options = new[] { "Black", "Ceramic", "White", "Steel" })]
         public string finishUi = "Black";
         /// <summary>
         /// Tile edge in metres, held by the editor control to 0.03 to 0.5.
         /// </summary>
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_tileSize", groupName = "ablatorTiles", groupDisplayName = "#LOC_AblatorDecals_group_tiles")]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_tileSize", groupName = Grp, groupDisplayName = GrpName)]
         [UI_FloatEdit(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, minValue = 0.03f, maxValue = 0.5f, incrementLarge = 0.05f, incrementSmall = 0.01f, incrementSlide = 0.005f, sigFigs = 3, unit = " m")]
         public float tileSize = 0.10f;
         /// <summary>
         /// The editor control keeps this between 0.005 and 0.30 m.
         /// </summary>
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_thickness", groupName = "ablatorTiles", groupDisplayName = "#LOC_AblatorDecals_group_tiles")]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_thickness", groupName = Grp, groupDisplayName = GrpName)]
         [UI_FloatEdit(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, minValue = 0.005f, maxValue = 0.30f, incrementLarge = 0.05f, incrementSmall = 0.005f, incrementSlide = 0.001f, sigFigs = 3, unit = " m")]
         public float thickness = 0.025f;
         /// <summary>
@@ -83,13 +83,13 @@ namespace AblatorDecals
         /// <summary>
         /// Degrees, from 10 to 180.
         /// </summary>
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_maxWrap", groupName = "ablatorArea", groupDisplayName = "#LOC_AblatorDecals_group_area")]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_maxWrap", groupName = GrpArea, groupDisplayName = GrpAreaName)]
         [UI_FloatEdit(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, minValue = 10f, maxValue = 180f, incrementLarge = 30f, incrementSmall = 5f, incrementSlide = 1f, sigFigs = 0, unit = "°")]
         public float maxWrap = 100f;
         /// <summary>
         /// Whole steps from 1 to 100.
         /// </summary>
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_coverHeight", groupName = "ablatorArea", groupDisplayName = "#LOC_AblatorDecals_group_area")]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_coverHeight", groupName = GrpArea, groupDisplayName = GrpAreaName)]
         [UI_FloatRange(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, minValue = 1f, maxValue = 100f, stepIncrement = 1f)]
         public float coverHeight = 100f;
         [KSPField(isPersistant = true)]
@@ -97,15 +97,15 @@ namespace AblatorDecals
         /// <summary>
         /// guiActiveEditor is false, so this toggle stays hidden unless code shows it.
         /// </summary>
-        [KSPField(isPersistant = true, guiActiveEditor = false, guiName = "#LOC_AblatorDecals_cockpitShape", groupName = "ablatorArea", groupDisplayName = "#LOC_AblatorDecals_group_area")]
+        [KSPField(isPersistant = true, guiActiveEditor = false, guiName = "#LOC_AblatorDecals_cockpitShape", groupName = GrpArea, groupDisplayName = GrpAreaName)]
         [UI_Toggle(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, enabledText = "#LOC_AblatorDecals_cockpitShape_on", disabledText = "#LOC_AblatorDecals_cockpitShape_off")]
         public bool cockpitShape = true;
         [KSPField(isPersistant = true)]
         public float textureScale = 2f;
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_keepHatches", groupName = "ablatorFine", groupDisplayName = "#LOC_AblatorDecals_group_fine", groupStartCollapsed = false)]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_keepHatches", groupName = GrpFine, groupDisplayName = GrpFineName, groupStartCollapsed = false)]
         [UI_Toggle(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, enabledText = "#LOC_AblatorDecals_keepHatches_on", disabledText = "#LOC_AblatorDecals_keepHatches_off")]
         public bool keepHatches = true;
-        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_keepWindows", groupName = "ablatorFine", groupDisplayName = "#LOC_AblatorDecals_group_fine", groupStartCollapsed = false)]
+        [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "#LOC_AblatorDecals_keepWindows", groupName = GrpFine, groupDisplayName = GrpFineName, groupStartCollapsed = false)]
         [UI_Toggle(scene = UI_Scene.Editor, affectSymCounterparts = UI_Scene.None, enabledText = "#LOC_AblatorDecals_keepWindows_on", disabledText = "#LOC_AblatorDecals_keepWindows_off")]
         public bool keepWindows = true;
         /// <summary>
