@@ -22,34 +22,34 @@ namespace AblatorDecals
                                      && surfaceCache.Gear.SequenceEqual(gear) && SamePoses(surfaceCache.Poses, poses)
                                      && surfaceCache.InArea.SequenceEqual(inArea) && surfaceCache.MeshSig == meshSig)
                 return surfaceCache;
-            List<Vector3> wpos = new List<Vector3>(), rpos = new List<Vector3>();
-            List<int> wtri = new List<int>(), owner = new List<int>();
+            List<Vector3> partPos = new List<Vector3>(), worldPos = new List<Vector3>();
+            List<int> tri = new List<int>(), owner = new List<int>();
             List<Body> bodies = new List<Body>();
             // extra body groups (attached parts, flaps, doors, shields, gear) with their frame and name
             List<(Transform t, string name)> extra = new List<(Transform, string)>();
             int extraFlaps = -1;
             var frameSkin = false;
-            var doorsL = new HashSet<int>();
+            var radialDoorGroups = new HashSet<int>();
             for (int p = 0; p < parts.Length; p++)
             {
                 // Group -1 marks the root part's own body and -2 a part outside the area, which
                 // gets no overlay. Any other value is an index into extra.
-                int okBody = bodies.Count, grp = p == 0 ? -1 : inArea[p] ? extra.Count : -2;
+                int partBody = bodies.Count, grp = p == 0 ? -1 : inArea[p] ? extra.Count : -2;
                 if (grp >= 0) extra.Add((parts[p].partTransform, parts[p].partInfo?.name));
                 bodies.Add(new Body { Part = parts[p], T = parts[p].partTransform, ToDecal = poses[p],
                     ToWorld = parts[p].partTransform.localToWorldMatrix, Group = grp, Flap = grp >= 0 });
-                var fl = Flaps(parts[p], toPart);
-                int okFlp = bodies.Count;
-                bodies.AddRange(fl);
+                var flaps = Flaps(parts[p], toPart);
+                int firstFlap = bodies.Count;
+                bodies.AddRange(flaps);
                 // Flaps of the root share one extra group, while flaps of other parts join their
                 // part's own group.
-                if (p == 0 && fl.Count > 0) { extraFlaps = extra.Count; extra.Add((parts[0].partTransform, parts[0].partInfo?.name + " flaps")); }
-                foreach (var b in fl) b.Group = p == 0 ? extraFlaps : grp;
+                if (p == 0 && flaps.Count > 0) { extraFlaps = extra.Count; extra.Add((parts[0].partTransform, parts[0].partInfo?.name + " flaps")); }
+                foreach (var b in flaps) b.Group = p == 0 ? extraFlaps : grp;
 
                 // intake mouths: faces inside the opening in front of the intake transform are dropped;
                 // a part whose intake transform is missing gets no faces at all
-                bool hasIntake = false; int intakeDrop = 0, intakeTris = wtri.Count;
-                Vector3 ip = Vector3.zero, fwdUp = Vector3.zero; float fr = 0f;
+                bool hasIntake = false; int intakeDrop = 0, intakeTris = tri.Count;
+                Vector3 intakePos = Vector3.zero, intakeDir = Vector3.zero; float intakeFront = 0f;
                 var im = parts[p].FindModuleImplementing<ModuleResourceIntake>();
                 if (im != null)
                 {
@@ -62,17 +62,17 @@ namespace AblatorDecals
                         // it.
                         continue;
                     }
-                    hasIntake = true; ip = t.position;
-                    fwdUp = t.forward.normalized; fr = float.MinValue;
+                    hasIntake = true; intakePos = t.position;
+                    intakeDir = t.forward.normalized; intakeFront = float.MinValue;
                     // furthest extent of the part's meshes along the intake direction
                     foreach (var mf in parts[p].FindModelComponents<MeshFilter>())
                     {
                         var r = mf.GetComponent<Renderer>();
                         if (mf.sharedMesh == null || r == null || !r.enabled || mf.sharedMesh.isReadable == false || mf.GetComponent<AblativeDecalTilesMarker>() != null) continue;
                         var m = mf.transform.localToWorldMatrix;
-                        // fr ends as the furthest vertex projection from ip along the intake
-                        // direction. With no readable mesh it stays float.MinValue.
-                        foreach (var vp in mf.sharedMesh.vertices) fr = Mathf.Max(fr, Vector3.Dot(m.MultiplyPoint3x4(vp) - ip, fwdUp));
+                        // intakeFront ends as the furthest vertex projection from intakePos along the
+                        // intake direction. With no readable mesh it stays float.MinValue.
+                        foreach (var vp in mf.sharedMesh.vertices) intakeFront = Mathf.Max(intakeFront, Vector3.Dot(m.MultiplyPoint3x4(vp) - intakePos, intakeDir));
                     }
                 }
                 // cargo bays and shielded docking ports: the deploy animation is sampled at both
@@ -89,9 +89,9 @@ namespace AblatorDecals
                 var clip = deployMod != null && !string.IsNullOrEmpty(deployMod.animationName)
                     ? parts[p].FindModelAnimators(deployMod.animationName).FirstOrDefault() : null;
                 var state = clip != null ? clip[deployMod.animationName] : null;
-                Transform[] all = null; Vector3[] at0 = null, at0x = null; Quaternion[] rt0 = null;
-                bool was = false;
-                float wasT = 0f, wasW = 0f;
+                Transform[] all = null; Vector3[] startPos = null, startScale = null; Quaternion[] startRot = null;
+                bool wasEnabled = false;
+                float wasTime = 0f, wasWeight = 0f;
                 Part bayPart = null;
                 // The doors are the transforms whose local pose differs from the other sampled end;
                 // each is taken in the pose it shows now, the end taken as closed.
@@ -126,9 +126,9 @@ namespace AblatorDecals
                 {
                     all = parts[p].partTransform.GetComponentsInChildren<Transform>(true);
                     // This pose is saved for the finally block below.
-                    at0 = all.Select(x => x.localPosition).ToArray(); rt0 = all.Select(x => x.localRotation).ToArray(); at0x = all.Select(x => x.localScale).ToArray();
-                    was = state.enabled;
-                    wasT = state.normalizedTime; wasW = state.weight;
+                    startPos = all.Select(x => x.localPosition).ToArray(); startRot = all.Select(x => x.localRotation).ToArray(); startScale = all.Select(x => x.localScale).ToArray();
+                    wasEnabled = state.enabled;
+                    wasTime = state.normalizedTime; wasWeight = state.weight;
                     state.enabled = true; state.weight = 1f;
                     state.normalizedTime = 1f - closedAt; clip.Sample();
                     var closedP = all.Select(x => x.localPosition).ToArray();
@@ -167,21 +167,21 @@ namespace AblatorDecals
                 // radial bays (not mk2/mk3): faces of the body and doors inside the door radius are dropped
                 bool radialBay = bay != null && doors.Count >= 2
                     && !(((parts[p].partInfo?.name) ?? "").StartsWith("mk2", StringComparison.OrdinalIgnoreCase) || ((parts[p].partInfo?.name) ?? "").StartsWith("mk3", StringComparison.OrdinalIgnoreCase));
-                Matrix4x4 fromDecal = parts[p].partTransform.worldToLocalMatrix;
+                Matrix4x4 toTarget = parts[p].partTransform.worldToLocalMatrix;
                 float doorR = 0f;
                 if (radialBay)
                 {
                     foreach (var mf in doors.SelectMany(d => d.T.GetComponentsInChildren<MeshFilter>(true)).Distinct())
                     {
                         if (mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
-                        var m = fromDecal * mf.transform.localToWorldMatrix;
+                        var m = toTarget * mf.transform.localToWorldMatrix;
                         // The door radius is the largest distance from this part's local y axis.
                         // For example, a vertex at (0.6, 2, 0.8) gives 1.0.
                         foreach (var vp in mf.sharedMesh.vertices) { var w = m.MultiplyPoint3x4(vp); doorR = Mathf.Max(doorR, Mathf.Sqrt(w.x * w.x + w.z * w.z)); }
                     }
                     // All doors share one group, so recording the first door's group marks them
                     // all.
-                    if (doors.Count > 0 && doors[0].Group >= 0) doorsL.Add(doors[0].Group);
+                    if (doors.Count > 0 && doors[0].Group >= 0) radialDoorGroups.Add(doors[0].Group);
                     if (p == 0) frameSkin = true;
                 }
                 // other cargo bays: inner cavity faces are dropped, judged against the centre of
@@ -195,7 +195,7 @@ namespace AblatorDecals
                     {
                         var r = mf.GetComponent<Renderer>();
                         if (mf.sharedMesh == null || r == null || !r.enabled || mf.gameObject.activeInHierarchy == false || mf.sharedMesh.isReadable == false || mf.GetComponent<AblativeDecalTilesMarker>() != null) continue;
-                        var m = fromDecal * mf.transform.localToWorldMatrix;
+                        var m = toTarget * mf.transform.localToWorldMatrix;
                         foreach (var vp in mf.sharedMesh.vertices)
                         {
                             var w = m.MultiplyPoint3x4(vp);
@@ -206,7 +206,7 @@ namespace AblatorDecals
                     // part origin.
                     if (bmin.x < bmax.x) bayCentre = (bmin + bmax) * 0.5f;
                 }
-                int skFlat = 0, skOpen = 0;
+                int doorFacesDropped = 0, cavityFacesDropped = 0;
                 // The finally block restores the sampled pose even if reading a mesh throws. The
                 // continue for a missing intake transform runs before any sampling, so nothing
                 // needs restoring there.
@@ -225,23 +225,23 @@ namespace AblatorDecals
                         Debug.LogWarning("[AblatorDecals] mesh '" + me.name + "' on " + parts[p].partInfo.name + " is not readable, skipped");
                         continue;
                     }
-                    int grpS = okBody;
-                    Matrix4x4 toDecalM = mf.transform.localToWorldMatrix;
-                    for (int mb = 0; mb < fl.Count; mb++)
-                        if (mf.transform.IsChildOf(fl[mb].T)) { grpS = okFlp + mb; toDecalM = fl[mb].ToWorld * fl[mb].T.worldToLocalMatrix * mf.transform.localToWorldMatrix; break; }
+                    int meshBody = partBody;
+                    Matrix4x4 meshToWorld = mf.transform.localToWorldMatrix;
+                    for (int mb = 0; mb < flaps.Count; mb++)
+                        if (mf.transform.IsChildOf(flaps[mb].T)) { meshBody = firstFlap + mb; meshToWorld = flaps[mb].ToWorld * flaps[mb].T.worldToLocalMatrix * mf.transform.localToWorldMatrix; break; }
                     // Walking backwards lets a later door take precedence over an earlier one that
                     // is also an ancestor.
-                    for (int di = doors.Count - 1; di >= 0 && grpS == okBody; di--)
-                        if (mf.transform.IsChildOf(doors[di].T)) grpS = doorFirst + di;
-                    Matrix4x4 rel = toPart * toDecalM;
+                    for (int di = doors.Count - 1; di >= 0 && meshBody == partBody; di--)
+                        if (mf.transform.IsChildOf(doors[di].T)) meshBody = doorFirst + di;
+                    Matrix4x4 rel = toPart * meshToWorld;
                     bool mirrored = rel.determinant < 0;
-                    int off = wpos.Count;
+                    int off = partPos.Count;
                     foreach (var vp in me.vertices)
                     {
-                        // wpos holds positions local to this module's part, and rpos holds world
-                        // positions. Both lists grow together, so off indexes either one.
-                        wpos.Add(rel.MultiplyPoint3x4(vp));
-                        rpos.Add(toDecalM.MultiplyPoint3x4(vp));
+                        // partPos holds positions local to this module's part, and worldPos holds
+                        // world positions. Both lists grow together, so off indexes either one.
+                        partPos.Add(rel.MultiplyPoint3x4(vp));
+                        worldPos.Add(meshToWorld.MultiplyPoint3x4(vp));
                     }
                     var tris = me.triangles;
                     // The t + 2 bound ignores a trailing incomplete triple.
@@ -251,58 +251,58 @@ namespace AblatorDecals
                         // and third index keeps the winding, and so the face direction, the same
                         // as for unmirrored meshes.
                         int ia = off + tris[t], ib = off + (mirrored ? tris[t + 2] : tris[t + 1]), ic = off + (mirrored ? tris[t + 1] : tris[t + 2]);
-                        if (hasIntake && TileBuilder.IntakeOpening(rpos[ia], rpos[ib], rpos[ic], ip, fwdUp, fr)) { intakeDrop++; continue; }
+                        if (hasIntake && TileBuilder.IntakeOpening(worldPos[ia], worldPos[ib], worldPos[ic], intakePos, intakeDir, intakeFront)) { intakeDrop++; continue; }
                         if (radialBay || lips)
                         {
-                            var wa = fromDecal.MultiplyPoint3x4(rpos[ia]);
-                            var wb = fromDecal.MultiplyPoint3x4(rpos[ib]);
-                            var wc = fromDecal.MultiplyPoint3x4(rpos[ic]);
+                            var wa = toTarget.MultiplyPoint3x4(worldPos[ia]);
+                            var wb = toTarget.MultiplyPoint3x4(worldPos[ib]);
+                            var wc = toTarget.MultiplyPoint3x4(worldPos[ic]);
                             // Flap faces are never dropped by the bay tests; only the part body
                             // and its doors are.
-                            bool inner = grpS >= doorFirst || grpS == okBody;
-                            if (radialBay && inner && !TileBuilder.DoorOuterFace(wa, wb, wc, doorR)) { skFlat++; continue; }
+                            bool inner = meshBody >= doorFirst || meshBody == partBody;
+                            if (radialBay && inner && !TileBuilder.DoorOuterFace(wa, wb, wc, doorR)) { doorFacesDropped++; continue; }
                             if (lips && inner && TileBuilder.CargoBayInnerFace(wa, wb, wc, bayCentre))
                             {
-                                skOpen++;
+                                cavityFacesDropped++;
                                 continue;
                             }
 
                         }
-                        wtri.Add(ia); wtri.Add(ib); wtri.Add(ic);
+                        tri.Add(ia); tri.Add(ib); tri.Add(ic);
                         // owner gets exactly one entry per kept triangle, so owner[k] belongs to
-                        // wtri[3k..3k+2]. Overlay relies on this pairing.
-                        owner.Add(grpS);
+                        // tri[3k..3k+2]. Overlay relies on this pairing.
+                        owner.Add(meshBody);
                     }
                 }
                 } finally
                 {
                     // restore the transforms and animation state the sampling above overwrote
-                    if (state != null) { for (int ai = 0; ai < all.Length; ai++) if (all[ai] != null) { all[ai].localPosition = at0[ai]; all[ai].localRotation = rt0[ai]; all[ai].localScale = at0x[ai]; } state.normalizedTime = wasT; state.weight = wasW; state.enabled = was; }
+                    if (state != null) { for (int ai = 0; ai < all.Length; ai++) if (all[ai] != null) { all[ai].localPosition = startPos[ai]; all[ai].localRotation = startRot[ai]; all[ai].localScale = startScale[ai]; } state.normalizedTime = wasTime; state.weight = wasWeight; state.enabled = wasEnabled; }
                 }
-                if (hasIntake) Debug.Log("[AblatorDecals] intake " + parts[p].partInfo?.name + ": transform=" + im.intakeTransformName + " faces kept=" + (wtri.Count - intakeTris) / 3 + " dropped=" + intakeDrop);
-                if (radialBay) Debug.Log("[AblatorDecals] radial bay " + ((parts[p].partInfo?.name) ?? "") + ": door radius=" + doorR.ToString("F3") + " inner door faces dropped=" + skFlat);
-                if (lips && skOpen > 0) Debug.Log("[AblatorDecals] cargo bay " + ((parts[p].partInfo?.name) ?? "") + ": inner cavity faces dropped=" + skOpen);
+                if (hasIntake) Debug.Log("[AblatorDecals] intake " + parts[p].partInfo?.name + ": transform=" + im.intakeTransformName + " faces kept=" + (tri.Count - intakeTris) / 3 + " dropped=" + intakeDrop);
+                if (radialBay) Debug.Log("[AblatorDecals] radial bay " + ((parts[p].partInfo?.name) ?? "") + ": door radius=" + doorR.ToString("F3") + " inner door faces dropped=" + doorFacesDropped);
+                if (lips && cavityFacesDropped > 0) Debug.Log("[AblatorDecals] cargo bay " + ((parts[p].partInfo?.name) ?? "") + ": inner cavity faces dropped=" + cavityFacesDropped);
             }
             // gear parts are added against the collected surface, each as its own group
-            if (gear.Length > 0 && wtri.Count > 0)
+            if (gear.Length > 0 && tri.Count > 0)
             {
-                var surf = new SurfaceIndex(rpos.ToArray(), wtri.ToArray(), part.partTransform.position, Reach, 0.25f, SmoothRadius, null);
+                var surf = new SurfaceIndex(worldPos.ToArray(), tri.ToArray(), part.partTransform.position, Reach, 0.25f, SmoothRadius, null);
                 foreach (var f in gear)
                 {
-                    int okG = bodies.Count;
-                    AddGear(f, toPart, surf, wpos, rpos, wtri, owner, bodies);
+                    int firstGearBody = bodies.Count;
+                    AddGear(f, toPart, surf, partPos, worldPos, tri, owner, bodies);
                     // Only gear that added bodies gets a group. extra.Count is read before the
                     // Add, so it is the index of the new entry.
-                    if (bodies.Count != okG) { for (int gb = okG; gb < bodies.Count; gb++) bodies[gb].Group = extra.Count; extra.Add((f.partTransform, f.partInfo?.name)); }
+                    if (bodies.Count != firstGearBody) { for (int gb = firstGearBody; gb < bodies.Count; gb++) bodies[gb].Group = extra.Count; extra.Add((f.partTransform, f.partInfo?.name)); }
                 }
             }
             // each extra group becomes an overlay with its own re-indexed geometry
             var overlays = new List<OverlayInput>();
-            for (int j = 0; j < extra.Count && wtri.Count > 0; j++)
+            for (int j = 0; j < extra.Count && tri.Count > 0; j++)
             {
-                var ov = Overlay(extra[j].t, j, rpos, wtri, owner, bodies, toPart);
+                var ov = Overlay(extra[j].t, j, worldPos, tri, owner, bodies, toPart);
                 if (ov == null) continue;
-                ov.Name = extra[j].name; ov.IsParentMoving = j == extraFlaps; ov.DoorSkin = doorsL.Contains(j);
+                ov.Name = extra[j].name; ov.IsParentMoving = j == extraFlaps; ov.DoorSkin = radialDoorGroups.Contains(j);
                 // An overlay counts as skin when it holds the root body, only bodies of the root
                 // part, or radial bay doors.
                 ov.Skin = ov.Body.Any(i => i == 0) || ov.Body.All(i => bodies[i].Part == parts[0]) || ov.DoorSkin;
@@ -310,7 +310,7 @@ namespace AblatorDecals
             }
             // With no kept triangles the cache becomes null, so the next call rebuilds instead of
             // reusing it.
-            surfaceCache = wtri.Count > 0 ? new SurfaceInput { Pos = wpos.ToArray(), Tri = wtri.ToArray(), Owner = owner.ToArray(), Bodies = bodies.ToArray(),
+            surfaceCache = tri.Count > 0 ? new SurfaceInput { Pos = partPos.ToArray(), Tri = tri.ToArray(), Owner = owner.ToArray(), Bodies = bodies.ToArray(),
                 Parts = parts, Poses = poses, Gear = gear, Overlays = overlays.ToArray(), InArea = inArea, MeshSig = meshSig, FrameSkin = frameSkin } : null;
             return surfaceCache;
         }
@@ -348,7 +348,7 @@ namespace AblatorDecals
         /// triangles near it as an extra obstacle body.</summary>
         static OverlayInput Overlay(Transform frame, int group, List<Vector3> wpos, List<int> tri, List<int> owner, List<Body> bodies, Matrix4x4 toPart)
         {
-            var o2 = frame.worldToLocalMatrix;
+            var toFrame = frame.worldToLocalMatrix;
             var ids = new List<int>(); var map = new Dictionary<int, int>();
             var pos = new List<Vector3>(); var tr = new List<int>(); var ow = new List<int>();
             var lo = Vector3.one * float.MaxValue; var hi = Vector3.one * float.MinValue;
@@ -360,7 +360,7 @@ namespace AblatorDecals
                 {
                     // The positions passed in are world positions. Each triangle gets three fresh
                     // vertices, and none are shared.
-                    var w = o2.MultiplyPoint3x4(wpos[tri[3 * k + m]]);
+                    var w = toFrame.MultiplyPoint3x4(wpos[tri[3 * k + m]]);
                     lo = Vector3.Min(lo, w); hi = Vector3.Max(hi, w);
                     tr.Add(pos.Count); pos.Add(w);
                 }
@@ -376,7 +376,7 @@ namespace AblatorDecals
             for (int k = 0; k < owner.Count; k++)
                 if (bodies[owner[k]].Group == -1 || (shield && bodies[owner[k]].Group != group && bodies[owner[k]].Part == host))
                 {
-                    var a = o2.MultiplyPoint3x4(wpos[tri[3 * k]]); var b = o2.MultiplyPoint3x4(wpos[tri[3 * k + 1]]); var c = o2.MultiplyPoint3x4(wpos[tri[3 * k + 2]]);
+                    var a = toFrame.MultiplyPoint3x4(wpos[tri[3 * k]]); var b = toFrame.MultiplyPoint3x4(wpos[tri[3 * k + 1]]); var c = toFrame.MultiplyPoint3x4(wpos[tri[3 * k + 2]]);
                     var l2 = Vector3.Min(a, Vector3.Min(b, c)); var h2 = Vector3.Max(a, Vector3.Max(b, c));
                     if (l2.x > hi.x || l2.y > hi.y || l2.z > hi.z || h2.x < lo.x || h2.y < lo.y || h2.z < lo.z) continue;
                     // Obstacle triangles all take owner ids.Count, the one body after the group's
