@@ -18,7 +18,7 @@ namespace AblatorDecals
 				return;
 			}
 			var sw = Stopwatch.StartNew();
-			var set = job.Result;
+			var result = job.Result;
 			bool inFlight = HighLogic.LoadedSceneIsFlight;
 			// Without a wrapped surface, every piece goes flat under decalRoot.
 			bool wrapped = job.Attached && job.OnSurface;
@@ -51,7 +51,7 @@ namespace AblatorDecals
 			if (job.Attached && !job.OnSurface && !job.Blocked && part.parent != null)
 				Debug.LogWarning("[AblatorDecals] " + PartName + ": no usable surface of " + part.parent.partInfo.name + " under the decal" +
 					(inFlight ? ", no tiles" : ", showing flat preview"));
-			if (set.HitTileLimit)
+			if (result.HitTileLimit)
 				Debug.LogWarning("[AblatorDecals] " + PartName + ": tile limit " + maxTiles + " reached, increase tile size");
 
 			var changed = new List<Part>();
@@ -71,16 +71,16 @@ namespace AblatorDecals
 				ClearHosts();
 			}
 			if (!inFlight && NonDecalHeld() != othersHeld) SetColliders(othersHeld);
-			var worldDec = part.partTransform.localToWorldMatrix;
+			var decalToWorld = part.partTransform.localToWorldMatrix;
 			int i = 0;
-			foreach (var pt in set.Parts)
+			foreach (var pt in result.Parts)
 			{
 				// An Owner outside the bodies array is treated as no body.
 				Body b = wrapped && pt.Owner >= 0 && pt.Owner < job.Bodies.Length ? job.Bodies[pt.Owner] : null;
 				Part owner = b != null ? b.Part : null;
-				Transform hr = decalRoot.transform;
-				int hl = decalRoot.layer;
-				Matrix4x4 toHost = hr.worldToLocalMatrix * worldDec;
+				Transform hostParent = decalRoot.transform;
+				int hostLayer = decalRoot.layer;
+				Matrix4x4 toHost = hostParent.worldToLocalMatrix * decalToWorld;
 				// In flight every piece goes under its body's transform, and in the editor so do
 				// gear and flap bodies, so tiles move with that transform. A piece whose owner or
 				// transform is gone gets no host.
@@ -88,9 +88,9 @@ namespace AblatorDecals
 				{
 					if (owner == null || owner.partTransform == null || b.T == null)
 						continue;
-					hr = b.T;
-					Transform own = owner.partTransform.Find("model");
-					hl = b.Flap ? b.T.gameObject.layer : (own != null ? own.gameObject : owner.gameObject).layer;
+					hostParent = b.T;
+					Transform ownerModel = owner.partTransform.Find("model");
+					hostLayer = b.Flap ? b.T.gameObject.layer : (ownerModel != null ? ownerModel.gameObject : owner.gameObject).layer;
 					toHost = b.ToDecal.inverse;
 				}
 				TileHost host;
@@ -100,16 +100,16 @@ namespace AblatorDecals
 				if (!inFlight && i < hosts.Count && hosts[i].Alive)
 				{
 					host = hosts[i];
-					if (host.Go.transform.parent != hr)
+					if (host.Go.transform.parent != hostParent)
 					{
-						host.Go.transform.SetParent(hr, false);
-						host.Go.layer = hl;
+						host.Go.transform.SetParent(hostParent, false);
+						host.Go.layer = hostLayer;
 						hostsAdded = true;
 					}
 				}
 				else
 				{
-					host = new TileHost(this, owner, hr, hl, "AblativeDecalTiles");
+					host = new TileHost(this, owner, hostParent, hostLayer, "AblativeDecalTiles");
 					if (!inFlight && i < hosts.Count)
 					{
 						hosts[i].Destroy();
@@ -152,7 +152,7 @@ namespace AblatorDecals
 			targets = changed.ToArray();
 			frontal = new double[targets.Length];
 			partsCovered = targets.Length;
-			lastResult = set;
+			lastResult = result;
 			if (inFlight)
 				onTiles = PartsOnTiles();
 			// Both former and current targets are notified, so parts that stopped being covered
@@ -174,15 +174,15 @@ namespace AblatorDecals
 			}
 			// An attached decal not on a surface shows a flat preview. Its area counts as zero, so
 			// the preview adds no mass.
-			coveredArea = wrapped || !job.Attached ? set.CoveredArea : 0;
-			tileCount = set.TileCount;
+			coveredArea = wrapped || !job.Attached ? result.CoveredArea : 0;
+			tileCount = result.TileCount;
 			if (carry != null)
 				CarryExposure(carry);
 			// Char fraction is the share of ablator spent: 30 of 120 left gives 1 - 0.25 = 0.75.
 			// Outside flight it is 0.
 			ApplyChar(inFlight && ablator != null && ablator.maxAmount > 0 ? 1f - (float)(ablator.amount / ablator.maxAmount) : 0);
 			lastJob = job;
-			RebuildColliders(set, job, inFlight && wrapped);
+			RebuildColliders(result, job, inFlight && wrapped);
 			// KSP masses are in tonnes, so ×1000 gives kg: 2.5 m² at 0.004 t/m² shows "10.0 kg".
 			tileMass = (coveredArea * massPerArea * 1000).ToString("F1") + " kg";
 			if (HighLogic.LoadedSceneIsEditor)
@@ -199,7 +199,7 @@ namespace AblatorDecals
 					binTotal += h.BinCount;
 				Debug.Log("[AblatorDecals] build " + HighLogic.LoadedScene + " " + PartName + " " +
 					"parts=[" + string.Join(", ", targets.Select(p => p.partInfo.name)) + "] " +
-					"onSurface=" + wrapped + " tiles=" + set.TileCount + " partial=" + set.PartialCount + " bins=" + binTotal + " colliders=" + set.Colliders.Length +
+					"onSurface=" + wrapped + " tiles=" + result.TileCount + " partial=" + result.PartialCount + " bins=" + binTotal + " colliders=" + result.Colliders.Length +
 					" covered=" + coveredArea.ToString("F2") + "m2 " +
 					"time=" + (job.Ms + sw.ElapsedMilliseconds) + "ms (core " + job.Ms + "ms) texture=" + (currentTexture != null ? currentTexture.name : "NONE") + " " +
 					"shader=" + tileTemplate.shader.name + " glow=" + GlowName(tileTemplate) + " emissive=" + (currentGlow != null ? currentGlow.name : "none"));
@@ -445,8 +445,8 @@ namespace AblatorDecals
 					stack.Push(c);
 				foreach (var col in pt.GetComponentsInChildren<Collider>(true))
 				{
-					var od = col.GetComponentInParent<Part>();
-					if (od == part)
+					var colliderPart = col.GetComponentInParent<Part>();
+					if (colliderPart == part)
 						continue;
 					foreach (var tc in tiles)
 						Physics.IgnoreCollision(tc, col);

@@ -106,18 +106,18 @@ namespace AblatorDecals
             try
             {
                 var pieces = new List<GearPiece>();
-                foreach (MeshFilter f in g.FindModelComponents<MeshFilter>())
+                foreach (MeshFilter mf in g.FindModelComponents<MeshFilter>())
                 {
-                    Renderer f0 = f.GetComponent<Renderer>();
-                    Mesh m = f.sharedMesh;
+                    Renderer r = mf.GetComponent<Renderer>();
+                    Mesh m = mf.sharedMesh;
                     // Hidden renderers, unreadable meshes and the panel's own tile meshes (marked)
                     // are not treated as gear.
-                    if (m == null || f0 == null || !f0.enabled || !f.gameObject.activeInHierarchy || !m.isReadable || f.GetComponent<AblativeDecalTilesMarker>() != null) continue;
-                    Matrix4x4 lw = f.transform.localToWorldMatrix;
+                    if (m == null || r == null || !r.enabled || !mf.gameObject.activeInHierarchy || !m.isReadable || mf.GetComponent<AblativeDecalTilesMarker>() != null) continue;
+                    Matrix4x4 lw = mf.transform.localToWorldMatrix;
                     // Mesh.vertices returns a copy, so transforming v in place leaves the shared
                     // mesh untouched.
                     Vector3[] v = m.vertices; for (int i = 0; i < v.Length; i++) v[i] = lw.MultiplyPoint3x4(v[i]);
-                    pieces.Add(new GearPiece { T = f.transform, ToDecal = toPart * lw, V = v, Tri = GearTriangles(m, f0, lw.determinant < 0) });
+                    pieces.Add(new GearPiece { T = mf.transform, ToDecal = toPart * lw, V = v, Tri = GearTriangles(m, r, lw.determinant < 0) });
                 }
                 foreach (SkinnedMeshRenderer r in g.FindModelComponents<SkinnedMeshRenderer>())
                 {
@@ -129,23 +129,23 @@ namespace AblatorDecals
                     // Otherwise the mesh is placed rigidly with the renderer's transform.
                     bool skin = bone != null && bone.Length > 0 && bind.Length == bone.Length && wts.Length == v.Length;
                     // A missing bone falls back to the renderer's rigid matrix.
-                    Matrix4x4[] P = skin ? bone.Select((b, i) => b != null ? b.localToWorldMatrix * bind[i] : rigid).ToArray() : null;
+                    Matrix4x4[] boneMatrices = skin ? bone.Select((b, i) => b != null ? b.localToWorldMatrix * bind[i] : rigid).ToArray() : null;
                     for (int i = 0; i < v.Length; i++)
                     {
                         if (!skin) { v[i] = rigid.MultiplyPoint3x4(v[i]); continue; }
                         BoneWeight w = wts[i]; Vector3 d = v[i];
                         // This skins on the CPU: each vertex is the four-weight blend of its
                         // bones' world matrices, so the vertices match the sampled pose.
-                        v[i] = w.weight0 * P[w.boneIndex0].MultiplyPoint3x4(d) + w.weight1 * P[w.boneIndex1].MultiplyPoint3x4(d)
-                             + w.weight2 * P[w.boneIndex2].MultiplyPoint3x4(d) + w.weight3 * P[w.boneIndex3].MultiplyPoint3x4(d);
+                        v[i] = w.weight0 * boneMatrices[w.boneIndex0].MultiplyPoint3x4(d) + w.weight1 * boneMatrices[w.boneIndex1].MultiplyPoint3x4(d)
+                             + w.weight2 * boneMatrices[w.boneIndex2].MultiplyPoint3x4(d) + w.weight3 * boneMatrices[w.boneIndex3].MultiplyPoint3x4(d);
                     }
                     Transform t0 = r.rootBone != null ? r.rootBone : r.transform;
                     // Each vertex is assigned its heaviest bone, and ties go to the lower weight
                     // slot.
-                    int[] bw = skin ? wts.Select(w => w.weight0 >= w.weight1 && w.weight0 >= w.weight2 && w.weight0 >= w.weight3 ? w.boneIndex0
+                    int[] mainBone = skin ? wts.Select(w => w.weight0 >= w.weight1 && w.weight0 >= w.weight2 && w.weight0 >= w.weight3 ? w.boneIndex0
                         : w.weight1 >= w.weight2 && w.weight1 >= w.weight3 ? w.boneIndex1 : w.weight2 >= w.weight3 ? w.boneIndex2 : w.boneIndex3).ToArray() : null;
                     // Winding is judged from the first bone's matrix when skinned.
-                    pieces.Add(new GearPiece { T = t0, ToDecal = toPart * t0.localToWorldMatrix, V = v, Tri = GearTriangles(m, r, (skin ? P[0] : rigid).determinant < 0), Skinned = true, Bone = bw, Bones = skin ? bone : null });
+                    pieces.Add(new GearPiece { T = t0, ToDecal = toPart * t0.localToWorldMatrix, V = v, Tri = GearTriangles(m, r, (skin ? boneMatrices[0] : rigid).determinant < 0), Skinned = true, Bone = mainBone, Bones = skin ? bone : null });
                 }
                 var all = new List<Vector3>();
                 var allTri = new List<int>();
@@ -199,11 +199,11 @@ namespace AblatorDecals
                         // A triangle follows the bone of its first vertex, or the piece transform
                         // when it has no bone.
                         Transform bone = pi.Bone != null && pi.Bones[pi.Bone[pi.Tri[i]]] != null ? pi.Bones[pi.Bone[pi.Tri[i]]] : pi.T;
-                        int o2;
+                        int bodyIndex;
                         // One body is made per bone per piece. The map is reset for each piece, so
                         // a bone shared by two pieces gets two bodies.
-                        if (!boneBody.TryGetValue(bone, out o2)) { boneBody[bone] = o2 = bodies.Count; bodies.Add(new Body { Part = g, T = bone, Flap = true, Gear = true, ToDecal = bone == pi.T ? pi.ToDecal : toPart * bone.localToWorldMatrix }); }
-                        owner.Add(o2);
+                        if (!boneBody.TryGetValue(bone, out bodyIndex)) { boneBody[bone] = bodyIndex = bodies.Count; bodies.Add(new Body { Part = g, T = bone, Flap = true, Gear = true, ToDecal = bone == pi.T ? pi.ToDecal : toPart * bone.localToWorldMatrix }); }
+                        owner.Add(bodyIndex);
                     }
                     // These counters only feed the log line.
                     if (tri.Count != tri0) { gearFaces += (tri.Count - tri0) / 3; gearBodies += bodies.Count - bod0; if (pi.Skinned) gearSkinned++; }
