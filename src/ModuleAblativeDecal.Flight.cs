@@ -534,9 +534,9 @@ namespace AblatorDecals
         static List<Renderer> KspGlowRenderers(Part p)
         {
             // Either reflected field may be null, and then no list is returned.
-            object tr = TempRendererField?.GetValue(p);
-            return tr == null ? null
-                : RendererListField?.GetValue(tr) as List<Renderer>;
+            object temperatureRenderer = TempRendererField?.GetValue(p);
+            return temperatureRenderer == null ? null
+                : RendererListField?.GetValue(temperatureRenderer) as List<Renderer>;
         }
         static float[][] ParseRamp(string text)
         {
@@ -616,11 +616,11 @@ namespace AblatorDecals
                 object id = m.GetType().GetField("moduleID")?.GetValue(m);
                 if (id as string != moduleId)
                     continue;
-                MethodInfo msw = m.GetType().GetMethod(
+                MethodInfo switchSubtype = m.GetType().GetMethod(
                     "SwitchSubtype", new[] { typeof(string) });
-                if (msw == null)
+                if (switchSubtype == null)
                     return false;
-                msw.Invoke(m, new object[] { subtype });
+                switchSubtype.Invoke(m, new object[] { subtype });
                 return true;
             }
             return false;

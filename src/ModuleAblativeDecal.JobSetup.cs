@@ -371,13 +371,13 @@ namespace AblatorDecals
                 s.CeramicAxis = cover.CeramicAxis;
                 // Size to the farthest point of the surface outside any obstacle group.
                 Vector3 bc = poses[0].MultiplyPoint3x4(Vector3.zero);
-                float wf = 0f;
+                float farthest = 0f;
                 if (surface != null)
                     for (int k = 0; k < surface.Tri.Length; k++)
                         if (surface.Bodies[surface.Owner[k / 3]].Group == -1)
-                            wf = Mathf.Max(wf, (surface.Pos[surface.Tri[k]] - bc).magnitude);
+                            farthest = Mathf.Max(farthest, (surface.Pos[surface.Tri[k]] - bc).magnitude);
                 // Twice the farthest reach from the first target's origin, about its full width.
-                s.Width = s.Height = 2f * wf;
+                s.Width = s.Height = 2f * farthest;
                 s.MaxWrapDeg = 180f;
             }
             // Appended after the cover or stack cuts, so it applies in every case.

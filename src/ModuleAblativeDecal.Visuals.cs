@@ -273,12 +273,12 @@ namespace AblatorDecals
 
             // Surface look per finish and per shader family: non-KSP
             // shaders get their own fresh tint and char colors.
-            bool proprietary = tileTemplate != null && tileTemplate.shader != null &&
+            bool nonKspShader = tileTemplate != null && tileTemplate.shader != null &&
                 !tileTemplate.shader.name.StartsWith("KSP/Emissive", StringComparison.Ordinal) &&
                 !tileTemplate.shader.name.StartsWith("KSP/Diffuse", StringComparison.Ordinal);
             // Only shaders outside the KSP/Emissive and KSP/Diffuse families start from a grey
             // tint. Square black tiles start lighter than non-square ones.
-            Color freshTint = !proprietary
+            Color freshTint = !nonKspShader
                 ? Color.white
                 : black
                     ? (Shape == TileShape.Square
@@ -292,13 +292,13 @@ namespace AblatorDecals
             // 1.6375, 1.525, 1.42 from a white start. Finishes other than Black, Ceramic and Steel
             // fall through to the last, dark brown color.
             Color charBright = black
-                ? (proprietary
+                ? (nonKspShader
                     ? (Shape == TileShape.Square
                         ? new Color(1.02f, 0.94f, 0.87f) // warm neutral ash
                         : new Color(0.82f, 0.75f, 0.69f))
                     : new Color(1.85f, 1.7f, 1.56f))
                 : ceramic
-                    ? (proprietary
+                    ? (nonKspShader
                         ? new Color(0.9f, 0.83f, 0.77f)
                         : new Color(1.75f, 1.62f, 1.5f))
                     : steel
@@ -346,10 +346,10 @@ namespace AblatorDecals
                     {
                         // The returned normal is treated as a world direction and brought into
                         // root space, where flow, belly and tangents live.
-                        Vector3 nLocal = h.WorldBinNormal(b);
-                        if (nLocal != Vector3.zero)
+                        Vector3 nWorld = h.WorldBinNormal(b);
+                        if (nWorld != Vector3.zero)
                         {
-                            Vector3 n = root.InverseTransformDirection(nLocal).normalized;
+                            Vector3 n = root.InverseTransformDirection(nWorld).normalized;
                             facingWeight = Mathf.Abs(Vector3.Dot(n, tangentV));
                             if (HighLogic.LoadedSceneIsFlight)
                             {
@@ -418,8 +418,8 @@ namespace AblatorDecals
             double area = 0d;
             double weighted = 0d;
             Vector3 flow = Vector3.zero;
-            Vector3 heat = Vector3.zero;
-            Transform frootCF = RootTransform();
+            Vector3 bellySum = Vector3.zero;
+            Transform root = RootTransform();
             foreach (ModuleAblativeDecal d in VesselDecals())
             {
                 if ((d == null) || (d.vessel != vessel))
@@ -430,10 +430,10 @@ namespace AblatorDecals
                 // covered area. Only decals with area and a nonzero ablator capacity count toward
                 // Used.
                 flow += d.charFlowDir;
-                if (frootCF != null && d.coveredArea > 0d)
+                if (root != null && d.coveredArea > 0d)
                 {
                     // Area-weighted shield normal.
-                    heat += frootCF.InverseTransformDirection(d.part.partTransform
+                    bellySum += root.InverseTransformDirection(d.part.partTransform
                         .TransformDirection(d.shieldNormal)) * (float)d.coveredArea;
                 }
                 if (d.coveredArea <= 0d || d.ablator == null || d.ablator.maxAmount <= 0d)
@@ -452,12 +452,12 @@ namespace AblatorDecals
                 : DefaultFlow;
             // With no covered area the belly falls back to forward, or to up when the flow lies
             // almost along z, so belly and flow are not parallel.
-            f.Belly = heat.sqrMagnitude > 1e-6f
-                ? heat.normalized
+            f.Belly = bellySum.sqrMagnitude > 1e-6f
+                ? bellySum.normalized
                 : Mathf.Abs(f.Flow.z) < 0.9f ? Vector3.forward : Vector3.up;
             // Vessel-wide furthest tile along the belly.
             float peak = float.MinValue;
-            if (frootCF != null)
+            if (root != null)
             {
                 foreach (ModuleAblativeDecal d in VesselDecals())
                 {
@@ -472,7 +472,7 @@ namespace AblatorDecals
                         // Each tile counts by its center along the belly plus half its bounds'
                         // half-diagonal. This is the same measure ApplyChar uses outside flight.
                         float d2 = Vector3.Dot(
-                            frootCF.InverseTransformPoint(h.Renderer.bounds.center),
+                            root.InverseTransformPoint(h.Renderer.bounds.center),
                             f.Belly)
                             + h.Renderer.bounds.extents.magnitude * 0.5f;
                         if (d2 > peak) peak = d2;

@@ -330,9 +330,9 @@ namespace AblatorDecals
                 Fields["tileShedding"].uiControlEditor.onFieldChanged = (f, o) => CopyToCounterparts();
 
                 // Finish offers the enabled finishes.
-                UI_ChooseOption any = (UI_ChooseOption)Fields["finishUi"].uiControlEditor;
-                any.options = EnabledFinishes();
-                any.display = any.options.Select(o => KSP.Localization.Localizer.Format("#LOC_AblatorDecals_finish_" + o.ToLowerInvariant())).ToArray();
+                UI_ChooseOption finishControl = (UI_ChooseOption)Fields["finishUi"].uiControlEditor;
+                finishControl.options = EnabledFinishes();
+                finishControl.display = finishControl.options.Select(o => KSP.Localization.Localizer.Format("#LOC_AblatorDecals_finish_" + o.ToLowerInvariant())).ToArray();
 
                 // When the part also carries ModuleB9PartSwitch, the pattern and finish dropdowns
                 // are hidden.
@@ -405,18 +405,18 @@ namespace AblatorDecals
             SetupPatternOptions();
             if (finishModule != null)
             {
-                UI_ChooseOption any = (UI_ChooseOption)Fields["finishUi"].uiControlEditor;
+                UI_ChooseOption finishControl = (UI_ChooseOption)Fields["finishUi"].uiControlEditor;
                 string[] local = EnabledFinishes();
                 // A saved finish counts as foreign when it is not among the enabled finishes but
                 // some texture entry still offers it.
                 bool foreign = !string.IsNullOrEmpty(finishModule.finish)
                     && !local.Any(o => Same(o, finishModule.finish))
                     && textures.Any(t => Same(t.Finish, finishModule.finish));
-                any.options = foreign ? local.Append(finishModule.finish).ToArray() : local;
-                any.display = any.options.Select(o => KSP.Localization.Localizer.Format("#LOC_AblatorDecals_finish_" + o.ToLowerInvariant())).ToArray();
+                finishControl.options = foreign ? local.Append(finishModule.finish).ToArray() : local;
+                finishControl.display = finishControl.options.Select(o => KSP.Localization.Localizer.Format("#LOC_AblatorDecals_finish_" + o.ToLowerInvariant())).ToArray();
                 // If the saved finish fits no option, it falls back to the first enabled finish,
                 // or to "Black" when none is enabled.
-                finishModule.finish = any.options.FirstOrDefault(o => Same(o, finishModule.finish))
+                finishModule.finish = finishControl.options.FirstOrDefault(o => Same(o, finishModule.finish))
                     ?? (local.Length > 0 ? local[0] : "Black");
             }
             // Record what is shown so Update sees no change.
