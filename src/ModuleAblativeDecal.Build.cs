@@ -211,7 +211,7 @@ namespace AblatorDecals
 
 		private IEnumerable<ModuleAblativeDecal> ShipDecals()
 		{
-			List<Part> ps = HighLogic.LoadedSceneIsFlight ? vessel ?. parts : EditorLogic.fetch ?. ship ?. parts;
+			List<Part> ps = HighLogic.LoadedSceneIsFlight ? vessel?.parts : EditorLogic.fetch?.ship?.parts;
 			return ps == null ? Enumerable.Empty<ModuleAblativeDecal>() : ps.Where(p => p != null).Select(p => p.FindModuleImplementing<ModuleAblativeDecal>()).Where(m => m != null);
 		}
 
@@ -414,7 +414,7 @@ namespace AblatorDecals
 				bool overlayFlow = false;
 				if (job.Premade == null && job.Surface != null)
 				{
-				Vector3[] pos = job.Surface.Pos;
+					Vector3[] pos = job.Surface.Pos;
 					int[] tri = job.Surface.Tri;
 					int[] own = job.Surface.Owner;
 					// The smooth hull replaces the surface mesh and turns on FillHull.

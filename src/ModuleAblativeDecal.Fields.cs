@@ -286,7 +286,6 @@ namespace AblatorDecals
             public float Used;
             public Vector3 Flow = DefaultFlow;
             public Vector3 Belly = Vector3.forward;
-            // Per vessel because every pod on a ship shows one result.
             public float BellyPeak;
             public int Frame = -1;
         }
@@ -307,7 +306,6 @@ namespace AblatorDecals
             /// with double.IsNaN.
             /// </summary>
             public double LastTick = double.NaN;
-            // Per vessel on purpose, so every pod glows from one piece.
             public TileGlow Surface;
         }
 

@@ -359,7 +359,6 @@ namespace AblatorDecals
 
         public override void OnStartFinished(StartState state)
         {
-            // Flight builds at once; the editor queues the build.
             if (decalRoot == null) { return; }
             // Flight builds synchronously so the tiles exist from the first frame. The editor goes
             // through the queued build.
