@@ -494,7 +494,7 @@ namespace AblatorDecals
                     glowShownMax = Math.Max(glowShownMax,
                         Mathf.Max(new[]{
                             bc.r, bc.g, bc.b}));
-                    jointSum += bc * (float)h.BinAreas[bi];
+                    jointSum += bc * h.BinAreas[bi];
                     jointArea += h.BinAreas[bi];
                     Color set = h.GlowSet[bi];
                     // Changes under 0.002 per channel are skipped, so the property block is not

@@ -173,20 +173,20 @@ namespace AblatorDecals
                     for (int i = 0; i + 2 < pi.Tri.Length; i += 3)
                     {
                         Vector3 a = pi.V[pi.Tri[i]], b = pi.V[pi.Tri[i + 1]], c = pi.V[pi.Tri[i + 2]];
-                        Vector3 gnw = Vector3.Cross(b - a, c - a);
+                        Vector3 faceNormal = Vector3.Cross(b - a, c - a);
                         // Degenerate triangles have no usable normal.
-                        if (gnw.sqrMagnitude < 1e-16f) continue;
-                        gnw.Normalize();
+                        if (faceNormal.sqrMagnitude < 1e-16f) continue;
+                        faceNormal.Normalize();
                         Vector3 ct = (a + b + c) / 3f;
                         // The n0 direction is zero when the gear has no surface node and no hull
                         // face was found. Both dot tests then give 0, so every face is kept.
                         if (Mathf.Max(Vector3.Dot(a - p, n0), Mathf.Max(Vector3.Dot(b - p, n0), Vector3.Dot(c - p, n0))) < -0.012f) continue;
                         // Faces turned strongly toward the hull are dropped.
-                        if (Vector3.Dot(gnw, n0) < -0.45f) continue;
+                        if (Vector3.Dot(faceNormal, n0) < -0.45f) continue;
                         // The ray starts 0.002 off the face so that it doesn't hit its own
                         // triangle. A face whose outward normal meets other gear geometry within
                         // 0.5 is hidden and dropped.
-                        if (gearW.Raycast(ct + gnw * 0.002f, gnw, 0.5f, -1, out SurfaceHit h, false)) continue;
+                        if (gearW.Raycast(ct + faceNormal * 0.002f, faceNormal, 0.5f, -1, out SurfaceHit h, false)) continue;
                         for (int j = 0; j < 3; j++)
                         {
                             int o = pi.Tri[i + j];
