@@ -346,7 +346,7 @@ namespace AblatorDecals
                         q[i] * scale,
                         targets[i].skinTemperature,
                         targets[i].skinMaxTemp)));
-                UnityEngine.Debug.Log("[AblatorDecals] " + PartName
+                Debug.Log("[AblatorDecals] " + PartName
                     + " mach=" + vessel.mach.ToString("F2")
                     + " facing=" + facing.ToString("F2")
                     + " blocked=" + blockedAvg.ToString("P1")
@@ -477,7 +477,7 @@ namespace AblatorDecals
                     // then wipes the colour KSP already set.
                     if (rs != null && rs.Remove(h.Renderer))
                         h.Renderer.SetPropertyBlock(
-                            (MaterialPropertyBlock)null);
+                            null);
                 }
                 if (!glowEnabled
                     || !h.HasGlow)
@@ -492,9 +492,9 @@ namespace AblatorDecals
                         Math.Max(0f, Vector3.Dot(
                             h.BinNormals[bi], decDir)), vg.FMax));
                     glowShownMax = Math.Max(glowShownMax,
-                        (double)Mathf.Max(new[]{
+                        Mathf.Max(new[]{
                             bc.r, bc.g, bc.b}));
-                    jointSum += bc * (float)h.BinAreas[bi];
+                    jointSum += bc * h.BinAreas[bi];
                     jointArea += h.BinAreas[bi];
                     Color set = h.GlowSet[bi];
                     // Changes under 0.002 per channel are skipped, so the property block is not
@@ -534,9 +534,9 @@ namespace AblatorDecals
         static List<Renderer> KspGlowRenderers(Part p)
         {
             // Either reflected field may be null, and then no list is returned.
-            object tr = TempRendererField?.GetValue(p);
-            return tr == null ? null
-                : RendererListField?.GetValue(tr) as List<Renderer>;
+            object temperatureRenderer = TempRendererField?.GetValue(p);
+            return temperatureRenderer == null ? null
+                : RendererListField?.GetValue(temperatureRenderer) as List<Renderer>;
         }
         static float[][] ParseRamp(string text)
         {
@@ -616,11 +616,11 @@ namespace AblatorDecals
                 object id = m.GetType().GetField("moduleID")?.GetValue(m);
                 if (id as string != moduleId)
                     continue;
-                MethodInfo msw = m.GetType().GetMethod(
+                MethodInfo switchSubtype = m.GetType().GetMethod(
                     "SwitchSubtype", new[] { typeof(string) });
-                if (msw == null)
+                if (switchSubtype == null)
                     return false;
-                msw.Invoke(m, new object[] { subtype });
+                switchSubtype.Invoke(m, new object[] { subtype });
                 return true;
             }
             return false;
@@ -678,7 +678,7 @@ namespace AblatorDecals
             if (quietTime < 10)
                 return;
             heating = false;
-            UnityEngine.Debug.Log("[AblatorDecals] reentry summary "
+            Debug.Log("[AblatorDecals] reentry summary "
                 + PartName + " over " + targets.Length + " part(s): "
                 + "absorbed "
                 + (energyAbsorbed - energyAtStart).ToString("F1") + " MJ, "
