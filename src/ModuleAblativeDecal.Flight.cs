@@ -510,7 +510,7 @@ namespace AblatorDecals
                 // The tile's own joint: three quarters of the
                 // area-weighted mean of its bins.
                 Color joint = jointArea > 0
-                    ? jointSum * (float)(0.75 / jointArea) : Color.black;
+                    ? jointSum * (float)(TileGlow.JointGlow / jointArea) : Color.black;
                 if (Mathf.Max(new[]{
                         Mathf.Abs(joint.r - h.JointSet.r),
                         Mathf.Abs(joint.g - h.JointSet.g),
