@@ -575,12 +575,12 @@ namespace AblatorDecals
             Matrix4x4 toRoot = root.worldToLocalMatrix * Go.transform.localToWorldMatrix;
             // Each bin triangle gets its own three vertices, lifted along the normals; the cross layer shares
             // the triangle lists and normals, and records each triangle's center in the root frame.
-            List<Vector3> cv = new List<Vector3>();
-            List<Vector3> cn = new List<Vector3>();
-            List<Vector3> rp = new List<Vector3>();
-            List<Vector3> crp = crossGo != null ? new List<Vector3>() : null;
-            List<Vector3> cctr = crossGo != null ? new List<Vector3>() : null;
-            int[][] combTriBins = new int[BinCount][];
+            List<Vector3> streakVerts = new List<Vector3>();
+            List<Vector3> streakNorms = new List<Vector3>();
+            List<Vector3> rootPos = new List<Vector3>();
+            List<Vector3> crossVerts = crossGo != null ? new List<Vector3>() : null;
+            List<Vector3> crossCenters = crossGo != null ? new List<Vector3>() : null;
+            int[][] binTris = new int[BinCount][];
             for (int b = 0; b < BinCount; b++)
             {
                 int[] tris = Mesh.GetTriangles(b);
@@ -606,7 +606,7 @@ namespace AblatorDecals
                             continue;
                     }
                     // 0.33333334 is 1/3 as a float, so this is the centroid in the root frame.
-                    Vector3 triCenter = cctr != null ? toRoot.MultiplyPoint3x4((a + b2 + c) * 0.33333334f) : Vector3.zero;
+                    Vector3 triCenter = crossCenters != null ? toRoot.MultiplyPoint3x4((a + b2 + c) * 0.33333334f) : Vector3.zero;
                     for (int k = 0; k < 3; k++)
                     {
                         int vi = tris[i + k];
@@ -614,40 +614,40 @@ namespace AblatorDecals
                         // vertex normal. The cross layer uses 0.0041, so it sits just above the
                         // streaks.
                         Vector3 p = verts[vi] + norms[vi] * StreakLift;
-                        outT.Add(cv.Count);
-                        cv.Add(p);
-                        cn.Add(norms[vi]);
-                        rp.Add(toRoot.MultiplyPoint3x4(p));
-                        if (crp != null)
+                        outT.Add(streakVerts.Count);
+                        streakVerts.Add(p);
+                        streakNorms.Add(norms[vi]);
+                        rootPos.Add(toRoot.MultiplyPoint3x4(p));
+                        if (crossVerts != null)
                         {
-                            crp.Add(verts[vi] + norms[vi] * CrossLift);
-                            cctr.Add(triCenter);
+                            crossVerts.Add(verts[vi] + norms[vi] * CrossLift);
+                            crossCenters.Add(triCenter);
                         }
                     }
                 }
-                combTriBins[b] = outT.ToArray();
+                binTris[b] = outT.ToArray();
             }
-            streakRootPos = rp.ToArray();
+            streakRootPos = rootPos.ToArray();
             streakMesh.Clear();
-            streakMesh.indexFormat = cv.Count > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16;
-            streakMesh.SetVertices(cv);
-            streakMesh.SetNormals(cn);
+            streakMesh.indexFormat = streakVerts.Count > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+            streakMesh.SetVertices(streakVerts);
+            streakMesh.SetNormals(streakNorms);
             streakMesh.subMeshCount = BinCount;
             for (int b = 0; b < BinCount; b++)
-                streakMesh.SetTriangles(combTriBins[b], b);
-            if (crossGo != null && crossMesh != null && crp != null)
+                streakMesh.SetTriangles(binTris[b], b);
+            if (crossGo != null && crossMesh != null && crossVerts != null)
             {
                 // Cross UVs are projected from the same root-frame positions as the streaks
                 // (StreakLift); CrossLift only moves the cross mesh vertices.
                 crossRootPos = streakRootPos;
-                crossTriCenter = cctr.ToArray();
+                crossTriCenter = crossCenters.ToArray();
                 crossMesh.Clear();
-                crossMesh.indexFormat = crp.Count > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16;
-                crossMesh.SetVertices(crp);
-                crossMesh.SetNormals(cn);
+                crossMesh.indexFormat = crossVerts.Count > 65000 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+                crossMesh.SetVertices(crossVerts);
+                crossMesh.SetNormals(streakNorms);
                 crossMesh.subMeshCount = BinCount;
                 for (int b = 0; b < BinCount; b++)
-                    crossMesh.SetTriangles(combTriBins[b], b);
+                    crossMesh.SetTriangles(binTris[b], b);
             }
             // This must run after streakRootPos and crossRootPos are filled above, since UVs are
             // computed from them.
