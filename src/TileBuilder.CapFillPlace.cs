@@ -454,11 +454,11 @@ namespace AblatorDecals
 
         private static bool OnCrease(Tile t, int tag) => tag >= 0 && t.Crease != null && tag < t.Crease.Length && t.Crease[tag];
 
-        private int GapMode(Tile t, int tag) => (tag == -1 || tag == -3 || tag == -4) ? 1 : 0;
+        private int GapMode(Tile t, int tag) => (tag == TagBorder || tag == TagFootprint || tag == TagCut) ? 1 : 0;
 
         private bool BorderEdge(Tile t, int tag)
         {
-            if (tag == -1 || tag == -3 || tag == -4) return true;
+            if (tag == TagBorder || tag == TagFootprint || tag == TagCut) return true;
             if (tag < 0 || t.EdgeOwners == null || tag >= t.EdgeOwners.Length || t.EdgeOwners[tag] == null) return false;
             // A border needs every owner virtual and none flooding. No owners at all also counts
             // as a border.

@@ -145,18 +145,18 @@ namespace AblatorDecals
             (a.y - b.y) * (a.z + b.z), (a.z - b.z) * (a.x + b.x), (a.x - b.x) * (a.y + b.y));
 
         /// <summary>Clip in tile space, tagging every surviving edge with the half-plane that made it
-        /// (the starting frame is tagged -1).</summary>
+        /// (the starting frame is tagged TagBorder).</summary>
         private Vector2[] ClipCell(List<Half> halves, int which, out int[] tags, Func<Half, float> dist = null)
         {
             var poly = new List<Vector2>(10);
             var next = new List<Vector2>(10);
             var tag = new List<int>(10);
             var nextTag = new List<int>(10);
-            // Start square of +-2.5 s, tagged -1; a -1 edge that survives means no half-plane
+            // Start square of +-2.5 s, tagged TagBorder; such an edge that survives means no half-plane
             // reached that side.
             float big = 2.5f * s;
             poly.Add(new Vector2(-big, -big)); poly.Add(new Vector2(big, -big)); poly.Add(new Vector2(big, big)); poly.Add(new Vector2(-big, big));
-            tag.Add(-1); tag.Add(-1); tag.Add(-1); tag.Add(-1);
+            tag.Add(TagBorder); tag.Add(TagBorder); tag.Add(TagBorder); tag.Add(TagBorder);
             foreach (Half h in halves)
             {
                 // which 0 uses HTile, 1 uses HMid; any other value needs dist to be non-null.
@@ -241,7 +241,7 @@ namespace AblatorDecals
                 {
                     // no neighbour on this edge: the nominal domain, grown when the neighbour is empty
                     if (empty) nominal *= EmptyGrow;
-                    t.Halves.Add(new Half { N = e.Normal, HTile = nominal - half, HMid = nominal, Raw = nominal - half, Tag = -1 });
+                    t.Halves.Add(new Half { N = e.Normal, HTile = nominal - half, HMid = nominal, Raw = nominal - half, Tag = TagBorder });
                 }
             }
             // Halves from here on are extras; the loop below only revisits the first own, the
@@ -265,10 +265,10 @@ namespace AblatorDecals
                 for (int k = 0; k < own; k++)
                 {
                     Half h = t.Halves[k];
-                    // Only open edges (Tag -1) facing the site within about 32 degrees are
+                    // Only open edges (TagBorder) facing the site within about 32 degrees are
                     // regrown, to SeamGrow x H whether or not they were grown for an empty
                     // neighbour.
-                    if (h.Tag != -1 || Vector2.Dot(h.N, dir) < 0.85f) continue;
+                    if (h.Tag != TagBorder || Vector2.Dot(h.N, dir) < 0.85f) continue;
                     covered = true;
                     float grow = SeamGrow * pat.Edges[k].H;
                     h.HTile = grow - half; h.HMid = grow; h.Raw = h.HTile;
@@ -279,7 +279,7 @@ namespace AblatorDecals
                 if (!covered && (o.C - t.C).sqrMagnitude > 1.5625f * s * s) continue; // a far site, not this seam's crossing
                 float lim = Meet(t, dv, t.U * dir.x + t.V * dir.y);
                 // A minimum 0.0003 gap is kept even when S.Gap is zero.
-                t.Halves.Add(new Half { N = dir, HTile = lim - Math.Max(half, 0.0003f), HMid = lim, Raw = lim, Tag = -2, Other = o });
+                t.Halves.Add(new Half { N = dir, HTile = lim - Math.Max(half, 0.0003f), HMid = lim, Raw = lim, Tag = TagForeign, Other = o });
             }
             if (S.StraightBorder && S.Unrolled && !t.Strip)
             {
@@ -287,10 +287,10 @@ namespace AblatorDecals
                 Vector2 q = pat.Position(t.A, t.B);
                 // The footprint is centred on the pattern origin, so half the width minus q.x is
                 // the distance to the right border.
-                t.Halves.Add(new Half { N = new Vector2(1, 0), HTile = footW / 2 - q.x, HMid = footW / 2 - q.x, Raw = footW / 2 - q.x, Tag = -3 });
-                t.Halves.Add(new Half { N = new Vector2(-1, 0), HTile = footW / 2 + q.x, HMid = footW / 2 + q.x, Raw = footW / 2 + q.x, Tag = -3 });
-                t.Halves.Add(new Half { N = new Vector2(0, 1), HTile = footH / 2 - q.y, HMid = footH / 2 - q.y, Raw = footH / 2 - q.y, Tag = -3 });
-                t.Halves.Add(new Half { N = new Vector2(0, -1), HTile = footH / 2 + q.y, HMid = footH / 2 + q.y, Raw = footH / 2 + q.y, Tag = -3 });
+                t.Halves.Add(new Half { N = new Vector2(1, 0), HTile = footW / 2 - q.x, HMid = footW / 2 - q.x, Raw = footW / 2 - q.x, Tag = TagFootprint });
+                t.Halves.Add(new Half { N = new Vector2(-1, 0), HTile = footW / 2 + q.x, HMid = footW / 2 + q.x, Raw = footW / 2 + q.x, Tag = TagFootprint });
+                t.Halves.Add(new Half { N = new Vector2(0, 1), HTile = footH / 2 - q.y, HMid = footH / 2 - q.y, Raw = footH / 2 - q.y, Tag = TagFootprint });
+                t.Halves.Add(new Half { N = new Vector2(0, -1), HTile = footH / 2 + q.y, HMid = footH / 2 + q.y, Raw = footH / 2 + q.y, Tag = TagFootprint });
             }
             else if (S.StraightBorder)
             {
@@ -308,7 +308,7 @@ namespace AblatorDecals
                     // Distance to the border along bn, reduced by how far the descent leans toward
                     // it, then rescaled from bn units to tile-plane units.
                     float lim = (span - Vector3.Dot(t.C - origin, bn) - descent * Vector3.Dot(t.N, bn)) / mag;
-                    t.Halves.Add(new Half { N = nn / mag, HTile = lim, HMid = lim, Raw = lim, Tag = -3 });
+                    t.Halves.Add(new Half { N = nn / mag, HTile = lim, HMid = lim, Raw = lim, Tag = TagFootprint });
                 }
             }
             bool removed = false;
@@ -344,8 +344,8 @@ namespace AblatorDecals
             Vector2[] mid = ClipCell(t.Halves, 1, out _);
             t.MidArea = mid != null ? Math.Abs(Shoelace(mid)) : 0;
             // a cell cut by a border, clip plane or keep-out may keep a smaller piece
-            bool split = t.Tags != null && Array.IndexOf(t.Tags, -3) >= 0;
-            // A piece cut by a border (tag -3) survives down to 0.6% of a cell, others only down
+            bool split = t.Tags != null && Array.IndexOf(t.Tags, TagFootprint) >= 0;
+            // A piece cut by a border (TagFootprint) survives down to 0.6% of a cell, others only down
             // to 2%.
             if (t.O == null || Math.Abs(Shoelace(t.O)) < (split ? 0.006f : 0.02f) * pat.CellArea) t.State = 0;
         }
@@ -370,7 +370,7 @@ namespace AblatorDecals
             float pos = -sIn / mag;
             // Beyond 2.5 s the line lies outside ClipCell's starting square and could not cut
             // anything.
-            if (pos < 2.5f * s) t.Halves.Add(new Half { N = d / mag, HTile = pos, HMid = pos, Raw = pos, Tag = -3 });
+            if (pos < 2.5f * s) t.Halves.Add(new Half { N = d / mag, HTile = pos, HMid = pos, Raw = pos, Tag = TagFootprint });
             return false;
         }
 
@@ -554,7 +554,7 @@ namespace AblatorDecals
             foreach (var o in offs) lim = Math.Min(lim, Vector2.Dot(o, bis));
             // A point lying behind the mean direction can make lim negative.
             lim -= S.Gap;
-            t.Halves.Add(new Half { N = bis, HTile = lim, HMid = lim, Raw = lim, Tag = -3 });
+            t.Halves.Add(new Half { N = bis, HTile = lim, HMid = lim, Raw = lim, Tag = TagFootprint });
         }
     }
 }

@@ -84,17 +84,17 @@ namespace AblatorDecals
             var cO = Centroid(oP);
             // a cut edge lying on one of the shell's cut planes is a joint: no bevel there
             bool joint = false;
-            // Only edges tagged -4 are tested. Their midpoints at height 0 count as joints when
+            // Only edges tagged TagCut are tested. Their midpoints at height 0 count as joints when
             // within 0.08 of a cut plane, with the plane given as (n, w) and the test n·p + w.
-            if (cuts != null && Array.IndexOf(t.Tags, -4) >= 0)
+            if (cuts != null && Array.IndexOf(t.Tags, TagCut) >= 0)
                 for (int k = 0; k < m && !joint; k++)
                 {
-                    if (t.Tags[k] != -4) continue;
+                    if (t.Tags[k] != TagCut) continue;
                     var mp = OnPlane(t, (oP[k] + oP[(k + 1) % m]) * 0.5f, 0f);
                     foreach (var pl in cuts) if (Mathf.Abs(pl.x * mp.x + pl.y * mp.y + pl.z * mp.z + pl.w) < 0.08f) { joint = true; break; }
                 }
-            // Any edge tagged -3 disables the bevel for the whole tile.
-            bool edgeBevel = S.BevelWidth > 0f && S.BevelDepth > 0f && Array.IndexOf(t.Tags, -3) < 0 && !joint;
+            // Any edge tagged TagFootprint disables the bevel for the whole tile.
+            bool edgeBevel = S.BevelWidth > 0f && S.BevelDepth > 0f && Array.IndexOf(t.Tags, TagFootprint) < 0 && !joint;
             float rim = edgeBevel ? t.Htop - S.BevelDepth : t.Htop; // top rim sits on the sag plane
             var inner = oP; Vector2[] innerSeen = null;
             if (edgeBevel)
@@ -167,10 +167,10 @@ namespace AblatorDecals
                 // wall.
                 if (outN == Vector3.zero) continue;
                 // a taper edge facing the next strip is left open
-                if (t.Tags[i] == -6 && NextStrip(t, OnPlane(t, (oP[i] + oP[j]) * 0.5f, 0f)
+                if (t.Tags[i] == TagStripSide && NextStrip(t, OnPlane(t, (oP[i] + oP[j]) * 0.5f, 0f)
                                                      + outN * (S.Gap + 0.002f))) continue;
                 bool strip = (t.StripCut != null && t.StripCut[i])
-                             || (t.Strip && t.Tags[i] == -5);
+                             || (t.Strip && t.Tags[i] == TagStrip);
                 var segp = t.Seg2[i];
                 var segh = t.SegHull[i];
                 // A corbel wall spans corner i to corner j in a single quad, ignoring the
@@ -206,7 +206,7 @@ namespace AblatorDecals
                 sg = new List<Half>(t.Halves);
                 float ccw = Shoelace(oP) >= 0f ? 1f : -1f;
                 for (int i = 0; i < m; i++)                 // prism walls on cut sides and strip perimeter
-                    if (t.Tags[i] == -4 || t.Strip)
+                    if (t.Tags[i] == TagCut || t.Strip)
                     {
                         var e = oP[(i + 1) % m] - oP[i];
                         if (e.sqrMagnitude < 1e-10f) continue;
@@ -217,8 +217,8 @@ namespace AblatorDecals
                         // Positive offsets push the prism plane outward. Strip cuts move it
                         // 5.5e-3; taper edges move it half the gap plus JointReach plus 5e-4.
                         float d2 = Vector2.Dot(oP[i], out2) + (sc ? 5.5e-3f :
-                                   (t.Tags[i] == -6 ? S.Gap * 0.5f + JointReach + 5e-4f : 0f)); // keep the prism off the taper run
-                        sg.Add(new Half { N = out2, HTile = d2, HMid = d2, Raw = d2, Tag = -4 });
+                                   (t.Tags[i] == TagStripSide ? S.Gap * 0.5f + JointReach + 5e-4f : 0f)); // keep the prism off the taper run
+                        sg.Add(new Half { N = out2, HTile = d2, HMid = d2, Raw = d2, Tag = TagCut });
                     }
             }
             var back = ClipCell(sg, 2, out var corner, hp => JointDistance(t, hp));

@@ -44,7 +44,7 @@ namespace AblatorDecals
             {
                 // Keep the samples that landed, with the tag of their edge.
                 // Where landing changes along the outline, bisect for the last
-                // point that lands; the cut leaving a landed run is tagged -4.
+                // point that lands; the cut leaving a landed run is tagged TagCut.
                 var pts = new List<Vector2>(24);
                 var outwall = new List<Vector3>(24);
                 var tags = new List<int>(24);
@@ -93,7 +93,7 @@ namespace AblatorDecals
                             // The cut leaving a landed run starts the edge across the gap. The cut
                             // entering a run starts an edge along the same outline edge as the
                             // sample before it, so it keeps that edge's tag.
-                            tags.Add(live[i] ? -4 : e);
+                            tags.Add(live[i] ? TagCut : e);
                         }
                     }
                 }
@@ -232,7 +232,7 @@ namespace AblatorDecals
                     if (!close && !straight) continue;
                     // Point i's tag is the edge from it to the next point. Once it goes, prev's
                     // edge covers that span, so the cut moves there.
-                    if (close && tg[i] == -4) tg[prev] = -4;
+                    if (close && tg[i] == TagCut) tg[prev] = TagCut;
                     p2.RemoveAt(i); p3.RemoveAt(i); tg.RemoveAt(i); pf.RemoveAt(i);
                     changed = true;
                 }
@@ -295,12 +295,12 @@ namespace AblatorDecals
                 }
                 p2.Add(Vector2.Lerp(o, q, lo));
                 p3.Add(keep);
-                under[i] = -4;
+                under[i] = TagCut;
             }
             // Neighbouring rays that agree keep their tag; elsewhere the edge
             // between them is a cut.
             for (int i = 0; i < 24; i++)
-                tg.Add(under[i] == under[(i + 1) % 24] ? under[i] : -4);
+                tg.Add(under[i] == under[(i + 1) % 24] ? under[i] : TagCut);
             return true;
         }
 
@@ -545,13 +545,13 @@ namespace AblatorDecals
                     int n = t.O.Length;
                     // Edge i continues a run when it and the edge before it are both cuts and turn
                     // by under 30 degrees (cos 0.866).
-                    bool Joins(int i) => t.Tags[i] == -4 && t.Tags[(i + n - 1) % n] == -4
+                    bool Joins(int i) => t.Tags[i] == TagCut && t.Tags[(i + n - 1) % n] == TagCut
                         && Vector2.Dot((t.O[(i + 1) % n] - t.O[i]).normalized, (t.O[i] - t.O[(i + n - 1) % n]).normalized) > 0.866f;
                     for (int i = 0; i < n; i++)
                     {
                         // A run starts only at a cut edge that does not continue one; if every
                         // edge joins, no run starts.
-                        if (t.Tags[i] != -4 || Joins(i)) continue;
+                        if (t.Tags[i] != TagCut || Joins(i)) continue;
                         int j = i + 1;
                         while (j - i < n && Joins(j % n)) j++;
                         Tile s = MakeStrip(t, t.SegHull[i][0], t.SegHull[j % n][0]);
@@ -597,9 +597,9 @@ namespace AblatorDecals
 
             for (int i = 0; i < s.O.Length; i++)
             {
-                // Tag -5 marks the strip's edge against the parent; both its ends move by r
+                // TagStrip marks the strip's edge against the parent; both its ends move by r
                 // against SO.
-                if (s.Tags[i] != -5) continue;
+                if (s.Tags[i] != TagStrip) continue;
                 s.O[i] -= s.SO * r;
                 s.O[(i + 1) % s.O.Length] -= s.SO * r;
             }
@@ -691,16 +691,16 @@ namespace AblatorDecals
             if (ea < 0.0005f) ea = best;
             if (eb < 0.0005f) eb = best;
             Vector2[] hull = { a, b, b + o * Math.Max(eb - 0.0005f, 0), mid + o * Math.Max(em - 0.0005f, 0), a + o * Math.Max(ea - 0.0005f, 0) };
-            // The tags are for a→b (-5, against the parent), b→far b (-6), the two far edges (-4)
-            // and far a→a (-6).
-            int[] tag = { -5, -6, -4, -4, -6 };
+            // The tags are for a→b (TagStrip, against the parent), b→far b (TagStripSide), the two far edges (TagCut)
+            // and far a→a (TagStripSide).
+            int[] tag = { TagStrip, TagStripSide, TagCut, TagCut, TagStripSide };
             // Keep the outline's winding positive; the tags follow the reversed order.
             if (Shoelace(hull) < 0)
             {
                 Array.Reverse(hull);
-                // Reversed, the points run far a, far mid, far b, b, a, so the edges read -4, -4,
-                // -6, -5, -6.
-                tag = new[] { -4, -4, -6, -5, -6 };
+                // Reversed, the points run far a, far mid, far b, b, a, so the edges read TagCut, TagCut,
+                // TagStripSide, TagStrip, TagStripSide.
+                tag = new[] { TagCut, TagCut, TagStripSide, TagStrip, TagStripSide };
             }
             t.O = hull;
             t.Tags = tag;

@@ -177,8 +177,8 @@ namespace AblatorDecals
         {
             var cap = hp.HTile - 0.0005f;
             // These tags never defer to a neighbour: the strip covers the edge less 0.5 mm.
-            if (hp.Tag == -4 || hp.Tag == -3 || hp.Tag == -1) return cap;
-            if (hp.Tag == -2)
+            if (hp.Tag == TagCut || hp.Tag == TagFootprint || hp.Tag == TagBorder) return cap;
+            if (hp.Tag == TagForeign)
                 return hp.Other.Drawn && !Split(t.Body, hp.Other.Body) ? Reach(t, hp, hp.Other) : cap;
             var d = float.MaxValue;
             foreach (var o in t.EdgeOwners[hp.Tag])
