@@ -110,8 +110,8 @@ namespace AblatorDecals
             public int[] Tags0;
             public bool Filler;
 
-            public bool DrawnFull { get { return State == 1 && !Lost; } }
-            public bool Drawn { get { return State > 0 && !Lost; } }
+            public bool DrawnFull { get { return State == TileBuilder.State.Intact && !Lost; } }
+            public bool Drawn { get { return State > TileBuilder.State.Empty && !Lost; } }
         }
         private class Acc
         {

@@ -347,7 +347,7 @@ namespace AblatorDecals
             bool split = t.Tags != null && Array.IndexOf(t.Tags, TagFootprint) >= 0;
             // A piece cut by a border (TagFootprint) survives down to 0.6% of a cell, others only down
             // to 2%.
-            if (t.O == null || Math.Abs(Shoelace(t.O)) < (split ? 0.006f : 0.02f) * pat.CellArea) t.State = 0;
+            if (t.O == null || Math.Abs(Shoelace(t.O)) < (split ? 0.006f : 0.02f) * pat.CellArea) t.State = State.Empty;
         }
 
         private bool PlaneHalf(Tile t, Vector4 pl)

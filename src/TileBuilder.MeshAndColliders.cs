@@ -43,7 +43,7 @@ namespace AblatorDecals
                 acc.AreaVecs.Add(t.TileN * t.Area);
                 acc.Covered += t.Area;
                 EmitTile(t, acc, outlines);
-                result.TileCount++; if (t.State == TileBuilder.State.Partial) result.PartialCount++; result.CoveredArea += t.Area;
+                result.TileCount++; if (t.State == State.Partial) result.PartialCount++; result.CoveredArea += t.Area;
             }
             if (S.CeramicSideDeg > 0f && shellTris != null && shellTris.Count > 0)
                 EmitCeramicShell(accs, owners,result, outlines);
@@ -128,7 +128,7 @@ namespace AblatorDecals
                 // Htop.
                 if (!edgeBevel) { inner = oP; rim = t.Htop; }
             }
-            bool intact = t.State == TileBuilder.State.Intact;
+            bool intact = t.State == State.Intact;
             // damaged tiles fan from their centre point; intact tiles are fanned from a corner
             int centre = intact ? -1 : Add(acc, OnPlane(t, cO, t.Htop), Nt, Uv(t, cO));
             int outer0 = acc.V.Count;
@@ -200,7 +200,7 @@ namespace AblatorDecals
             // the joint face just under the rim; a partial tile adds prism walls on its cut sides
             Vector3[] slot = null;
             var sg = t.Halves;
-            if (t.State == TileBuilder.State.Partial)
+            if (t.State == State.Partial)
             {
                 // Copied so the prism planes do not go into t.Halves.
                 sg = new List<Half>(t.Halves);
@@ -222,7 +222,7 @@ namespace AblatorDecals
                     }
             }
             var back = ClipCell(sg, 2, out var corner, hp => JointDistance(t, hp));
-            if (back != null && (t.State == TileBuilder.State.Partial || !AllFull(t)))
+            if (back != null && (t.State == State.Partial || !AllFull(t)))
                 for (int i = 0; i < back.Length; i++)       // pull points that leave the hull back towards the centre
                     if (!OverHull(t, back[i]))
                     {
@@ -259,7 +259,7 @@ namespace AblatorDecals
                 for (int i = 0; i < m; i++) ob[i] = t.SegHull[i][0];
                 outlines.Add(new TileOutline
                 {
-                    A = t.A, B = t.B, Owner = t.Owner, Partial = t.State == TileBuilder.State.Partial, Virtual = t.Virtual, Strip = t.Strip,
+                    A = t.A, B = t.B, Owner = t.Owner, Partial = t.State == State.Partial, Virtual = t.Virtual, Strip = t.Strip,
                     Center = t.Hit, N = Nt, TopPoint = OnPlane(t, cO, t.Htop), Outline = bot, Joint = slot, Hull = ob,
                     Area = t.Area, MaxGap = MaxGap(t, border: true), MaxSag = MaxGap(t, border: false)
                 });
@@ -395,7 +395,7 @@ namespace AblatorDecals
                                         // Intact tiles keep their own outline, turned
                                         // counter-clockwise in U, V; other tiles use the convex
                                         // hull of their points.
-                                        if (t.State == TileBuilder.State.Intact && q.Length >= 3)
+                                        if (t.State == State.Intact && q.Length >= 3)
                                         {
                                             poly = new List<Vector2>(q.Length);
                                             foreach (var v in q) poly.Add(new Vector2(Vector3.Dot(v, U), Vector3.Dot(v, V)));

@@ -431,7 +431,7 @@ namespace AblatorDecals
                 C = p, N = w.N, U = w.U, V = V(w), F = w.F,
                 Floods = !virt && InFoot(a, b, p, 0f) && InClip(p, S.Regions != null && S.Regions.Length > 0 ? 0.5f * s : 0f),
                 Lost = S.TileLoss > 0f && Hash(a, b, S.Seed * 31 + 7) % 10000 < S.TileLoss * 10000f,
-                State = 1, Region = region,
+                State = State.Intact, Region = region,
             };
             tiles.Add(t);
             live++;

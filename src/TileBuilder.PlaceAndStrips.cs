@@ -108,7 +108,7 @@ namespace AblatorDecals
                     // Too little of the cell landed: cut the piece radially
                     // around a point of it that does land.
                     if (!Radial(t, pts, outwall, tags))
-                    { t.State = 0; return; }
+                    { t.State = State.Empty; return; }
                     // Radial gives no face normals, so each point takes the cell's normal to keep
                     // hf at one entry per point.
                     fs.Clear();
@@ -120,7 +120,7 @@ namespace AblatorDecals
                 t.O = pts.ToArray(); t.Tags = tags.ToArray();
                 float got = Math.Abs(Shoelace(t.O));
                 if (got < MinPiece * pat.CellArea)
-                    { t.State = 0; return; }
+                    { t.State = State.Empty; return; }
                 t.Seg2 = new Vector2[t.O.Length][]; t.SegHull = new Vector3[t.O.Length][];
                 for (int i = 0; i < t.O.Length; i++)
                 {
@@ -132,7 +132,7 @@ namespace AblatorDecals
                 // The placed area is scaled by the share kept: whole 1.0, got 0.4 and MidArea 0.9
                 // give Area 0.36. A zero whole keeps the raw area.
                 t.Area = whole > 0 ? got * t.MidArea / whole : got;
-                t.State = 2;
+                t.State = State.Partial;
             }
 
             // Hit point and owner: the centroid if it lands, else the mean of
@@ -373,7 +373,7 @@ namespace AblatorDecals
         private void Regrow()
         {
             empty = new HashSet<Tile>();
-            foreach (Tile t in tiles) if (t.State == 0 && !t.Lost) empty.Add(t);
+            foreach (Tile t in tiles) if (t.State == State.Empty && !t.Lost) empty.Add(t);
             if (empty.Count == 0) return;
 
             foreach (Tile t in tiles)
@@ -384,8 +384,8 @@ namespace AblatorDecals
                     if (o != null && o.TrueForAll(empty.Contains)) spent = true;
                 if (!spent) continue;
                 // The tile is placed again only if its new cell survives.
-                t.State = 1; Cell(t);
-                if (t.State > 0) Place(t);
+                t.State = State.Intact; Cell(t);
+                if (t.State > State.Empty) Place(t);
             }
         }
 
@@ -410,10 +410,10 @@ namespace AblatorDecals
                     O = sheet.O0, Tags = sheet.Tags0,
                     Body = sheet.SplitOther, Region = sheet.Region,
                     HP = sheet.HP, HF = sheet.HF,
-                    Lost = sheet.Lost, State = 1
+                    Lost = sheet.Lost, State = State.Intact
                 };
                 Place(t);
-                if (t.State != 0) { tiles.Add(t); AddToHash(t); }
+                if (t.State != State.Empty) { tiles.Add(t); AddToHash(t); }
             }
         }
 
@@ -422,7 +422,7 @@ namespace AblatorDecals
         // borders it as a strip.
         private bool OnStripFace(Tile t)
         {
-            if (t.State == 0) return false;
+            if (t.State == State.Empty) return false;
 
             bool turns = false;
             for (int i = 0; i < pat.StepA.Length && !turns; i++)
@@ -541,7 +541,7 @@ namespace AblatorDecals
                 var next = new List<Tile>();
                 foreach (Tile t in parents)
                 {
-                    if (!t.Drawn || t.State != 2) continue;
+                    if (!t.Drawn || t.State != State.Partial) continue;
                     int n = t.O.Length;
                     // Edge i continues a run when it and the edge before it are both cuts and turn
                     // by under 30 degrees (cos 0.866).
@@ -652,7 +652,7 @@ namespace AblatorDecals
             var strip = new Tile
             {
                 A = p.A, B = p.B, Virtual = true, Strip = true,
-                Lost = p.Lost, State = 1, Body = p.Body,
+                Lost = p.Lost, State = State.Intact, Body = p.Body,
                 C = h.P, N = f, F = f,
                 U = Tangent(p.U, f), Halves = new List<Half>(), EdgeOwners = new List<Tile>[pat.Edges.Length]
             };
@@ -706,11 +706,11 @@ namespace AblatorDecals
             t.Tags = tag;
             t.MidArea = Math.Abs(Shoelace(hull));
             if (t.MidArea < MinPiece * pat.CellArea) return false;
-            t.State = 1;
+            t.State = State.Intact;
             Place(t);
             // Place may drop the tile.
-            if (t.State == 0) return false;
-            t.State = 2;
+            if (t.State == State.Empty) return false;
+            t.State = State.Partial;
             return true;
         }
     }

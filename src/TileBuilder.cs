@@ -330,15 +330,15 @@ namespace AblatorDecals
             foreach (Tile t in tiles)
                 if (!t.Virtual && OnStripFace(t))
                 {
-                    t.State = 0;
+                    t.State = State.Empty;
                     lost.Add(t.W.P);
                 }
             foreach (Tile t in tiles)
                 if (t.Virtual && lost.Contains(t.W.P))
-                    t.State = 0;
+                    t.State = State.Empty;
             // Strip-face drops are applied before placement, so dropped tiles never place.
             foreach (Tile t in tiles)
-                if (!t.Lost && t.State > 0)
+                if (!t.Lost && t.State > State.Empty)
                     Place(t);
             Regrow();
 
