@@ -197,10 +197,10 @@ namespace AblatorDecals
                 Vector3 d = t.U * e.Normal.x + t.V * e.Normal.y;
                 float sel = float.MaxValue;
                 List<Tile> owners = null;
-                bool empty = false;
+                bool emptyNeighbour = false;
                 foreach (int sym in e.Owners)
                     if (tileAt.TryGetValue(SiteKey(t.A + pat.StepA[sym], t.B + pat.StepB[sym], t.Region), out Tile o))
-                        if (this.empty != null && this.empty.Contains(o)) empty = true; // an empty neighbour widens the nominal domain
+                        if (empty != null && empty.Contains(o)) emptyNeighbour = true; // an empty neighbour widens the nominal domain
                         else
                         {
                             float d2 = SeamGrow * pat.StepVec[sym].magnitude; // the other piece near enough that the two faces mean to meet
@@ -240,7 +240,7 @@ namespace AblatorDecals
                 else
                 {
                     // no neighbour on this edge: the nominal domain, grown when the neighbour is empty
-                    if (empty) nominal *= EmptyGrow;
+                    if (emptyNeighbour) nominal *= EmptyGrow;
                     t.Halves.Add(new Half { N = e.Normal, HTile = nominal - half, HMid = nominal, Raw = nominal - half, Tag = TagBorder });
                 }
             }

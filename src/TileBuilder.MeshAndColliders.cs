@@ -180,18 +180,18 @@ namespace AblatorDecals
                 // The loop runs to sj inclusive so the last pair is the next corner with its first
                 // hull point. Each step adds a top vertex then a bottom vertex, which is why the
                 // quads use a, a+1, a+2 and a+3.
-                for (int s = 0; s <= sj; s++)
+                for (int k = 0; k <= sj; k++)
                 {
-                    var p = s < sj ? segp[s] : oP[j];
-                    var hd = s < sj ? segh[s] : t.SegHull[j][0];
+                    var p = k < sj ? segp[k] : oP[j];
+                    var hd = k < sj ? segh[k] : t.SegHull[j][0];
                     var u = Uv(t, p);
                     Add(acc, OnPlane(t, p, rim), outN, u);
                     // Strip edges sink 0.002 below the hull instead of sitting at SurfaceOffset.
                     Add(acc, hd + Nt * (strip ? -0.002f : S.SurfaceOffset), outN, u);
                 }
-                for (int s = 0; s < sj; s++)
+                for (int k = 0; k < sj; k++)
                 {
-                    int a = v0 + 2 * s;
+                    int a = v0 + 2 * k;
                     Tri(acc, tris, a, a + 2, a + 3, outN);
                     Tri(acc, tris, a, a + 3, a + 1, outN);
                 }
@@ -278,11 +278,11 @@ namespace AblatorDecals
             {
                 if (OnCrease(t, t.Tags[i])) continue;
                 if (border && GapMode(t, t.Tags[i]) != 1) continue;
-                var S = t.SegHull[i];
+                var seg = t.SegHull[i];
                 // When the previous edge is a crease, this edge's first hull point is the corner
                 // shared with it, so that point is skipped too.
-                for (int k = OnCrease(t, t.Tags[(i + n - 1) % n]) ? 1 : 0; k < S.Length; k++)
-                    g = Math.Max(g, rest - Vector3.Dot(S[k] - t.C, t.TileN));
+                for (int k = OnCrease(t, t.Tags[(i + n - 1) % n]) ? 1 : 0; k < seg.Length; k++)
+                    g = Math.Max(g, rest - Vector3.Dot(seg[k] - t.C, t.TileN));
             }
             return g;
         }

@@ -457,7 +457,7 @@ namespace AblatorDecals
         {
             // Returns one shared list, cleared on every call. A caller must finish with it before
             // calling Near again.
-            near.Clear();
+            nearBuffer.Clear();
             HashCell(p, out int cx, out int cy, out int cz);
             float r2 = r * r;
             // Only the 27 cells around p are searched, so r must not exceed hashCell or tiles
@@ -467,8 +467,8 @@ namespace AblatorDecals
                     for (int z = cz - 1; z <= cz + 1; z++)
                         if (hash.TryGetValue(HashKey(x, y, z), out var list))
                             foreach (var t in list)
-                                if ((t.C - p).sqrMagnitude < r2) near.Add(t);
-            return near;
+                                if ((t.C - p).sqrMagnitude < r2) nearBuffer.Add(t);
+            return nearBuffer;
         }
         bool Walk(ref Walker w, Vector2 dir, float distance, out float got)
         {

@@ -12,7 +12,7 @@ namespace AblatorDecals
             var hull = new Vector2[3 * n];
             var hp = new Vector3[3 * n];
             var hf = new Vector3[3 * n];
-            bool[] live = new bool[3 * n];
+            bool[] landed = new bool[3 * n];
 
             // Three samples per outline edge, each dropped onto the surface.
             bool atRest = true;
@@ -21,9 +21,9 @@ namespace AblatorDecals
                 // Sample i lies on edge i / 3 at 0, 1/3 or 2/3 of the way along. With n = 4 there
                 // are 12 samples, and sample 7 sits a third along edge 2.
                 hull[i] = Vector2.Lerp(t.O[i / 3], t.O[((i / 3) + 1) % n], (i % 3) / 3f);
-                live[i] = Drop(t, hull[i], out SurfaceHit h, GapMode(t, t.Tags[i / 3]));
+                landed[i] = Drop(t, hull[i], out SurfaceHit h, GapMode(t, t.Tags[i / 3]));
                 hp[i] = h.P; hf[i] = h.FaceN;
-                atRest &= live[i];
+                atRest &= landed[i];
             }
             // This is the area of the outline before clipping replaces t.O; the clipped area is
             // scaled by it below.
@@ -54,29 +54,29 @@ namespace AblatorDecals
                     for (int i = 0; i < c; i++)
                     {
                         int j = (i + 1) % c, e = t.Tags[i / 3];
-                        if (live[i])
+                        if (landed[i])
                         {
                             pts.Add(hull[i]);
                             outwall.Add(hp[i]);
                             tags.Add(e);
                             fs.Add(hf[i]);
                         }
-                        if (live[i] != live[j])
+                        if (landed[i] != landed[j])
                         {
-                            // a0 is always the sample that landed and live1 the one that did not,
+                            // a0 is always the sample that landed and missed the one that did not,
                             // so lo stays on the landed side. Ten halvings leave the cut within
                             // 1/1024 of the sample spacing.
-                            Vector2 a0 = live[i] ? hull[i] : hull[j], live1 = live[i] ? hull[j] : hull[i];
+                            Vector2 a0 = landed[i] ? hull[i] : hull[j], missed = landed[i] ? hull[j] : hull[i];
                             // These start from the landed sample's hit, so if no midpoint lands,
                             // the cut at lo = 0 still has a surface point and a face.
-                            Vector3 hos = live[i] ? hp[i] : hp[j];
-                            Vector3 hfs = live[i] ? hf[i] : hf[j];
+                            Vector3 hos = landed[i] ? hp[i] : hp[j];
+                            Vector3 hfs = landed[i] ? hf[i] : hf[j];
                             float lo = 0, hi = 1;
                             int mode = GapMode(t, t.Tags[i / 3]);
                             for (int k = 0; k < 10; k++)
                             {
                                 float mid = (lo + hi) * 0.5f;
-                                if (Drop(t, Vector2.Lerp(a0, live1, mid), out SurfaceHit g, mode))
+                                if (Drop(t, Vector2.Lerp(a0, missed, mid), out SurfaceHit g, mode))
                                 {
                                     lo = mid;
                                     hos = g.P;
@@ -87,13 +87,13 @@ namespace AblatorDecals
                                     hi = mid;
                                 }
                             }
-                            pts.Add(Vector2.Lerp(a0, live1, lo));
+                            pts.Add(Vector2.Lerp(a0, missed, lo));
                             outwall.Add(hos);
                             fs.Add(hfs);
                             // The cut leaving a landed run starts the edge across the gap. The cut
                             // entering a run starts an edge along the same outline edge as the
                             // sample before it, so it keeps that edge's tag.
-                            tags.Add(live[i] ? TagCut : e);
+                            tags.Add(landed[i] ? TagCut : e);
                         }
                     }
                 }
@@ -360,9 +360,9 @@ namespace AblatorDecals
         private static Vector2 Centroid(Vector2[] p)
         {
             // This is the mean of the vertices, not the area centroid.
-            Vector2 s = Vector2.zero;
-            foreach (Vector2 v in p) s += v;
-            return s / p.Length;
+            Vector2 sum = Vector2.zero;
+            foreach (Vector2 v in p) sum += v;
+            return sum / p.Length;
         }
 
         // =====================================================================
@@ -554,10 +554,10 @@ namespace AblatorDecals
                         if (t.Tags[i] != TagCut || Joins(i)) continue;
                         int j = i + 1;
                         while (j - i < n && Joins(j % n)) j++;
-                        Tile s = MakeStrip(t, t.SegHull[i][0], t.SegHull[j % n][0]);
-                        if (s == null) continue;
-                        s.Parent = t; s.K0 = i; s.K1 = j;
-                        next.Add(s);
+                        Tile strip = MakeStrip(t, t.SegHull[i][0], t.SegHull[j % n][0]);
+                        if (strip == null) continue;
+                        strip.Parent = t; strip.K0 = i; strip.K1 = j;
+                        next.Add(strip);
                         t.StripCut = t.StripCut ?? new bool[n];
                         // This marks edges i to j - 1 as covered by this strip.
                         for (int k = i; k < j; k++) t.StripCut[k % n] = true;
@@ -570,40 +570,40 @@ namespace AblatorDecals
                 parents = next;
             }
             // Strips meet their parents at the crease once all passes are done.
-            foreach (Tile s in made) MeetAtCrease(s);
+            foreach (Tile strip in made) MeetAtCrease(strip);
         }
 
         // Where parent and strip meet at a shallow crease, both outlines pull
         // back from it so their lifted tops meet instead of crossing.
-        private void MeetAtCrease(Tile s)
+        private void MeetAtCrease(Tile strip)
         {
-            Tile p = s.Parent;
+            Tile p = strip.Parent;
             // ang is half the angle between the planes. With offset plus thickness 0.01 and planes
             // 60 degrees apart, r = 0.01 * tan 30° - Gap / 2, about 0.0058 - Gap / 2.
-            float ang = Mathf.Acos(Mathf.Clamp(Vector3.Dot(p.TileN, s.TileN), -1, 1)) / 2;
+            float ang = Mathf.Acos(Mathf.Clamp(Vector3.Dot(p.TileN, strip.TileN), -1, 1)) / 2;
             float r = (S.SurfaceOffset + S.Thickness) * Mathf.Tan(ang) - S.Gap / 2;
             // Nothing moves when r is not positive or the planes are more than 80 degrees apart.
             if (r <= 0 || ang > 40 * Mathf.Deg2Rad) return;
 
             int n = p.O.Length;
-            Vector2 a = p.O[s.K0 % n], b = p.O[s.K1 % n];
+            Vector2 a = p.O[strip.K0 % n], b = p.O[strip.K1 % n];
             Vector2 c = (b - a).normalized;
             Vector2 o = new Vector2(c.y, -c.x);
             // o points away from the parent's centroid, so vertices K0 to K1, ends included, move
             // outward by r.
             if (Vector2.Dot(o, (a + b) * 0.5f - Centroid(p.O)) < 0) o = -o;
-            for (int i = s.K0; i <= s.K1; i++) p.O[i % n] += o * r;
+            for (int i = strip.K0; i <= strip.K1; i++) p.O[i % n] += o * r;
             Resample(p);
 
-            for (int i = 0; i < s.O.Length; i++)
+            for (int i = 0; i < strip.O.Length; i++)
             {
                 // TagStrip marks the strip's edge against the parent; both its ends move by r
                 // against SO.
-                if (s.Tags[i] != TagStrip) continue;
-                s.O[i] -= s.SO * r;
-                s.O[(i + 1) % s.O.Length] -= s.SO * r;
+                if (strip.Tags[i] != TagStrip) continue;
+                strip.O[i] -= strip.SO * r;
+                strip.O[(i + 1) % strip.O.Length] -= strip.SO * r;
             }
-            Resample(s);
+            Resample(strip);
         }
 
         private static void Resample(Tile t)

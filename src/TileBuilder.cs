@@ -28,7 +28,7 @@ namespace AblatorDecals
         readonly List<Tile> tiles = new List<Tile>();
         readonly Dictionary<long, Tile> tileAt = new Dictionary<long, Tile>();
         readonly Dictionary<long, List<Tile>> hash = new Dictionary<long, List<Tile>>();
-        readonly List<Tile> near = new List<Tile>();
+        readonly List<Tile> nearBuffer = new List<Tile>();
         readonly Dictionary<long, bool> stripFace = new Dictionary<long, bool>(), broadFace = new Dictionary<long, bool>();
         readonly Dictionary<long, List<Vector3>> occupied = new Dictionary<long, List<Vector3>>();  // tile centres already placed by earlier layers
         readonly HashSet<int> ownBodies = new HashSet<int>();
