@@ -6,8 +6,8 @@ using UnityEngine;
 namespace AblatorDecals
 {
     /// <summary>
-    /// Per-decal work: seams (the on-deck edge join), path swimming (which seams the collider
-    /// serves), full tiles, hull shells, the tank joint bed and the ceramic inside shell.
+    /// Strip joins, the tile helpers the mesh uses (planes, walls, joint reach, UVs, bevel
+    /// inset), the tank and mask joint beds and the ceramic inside shell.
     /// </summary>
     public partial class TileBuilder
     {
@@ -81,10 +81,10 @@ namespace AblatorDecals
             t.Owner = k.Owner; t.State = k.State;
         }
 
-        /// <summary>Neighbour-over-strip test (the strip spreads to the level), projecting onto
-        /// the candidate's plane so edge-join slopes are covered.</summary>
         private static Vector2 To2(Tile t, Vector3 q) { return new Vector2(Vector3.Dot(q - t.C, t.U), Vector3.Dot(q - t.C, t.V)); }
         private static Vector3 To3(Tile t, Vector2 q) { return t.C + t.U * q.x + t.V * q.y; }
+        /// <summary>Neighbour-over-strip test (the strip spreads to the level), projecting onto
+        /// the candidate's plane so edge-join slopes are covered.</summary>
         private static bool Covers(Tile o, Vector3 p, Vector3 n)
         {
             // Planes more than about 72.5 degrees apart (dot under 0.3) never cover.
@@ -351,8 +351,8 @@ namespace AblatorDecals
                     Add(acc, Lift(v), n, Vector2.zero); Add(acc, Lift(w), n, Vector2.zero);
                     Tri(acc, acc.Joint, bsi, bsi + 1, bsi + 2, n);
                 }
-                int li;
-                if (!wrapIn[i] || !surface.Triangle(i, out a, out b, out c, out n, out li) || !accs.TryGetValue(li, out acc) ||
+                int owner;
+                if (!wrapIn[i] || !surface.Triangle(i, out a, out b, out c, out n, out owner) || !accs.TryGetValue(owner, out acc) ||
                     Mathf.Abs(Vector3.Dot(n, S.TankAxis)) > 0.99f) continue;
                 var tri = new List<Vector3> { a, b, c };
                 foreach (var pl in bedCuts)
@@ -394,11 +394,11 @@ namespace AblatorDecals
             var off = Math.Max(0.0015f, S.SurfaceOffset * 0.75f);
             for (var i = 0; i < wrapIn.Length; i++)
             {
-                if (!wrapIn[i] || !surface.Triangle(i, out var a, out var b, out var c, out var n, out var li) || !accs.TryGetValue(li, out var acc)) continue;
+                if (!wrapIn[i] || !surface.Triangle(i, out var a, out var b, out var c, out var n, out var owner) || !accs.TryGetValue(owner, out var acc)) continue;
                 // Faces pointing straight down the tank axis get no bed; neither do faces
                 // covered from above, unless the cover is an obstacle.
                 if (S.TankAxis.sqrMagnitude > 0.5f && Vector3.Dot(n, S.TankAxis.normalized) < -0.999f) continue;
-                if (surface.Raycast((a + b + c) / 3f + n * 0.01f, n, 0.5f, -1.01f, out var sea) && !Obstacle(sea.Owner)) continue;
+                if (surface.Raycast((a + b + c) / 3f + n * 0.01f, n, 0.5f, -1.01f, out var above) && !Obstacle(above.Owner)) continue;
                 foreach (var poly in SkinPolygons(a, b, c))
                 {
                     var ctr = Vector3.zero; foreach (var p in poly) ctr += p; ctr /= poly.Count;
@@ -413,20 +413,20 @@ namespace AblatorDecals
         {
             // ---- Shell triangles, welded so each vertex gathers the normals of the faces
             // around it.
-            var faces = new List<(Vector3 A, Vector3 B, Vector3 C, int Hit)>();
+            var faces = new List<(Vector3 A, Vector3 B, Vector3 C, int Owner)>();
             var wsTris = new List<int>();
             var vp = new List<Vector3>(); var vn = new List<Vector3>();
             var welded = new Dictionary<(int, int, int), int>();
-            bool ExactInMask(Vector3 pl)
+            bool ExactInMask(Vector3 p)
             {
-                if (cuts != null) foreach (var cut in cuts) if (cut.x * pl.x + cut.y * pl.y + cut.z * pl.z + cut.w > 0.0001f) return false;
+                if (cuts != null) foreach (var cut in cuts) if (cut.x * p.x + cut.y * p.y + cut.z * p.z + cut.w > 0.0001f) return false;
                 if (!HasClip) return true; // unclipped cover: everything is inside
                 if (S.ClipPlanes != null)
                     foreach (var cp in S.ClipPlanes)
-                        if (cp.x * pl.x + cp.y * pl.y + cp.z * pl.z + cp.w <= 0.0001f) return true;
+                        if (cp.x * p.x + cp.y * p.y + cp.z * p.z + cp.w <= 0.0001f) return true;
                 if (S.Regions != null)
                     foreach (var src in S.Regions)
-                        if (RegionDist(src, pl, out _) <= 0.0001f) return true;
+                        if (RegionDist(src, p, out _) <= 0.0001f) return true;
                 return false;
             }
             int Weld(Vector3 v, Vector3 normal)
@@ -444,9 +444,9 @@ namespace AblatorDecals
             var tankV = S.TankAxis.sqrMagnitude > 0.5f ? S.TankAxis.normalized : Vector3.zero;
             foreach (var i in shellTris)
             {
-                if (!surface.Triangle(i, out var a, out var b, out var c, out var n, out var hitIndex)) continue;
+                if (!surface.Triangle(i, out var a, out var b, out var c, out var n, out var owner)) continue;
                 // Shells on foreign obstacles are the other cover's problem.
-                if (Obstacle(hitIndex)) continue;
+                if (Obstacle(owner)) continue;
                 // A CeramicSideDeg of 89.5 or more widens the skipped cone from about 2.6 to about
                 // 18 degrees.
                 if (tankV.sqrMagnitude > 0.5f && Vector3.Dot(n, tankV) < (S.CeramicSideDeg >= 89.5f ? -0.95f : -0.999f)) continue;
@@ -462,7 +462,7 @@ namespace AblatorDecals
                         // Near-zero-area triangles are dropped before either list grows, so face
                         // idx always owns wsTris entries 3*idx to 3*idx+2.
                         if (raw.sqrMagnitude < 1e-16f) continue;
-                        faces.Add((polygon[0], polygon[k], polygon[k + 1], hitIndex));
+                        faces.Add((polygon[0], polygon[k], polygon[k + 1], owner));
                         // The cross product is not normalized; its length is twice the triangle
                         // area, so larger faces weigh more in the summed vertex normal.
                         wsTris.Add(Weld(polygon[0], raw)); wsTris.Add(Weld(polygon[k], raw)); wsTris.Add(Weld(polygon[k + 1], raw));
@@ -515,26 +515,26 @@ namespace AblatorDecals
                 var area = 0.5f * n0.magnitude; if (area < 1e-10f) continue;
                 // Dividing by twice the area, the cross product's length, makes n0 unit length.
                 n0 /= (2f * area);
-                // A hit with no accumulator gets a new one, appended to order.
-                if (!accs.TryGetValue(f.Hit, out var acc)) { accs[f.Hit] = acc = new Acc(); order.Add(f.Hit); }
-                var idTile = -1; var best = -2f;
+                // An owner with no accumulator gets a new one, appended to order.
+                if (!accs.TryGetValue(f.Owner, out var acc)) { accs[f.Owner] = acc = new Acc(); order.Add(f.Owner); }
+                var binIndex = -1; var best = -2f;
                 for (var j = 0; j < acc.BinSum.Count; j++)
                 {
                     var avg = acc.BinSum[j].normalized;
                     var dot = Vector3.Dot(avg, n0);
-                    if (dot > best) { best = dot; idTile = j; }
+                    if (dot > best) { best = dot; binIndex = j; }
                 }
                 // A new bin opens when none exists, or when the best mean normal is farther than
                 // BinAngleDeg and MaxBins is not yet reached. At the limit, a face joins its
                 // closest bin however far; 30 degrees gives a threshold of 0.866.
-                if (idTile < 0 || (best < cosAngle && acc.BinSum.Count < maxBins))
+                if (binIndex < 0 || (best < cosAngle && acc.BinSum.Count < maxBins))
                 {
-                    acc.Bins.Add(new List<int>()); acc.BinSum.Add(Vector3.zero); acc.BinArea.Add(0f); idTile = acc.Bins.Count - 1;
+                    acc.Bins.Add(new List<int>()); acc.BinSum.Add(Vector3.zero); acc.BinArea.Add(0f); binIndex = acc.Bins.Count - 1;
                 }
-                acc.BinSum[idTile] += n0 * area; acc.BinArea[idTile] += area;
+                acc.BinSum[binIndex] += n0 * area; acc.BinArea[binIndex] += area;
                 acc.AreaVecs.Add(n0 * area);
                 acc.Covered += area; result.CoveredArea += area;
-                var bin = acc.Bins[idTile];
+                var bin = acc.Bins[binIndex];
                 var a0 = Add(acc, raised[wsTris[3 * idx]], vn[wsTris[3 * idx]], vUv);
                 Add(acc, raised[wsTris[3 * idx + 1]], vn[wsTris[3 * idx + 1]], vUv);
                 Add(acc, raised[wsTris[3 * idx + 2]], vn[wsTris[3 * idx + 2]], vUv);
@@ -554,11 +554,11 @@ namespace AblatorDecals
                     n1.Normalize();
                     // The side band shares the bin: upper edge raised, lower edge on the raw
                     // surface.
-                    var base_ = Add(acc, raised[ca], n1, vUv); Add(acc, raised[cb], n1, vUv);
+                    var band = Add(acc, raised[ca], n1, vUv); Add(acc, raised[cb], n1, vUv);
                     Add(acc, vp[ca], n1, vUv); Add(acc, vp[cb], n1, vUv);
                     // The vertices are raised ca, raised cb, raw ca and raw cb; the two triangles
                     // split that quad along raised ca to raw cb.
-                    Tri(acc, bin, base_, base_ + 1, base_ + 3, n1); Tri(acc, bin, base_, base_ + 3, base_ + 2, n1);
+                    Tri(acc, bin, band, band + 1, band + 3, n1); Tri(acc, bin, band, band + 3, band + 2, n1);
                 }
             }
             // The whole shell counts as one tile, and a shell with no faces has already returned.
