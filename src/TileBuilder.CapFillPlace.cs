@@ -113,14 +113,14 @@ namespace AblatorDecals
             var hull = new List<Vector3>();
             foreach (var tri in t.Shell)
             {
-                Vector3 fileN = Vector3.Cross(tri.B - tri.A, tri.C - tri.A);
+                Vector3 facetN = Vector3.Cross(tri.B - tri.A, tri.C - tri.A);
                 Vector3 A = tri.A + tri.NA * lift, B = tri.B + tri.NB * lift, C = tri.C + tri.NC * lift;
                 // B and C are assumed to get index + 1 and index + 2, so these three Add calls
                 // must stay back to back.
                 int index = Add(acc, A, tri.NA, tri.HasUv ? tri.UA : (t.Filler ? Uv(t, Vector2.zero) : Uv(t, Flat(tri.A))));
                 Add(acc, B, tri.NB, tri.HasUv ? tri.UB : (t.Filler ? Uv(t, Vector2.zero) : Uv(t, Flat(tri.B))));
                 Add(acc, C, tri.NC, tri.HasUv ? tri.UC : (t.Filler ? Uv(t, Vector2.zero) : Uv(t, Flat(tri.C))));
-                Tri(acc, tris, index, index + 1, index + 2, fileN);
+                Tri(acc, tris, index, index + 1, index + 2, facetN);
                 outline.Add(A); outline.Add(B); outline.Add(C);
                 hull.Add(tri.A); hull.Add(tri.B); hull.Add(tri.C);
                 Vector3 cen = (tri.A + tri.B + tri.C) / 3f;
@@ -134,7 +134,7 @@ namespace AblatorDecals
                     Vector3 nb = side == 0 ? tri.NB : (side == 1 ? tri.NC : tri.NA);
                     // The wall normal is perpendicular to both the edge and the facet normal, and
                     // is flipped to point away from the facet centre.
-                    Vector3 f = Vector3.Cross(b - a, fileN);
+                    Vector3 f = Vector3.Cross(b - a, facetN);
                     if (Vector3.Dot(f, a - cen) < 0f) f = -f;
                     f.Normalize();
                     // Four vertices, lifted a, lifted b, base a and base b, make a wall quad from

@@ -183,8 +183,8 @@ namespace AblatorDecals
                 // best starts at EmptyGrow * s and only shrinks, so across all sources the closest
                 // source-to-anchor pair wins.
                 float best = EmptyGrow * s;
-                Vector3 ns = default, gc = default; Tile anchor = null;
-                int nb = -1;
+                Vector3 seedN = default, seed = default; Tile anchor = null;
+                int body = -1;
                 // Walking backward lets RemoveAt drop sources without skipping any.
                 for (int k = sources.Count - 1; k >= 0; k--)
                 {
@@ -203,14 +203,14 @@ namespace AblatorDecals
                     }
                     if (aligned) sources.RemoveAt(k); // a tile's own ring already covers it
                     else if (nn != null && InFoot(pat.Position(nn.A, nn.B) + To2(nn, q), q, 0f))
-                    { best = gap; gc = q; ns = n; anchor = nn; nb = owner; }
+                    { best = gap; seed = q; seedN = n; anchor = nn; body = owner; }
                 }
                 if (anchor == null) break;
                 // regionBody must be set before Flood, which applies the Enclosed test only while
                 // regionBody is 0 or more.
-                region++; regionBodies.Add(nb); regionBody = nb;
+                region++; regionBodies.Add(body); regionBody = body;
                 // start ON the anchor's own lattice: the flood then joins its sheet exactly
-                Vector2 dv = To2(anchor, gc);
+                Vector2 dv = To2(anchor, seed);
                 // Cramer's rule solves dv = ua*E1 + ub*E2. For example, E1=(1,0), E2=(0.5,0.866)
                 // and dv=(1.5,0.866) give ua=1 and ub=1.
                 float den = pat.E1.x * pat.E2.y - pat.E1.y * pat.E2.x;
@@ -227,8 +227,8 @@ namespace AblatorDecals
                     Vector3 place = anchor.C + anchor.U * lv.x + anchor.V * lv.y;
                     // sample the body's own surface under the site and start from that normal
                     if (surface.Raycast(place + anchor.N * (0.5f * s), -anchor.N, EmptyGrow * s, 0.17f, out SurfaceHit h, true)
-                        && h.Owner == nb
-                        && Vector3.Dot(h.FaceN, ns) >= 0.9f && !Taken(h.P, h.N) && !Enclosed(h.P, h.FaceN))
+                        && h.Owner == body
+                        && Vector3.Dot(h.FaceN, seedN) >= 0.9f && !Taken(h.P, h.N) && !Enclosed(h.P, h.FaceN))
                     {
                         Vector3 to = Carry(anchor.U, anchor.N, h.N);
                         if (to == Vector3.zero) to = Tangent(decalU, h.N);
@@ -239,17 +239,17 @@ namespace AblatorDecals
                 }
                 // The fallback floods from the anchor's own lattice indices, at the closest
                 // surface point.
-                if (!got && surface.Closest(gc, 0.05f, ns, 0.3f, out SurfaceHit hit) && hit.Owner == nb && !Taken(hit.P, hit.N))
+                if (!got && surface.Closest(seed, 0.05f, seedN, 0.3f, out SurfaceHit hit) && hit.Owner == body && !Taken(hit.P, hit.N))
                 {
                     Vector3 up = Tangent(anchor.U, hit.N); if (up == Vector3.zero) up = Tangent(decalU, hit.N);
                     if (up != Vector3.zero) Flood(new Walker { P = hit.P, N = hit.N, U = up, F = hit.FaceN }, anchor.A, anchor.B);
                 }
                 // A space that laid no tiles leaves its point in pool, so later sources near it
                 // are discarded.
-                if (!tiles.Exists(t => t.Region == region)) pool.Add(gc);
+                if (!tiles.Exists(t => t.Region == region)) pool.Add(seed);
                 // a body first reached here is adopted whole: its ship-skin tiles go
-                else if (ownBodies.Add(nb) && !walked.Contains(nb))
-                    foreach (Tile o in tiles) if (o.Region == 0 && o.Body == nb && !o.Dead) Remove(o);
+                else if (ownBodies.Add(body) && !walked.Contains(body))
+                    foreach (Tile o in tiles) if (o.Region == 0 && o.Body == body && !o.Dead) Remove(o);
             }
             tiles.RemoveAll(x => x.Dead);
             // Resetting regionBody turns off the Enclosed test for later floods.

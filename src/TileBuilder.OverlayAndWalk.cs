@@ -156,7 +156,7 @@ namespace AblatorDecals
             var compArea = new Dictionary<int, float>();
             var compSum = new Dictionary<int, Vector3>();
             var compBody = new Dictionary<int, int>();
-            var budget = new Dictionary<int, List<(Vector3 q, Vector3 n)>>();
+            var compCandidates = new Dictionary<int, List<(Vector3 q, Vector3 n)>>();
             var lo = Vector3.one * float.MaxValue;
             var hi = Vector3.one * float.MinValue;
             for (int i = 0; i < surface.TriangleSlots; i++)
@@ -184,11 +184,11 @@ namespace AblatorDecals
                 // Components smaller than half a cell get no candidates, so they are never
                 // started.
                 if (compArea[c] < 0.5f * pat.CellArea) continue; // too little surface for a cell
-                if (!budget.TryGetValue(c, out var list)) budget[c] = list = new List<(Vector3, Vector3)>();
+                if (!compCandidates.TryGetValue(c, out var list)) compCandidates[c] = list = new List<(Vector3, Vector3)>();
                 foreach (var p in new[] { A, B, C, (A + B) / 2f, (B + C) / 2f, (C + A) / 2f, (A + B + C) / 3f })
                     if (!InKeepOut(p) && InClip(p, 0f) && !Enclosed(p, N)) list.Add((p, N));
             }
-            var keys = new List<int>(budget.Keys);
+            var keys = new List<int>(compCandidates.Keys);
             // By body ascending, then larger area first, then key, for a fixed order.
             keys.Sort((x, y) =>
             {
@@ -203,7 +203,7 @@ namespace AblatorDecals
                 // Start at the candidate nearest the component's centroid; a failed start drops the
                 // candidates near it.
                 var centroidPt = compSum[key] / compArea[key];
-                var candidates = budget[key];
+                var candidates = compCandidates[key];
                 for (int start = 0; start < 12 && !hitLimit; start++)
                 {
                     // Drops candidates within 0.75 tile of a live tile on the same body facing
@@ -239,11 +239,11 @@ namespace AblatorDecals
             Vector3 u = Mathf.Abs(Vector3.Dot(decalU, n)) < 0.9f ? Tangent(decalU, n) : Tangent(decalV, n);
             Vector3 w = Vector3.Cross(u, n) * vSign;
             var aim = new Vector2(Vector3.Dot(near - origin, u), Vector3.Dot(near - origin, w));
-            // Solves aim = a*E1 + b*E2 by Cramer's rule; s0 is the determinant, so E1 and E2 must
+            // Solves aim = a*E1 + b*E2 by Cramer's rule; det is the determinant, so E1 and E2 must
             // not be parallel. With E1 = (1, 0) and E2 = (0, 1), a0 and b0 are aim rounded.
-            float s0 = pat.E1.x * pat.E2.y - pat.E1.y * pat.E2.x;
-            int a0 = Mathf.RoundToInt((aim.x * pat.E2.y - aim.y * pat.E2.x) / s0);
-            int b0 = Mathf.RoundToInt((pat.E1.x * aim.y - pat.E1.y * aim.x) / s0);
+            float det = pat.E1.x * pat.E2.y - pat.E1.y * pat.E2.x;
+            int a0 = Mathf.RoundToInt((aim.x * pat.E2.y - aim.y * pat.E2.x) / det);
+            int b0 = Mathf.RoundToInt((pat.E1.x * aim.y - pat.E1.y * aim.x) / det);
             // The nine grid points around the start's cell in order of distance to the start;
             // ties go to the smaller (A, B).
             var cand = new List<(int a, int b, float d)>();

@@ -289,7 +289,7 @@ namespace AblatorDecals
                 if (!wrapIn[t] || !surface.Triangle(t, out a, out b, out c, out fn, out owner) || Vector3.Dot(fn, decalN) < cosWrap)
                     continue;
                 float d;
-                Vector3 closest = SurfaceIndex.ClosestPointOnTriangle(origin, a, b, c, out var _u, out var _v, out var _w);
+                Vector3 closest = SurfaceIndex.ClosestPointOnTriangle(origin, a, b, c, out _, out _, out _);
                 // If the closest point lies in the keep-out or outside the clip, the face centre
                 // is tried. If that fails too, or it is off the decal, the face is skipped.
                 if (InKeepOut(closest) || !InClip(closest, 0f))
