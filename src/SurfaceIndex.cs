@@ -158,8 +158,8 @@ namespace AblatorDecals
             // The bucket is at least the larger radius, so the 3x3x3 neighbourhood reaches every
             // vertex within either radius. The 1e-3 floor keeps the division finite when both are
             // zero.
-            float swirlCap = Mathf.Max(Mathf.Max(radius, turnRadius), 1e-3f);
-            var cell = new Dictionary<long, List<int>>(first.Count);
+            float bucket = Mathf.Max(Mathf.Max(radius, turnRadius), 1e-3f);
+            var buckets = new Dictionary<long, List<int>>(first.Count);
             for (int i = 0; i < first.Count; i++)
             {
                 // Open-boundary vertices (small angle sum, coherent normals) carry no deficit.
@@ -170,22 +170,22 @@ namespace AblatorDecals
                 // example, a flat half-disc rim vertex has sum π and |nSum| π.
                 defs[i] = boundary ? 0 : 2 * Mathf.PI - deficit[i];
                 nrm[i] = nSum[i].normalized;
-                long c = Key(Mathf.FloorToInt(first[i].x / swirlCap), Mathf.FloorToInt(first[i].y / swirlCap), Mathf.FloorToInt(first[i].z / swirlCap));
-                if (!cell.TryGetValue(c, out List<int> l)) cell[c] = l = new List<int>(4);
+                long c = Key(Mathf.FloorToInt(first[i].x / bucket), Mathf.FloorToInt(first[i].y / bucket), Mathf.FloorToInt(first[i].z / bucket));
+                if (!buckets.TryGetValue(c, out List<int> l)) buckets[c] = l = new List<int>(4);
                 l.Add(i);
             }
-            var shell = new bool[first.Count]; var pure = new bool[first.Count]; var core = new List<Vector3>(); // shell vertex positions
-            float radius2 = radius * radius, swirl2 = turnRadius * turnRadius;
+            var shell = new bool[first.Count]; var turning = new bool[first.Count]; var core = new List<Vector3>(); // shell vertex positions
+            float radius2 = radius * radius, turnRadius2 = turnRadius * turnRadius;
             for (int i = 0; i < first.Count; i++)
             {
                 float sum = 0; Vector3 p = first[i], n = nrm[i];
-                int cx = Mathf.FloorToInt(p.x / swirlCap), cy = Mathf.FloorToInt(p.y / swirlCap), cz = Mathf.FloorToInt(p.z / swirlCap);
+                int cx = Mathf.FloorToInt(p.x / bucket), cy = Mathf.FloorToInt(p.y / bucket), cz = Mathf.FloorToInt(p.z / bucket);
                 for (int dx = -1; dx <= 1; dx++) for (int dy = -1; dy <= 1; dy++) for (int dz = -1; dz <= 1; dz++)
-                    if (cell.TryGetValue(Key(cx + dx, cy + dy, cz + dz), out List<int> l)) foreach (int j in l)
+                    if (buckets.TryGetValue(Key(cx + dx, cy + dy, cz + dz), out List<int> l)) foreach (int j in l)
                         {
                             float d2 = (first[j] - p).sqrMagnitude;
                             if (d2 <= radius2) sum += defs[j];
-                            if (d2 <= swirl2 && Vector3.Dot(n, nrm[j]) < maxTurnCos) pure[i] = true;
+                            if (d2 <= turnRadius2 && Vector3.Dot(n, nrm[j]) < maxTurnCos) turning[i] = true;
                         }
                 if (sum >= minDeficit) { shell[i] = true; core.Add(p); }
             }
@@ -196,7 +196,7 @@ namespace AblatorDecals
                 float h2 = 4 * radius2;
                 for (int i = 0; i < first.Count; i++)
                 {
-                    if (shell[i] || !pure[i]) continue; // only turning the deficit pass already rejected
+                    if (shell[i] || !turning[i]) continue; // only turning the deficit pass already rejected
                     Vector3 p = first[i];
                     for (int j = 0; j < core.Count; j++) if ((core[j] - p).sqrMagnitude <= h2) { shell[i] = true; break; }
                 }
@@ -347,10 +347,10 @@ namespace AblatorDecals
             Vector3 e2 = Vector3.Cross(axis, e1);
             // Triangles past the end of owner count as owner 0.
             int Own(int tr) { return owner != null && tr < owner.Length ? owner[tr] : 0; }
-            float Y(Vector3 ts) { return Vector3.Dot(ts - center, axis); }
-            float R(Vector3 tv) { Vector3 ty = tv - center; float tw = Vector3.Dot(ty, e1), tx = Vector3.Dot(ty, e2); return Mathf.Sqrt(tw * tw + tx * tx); }
+            float Y(Vector3 p) { return Vector3.Dot(p - center, axis); }
+            float R(Vector3 p) { Vector3 rel = p - center; float x = Vector3.Dot(rel, e1), y = Vector3.Dot(rel, e2); return Mathf.Sqrt(x * x + y * y); }
 
-            // 1. Owner's slice table from its side triangles (faces nearly perpendicular to the axis are skipped).
+            // Owner's slice table from its side triangles (faces nearly perpendicular to the axis are skipped).
             int triCount = tri.Length / 3;
             var slice = new List<int>();
             float yMin = float.MaxValue, yMax = float.MinValue;
@@ -378,8 +378,8 @@ namespace AblatorDecals
             // 10 degree sectors; each ring keeps the outermost radius sampled per sector.
             const int sectors = 36;
             var secMax = new float[ny, sectors];
-            var segOut = new Vector3[3];
-            var segY = new float[3];
+            var corner = new Vector3[3];
+            var cornerY = new float[3];
             void Sample(int k, Vector3 s)
             {
                 Vector3 rel = s - center;
@@ -392,8 +392,8 @@ namespace AblatorDecals
             }
             foreach (int gt in slice)
             {
-                for (int k = 0; k < 3; k++) { segOut[k] = pos[tri[3 * gt + k]]; segY[k] = Y(segOut[k]); }
-                float yLo = Math.Min(segY[0], Math.Min(segY[1], segY[2])), yHi = Math.Max(segY[0], Math.Max(segY[1], segY[2]));
+                for (int k = 0; k < 3; k++) { corner[k] = pos[tri[3 * gt + k]]; cornerY[k] = Y(corner[k]); }
+                float yLo = Math.Min(cornerY[0], Math.Min(cornerY[1], cornerY[2])), yHi = Math.Max(cornerY[0], Math.Max(cornerY[1], cornerY[2]));
                 int k0 = Math.Max(0, Mathf.CeilToInt((yLo - ring0) / dy));
                 int k1 = Math.Min(ny - 1, Mathf.FloorToInt((yHi - ring0) / dy));
                 for (int k = k0; k <= k1; k++)
@@ -404,12 +404,12 @@ namespace AblatorDecals
                     for (int e = 0; e < 3 && found < 2; e++)
                     {
                         int f = (e + 1) % 3;
-                        float ya = segY[e], yb = segY[f];
+                        float ya = cornerY[e], yb = cornerY[f];
                         // Skips edges wholly on one side of the ring and edges at constant height.
                         // When the ring passes through a vertex only one crossing may be found,
                         // and that point is sampled three times.
                         if ((ya - yk) * (yb - yk) > 0 || ya == yb) continue;
-                        Vector3 hit = Vector3.Lerp(segOut[e], segOut[f], (yk - ya) / (yb - ya));
+                        Vector3 hit = Vector3.Lerp(corner[e], corner[f], (yk - ya) / (yb - ya));
                         if (found == 0) pA = hit; else pB = hit;
                         found++;
                     }
@@ -419,9 +419,9 @@ namespace AblatorDecals
                 }
             }
 
-            // 2. Base profile = per-ring median over populated sectors. Rings with fewer than 24 populated
+            // Base profile = per-ring median over populated sectors. Rings with fewer than 24 populated
             // sectors are hollow: they are excluded from the roundness vote and interpolated afterwards.
-            var mraw = new bool[ny];
+            var measured = new bool[ny];
             var rawR = new float[ny];
             var vals = new List<float>(sectors);
             float Q(float frac) { return vals[Mathf.Clamp(Mathf.RoundToInt(frac * (vals.Count - 1)), 0, vals.Count - 1)]; }
@@ -432,7 +432,7 @@ namespace AblatorDecals
                 for (int sec = 0; sec < sectors; sec++) if (secMax[k, sec] > 0) vals.Add(secMax[k, sec]);
                 // 36 * 2 / 3 = 24 populated sectors; secMax stays 0 where no sample fell.
                 if (vals.Count < sectors * 2 / 3) continue;
-                mraw[k] = true; regular++;
+                measured[k] = true; regular++;
                 vals.Sort();
                 float p5 = Q(0.05f), p10 = Q(0.1f);
                 float p20 = Q(0.2f);
@@ -443,10 +443,10 @@ namespace AblatorDecals
                 rawR[k] = p50;
                 // Collared rings also need the 5th and 10th percentiles close to the median; both
                 // kinds need a median of at least EndCollar.
-                bool satur = p50 >= EndCollar && p5 >= p50 * 0.955f && p10 >= p50 * 0.965f
+                bool collarRing = p50 >= EndCollar && p5 >= p50 * 0.955f && p10 >= p50 * 0.965f
                     && (p75 - p25) / p50 <= 0.045f && (p80 - p20) / p50 <= 0.065f;
                 bool round = p50 >= EndCollar && p25 >= p50 * 0.955f && (p75 - p25) / p50 <= 0.045f;
-                if (satur) { collared++; shaped++; }
+                if (collarRing) { collared++; shaped++; }
                 else if (round) shaped++;
             }
             if (regular < 0.7f * ny) return null;
@@ -455,10 +455,10 @@ namespace AblatorDecals
             if (!force && (shaped < 0.7f * regular || collared < Math.Max(1f, EndCollar * regular))) return null;
             for (int k = 0; k < ny; k++)
             {
-                if (mraw[k]) continue;
+                if (measured[k]) continue;
                 int prev = k - 1, next = k + 1;
-                while (prev >= 0 && !mraw[prev]) prev--;
-                while (next < ny && !mraw[next]) next++;
+                while (prev >= 0 && !measured[prev]) prev--;
+                while (next < ny && !measured[next]) next++;
                 // At least 70% of rings are measured here, so a measured ring exists on at least
                 // one side; the ends copy the nearest one.
                 rawR[k] = prev < 0 ? rawR[next] : next >= ny ? rawR[prev]
@@ -471,7 +471,7 @@ namespace AblatorDecals
             // Applies even with force.
             if (maxR < EndCollar) return null;
 
-            // 3. Envelope: closing (running max, then running min) of the profile over +-0.08 m; isolated
+            // Envelope: closing (running max, then running min) of the profile over +-0.08 m; isolated
             // bulges are spread down both sides at a slope of 0.35.
             float ringStep = (yMax - yMin) / (ny - 1);
             // Window in rings for about 0.08. The closing raises dips narrower than the window;
@@ -490,14 +490,14 @@ namespace AblatorDecals
                 for (int o = Math.Max(0, k - yWin); o <= Math.Min(ny - 1, k + yWin); o++) rMin = Math.Min(rMin, runMax[o]);
                 runMin[k] = rMin;
             }
-            int ywin = Math.Max(2, Mathf.RoundToInt(0.2f / ringStep));
+            int bulgeWin = Math.Max(2, Mathf.RoundToInt(0.2f / ringStep));
             var envR = (float[])runMin.Clone();
             for (int k = 0; k < ny; k++)
             {
                 // A ring is a bulge only when it exceeds the rings about 0.2 away (at least 2
                 // rings) on both sides by more than 3 mm. It then lifts every ring to a cone
                 // falling 0.035 per 0.1 along the axis.
-                if (runMin[k] <= runMin[Math.Max(0, k - ywin)] + 0.003f || runMin[k] <= runMin[Math.Min(ny - 1, k + ywin)] + 0.003f) continue;
+                if (runMin[k] <= runMin[Math.Max(0, k - bulgeWin)] + 0.003f || runMin[k] <= runMin[Math.Min(ny - 1, k + bulgeWin)] + 0.003f) continue;
                 for (int m = 0; m < ny; m++) envR[m] = Math.Max(envR[m], runMin[k] - Math.Abs(sliceY[m] - sliceY[k]) * 0.35f);
             }
             // The envelope never falls inside the measured profile.
@@ -539,7 +539,7 @@ namespace AblatorDecals
                 }
             }
 
-            // 4. Pass-through mesh for other owners and positive protrusions of the target owner.
+            // Pass-through mesh for other owners and positive protrusions of the target owner.
             int meshStart = hv.Count;
             hv.AddRange(pos);
             var pv = new List<Vector3>();
@@ -571,8 +571,8 @@ namespace AblatorDecals
                 // A face protrudes only when some vertex stands more than 15 mm outside the
                 // envelope and its centroid more than 8 mm; faces in a clamped collar are never
                 // returned.
-                float mm = Math.Max(R(s0) - Env(Y(s0)), Math.Max(R(s1) - Env(Y(s1)), R(s2) - Env(Y(s2))));
-                if (mm <= 0.015f || rad - Env(yy) <= 0.008f) continue;
+                float excess = Math.Max(R(s0) - Env(Y(s0)), Math.Max(R(s1) - Env(Y(s1)), R(s2) - Env(Y(s2))));
+                if (excess <= 0.015f || rad - Env(yy) <= 0.008f) continue;
                 int b = pv.Count;
                 // Each protrusion triangle gets its own three vertices; none are shared.
                 pv.Add(s0); pv.Add(s1); pv.Add(s2);
@@ -617,12 +617,12 @@ namespace AblatorDecals
             bool any = false;
             for (int k = 0; k < ny; k++)
             {
-                float ciy = yAt(k);
-                if (ciy >= EndCollar) continue;
-                float cad = rMin + g * (m0 - ciy);
+                float dist = yAt(k);
+                if (dist >= EndCollar) continue;
+                float lineR = rMin + g * (m0 - dist);
                 // Clamps only rings more than 15 mm above the line, and then sets them exactly
                 // onto it.
-                if (rawR[k] > cad + 0.015f) { rawR[k] = cad; any = true; }
+                if (rawR[k] > lineR + 0.015f) { rawR[k] = lineR; any = true; }
             }
             return any;
         }
