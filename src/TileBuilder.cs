@@ -42,13 +42,13 @@ namespace AblatorDecals
         int startBody = -1;                      // the body the decal started on, unreachable bodies are left out
         readonly Dictionary<CoverRegion, RegionGrid> regionGrids = new Dictionary<CoverRegion, RegionGrid>();
         float enclosedReach = 0.5f;
-        readonly List<UnityEngine.Vector2> cellPoly = new List<UnityEngine.Vector2>();
-        readonly List<UnityEngine.Vector2> cellNext = new List<UnityEngine.Vector2>();
+        readonly List<Vector2> cellPoly = new List<Vector2>();
+        readonly List<Vector2> cellNext = new List<Vector2>();
         int region;
         bool hitLimit;
         int live;
         bool[] wrapIn;
-        UnityEngine.Vector4[] cuts;
+        Vector4[] cuts;
         bool axisLock;
         float axisAngle;
         readonly float footW, footH;  // a cylinder unrolls, its panel is flat on the table, narrow ways around it
@@ -142,7 +142,7 @@ namespace AblatorDecals
                         continue;
                     Vector3 centre = (a + b + c) / 3f;
                     bool close = false, facing = false;
-                    foreach (UnityEngine.Vector4 pl in S.CutPlanes)
+                    foreach (Vector4 pl in S.CutPlanes)
                     {
                         float dist = pl.x * centre.x + pl.y * centre.y + pl.z * centre.z + pl.w;
                         float align = pl.x * fn.x + pl.y * fn.y + pl.z * fn.z;
@@ -219,9 +219,9 @@ namespace AblatorDecals
                 // The planes are cloned so that flipping them leaves the settings untouched. A
                 // plane whose value is positive at the hit is negated, so the hit always scores
                 // zero or less. ClipDist then treats a positive value as lying past a cut.
-                cuts = (UnityEngine.Vector4[])S.CutPlanes.Clone();
+                cuts = (Vector4[])S.CutPlanes.Clone();
                 for (int k = 0; k < cuts.Length; k++)
-                    if (Vector3.Dot(new UnityEngine.Vector3(cuts[k].x, cuts[k].y, cuts[k].z), hit.P) + cuts[k].w > 0f)
+                    if (Vector3.Dot(new Vector3(cuts[k].x, cuts[k].y, cuts[k].z), hit.P) + cuts[k].w > 0f)
                         cuts[k] = -cuts[k];
             }
 
@@ -318,7 +318,7 @@ namespace AblatorDecals
                 edges.Add(new Half { N = e.Normal, HTile = e.H, Tag = TagBorder });
 
             int[] plane;
-            UnityEngine.Vector2[] dom = ClipCell(edges, 0, out plane, null);
+            Vector2[] dom = ClipCell(edges, 0, out plane, null);
             // Every tile is prefitted before any is celled, against the pattern cell clipped by
             // its own edges only.
             foreach (Tile t in tiles)
@@ -371,7 +371,7 @@ namespace AblatorDecals
         }
 
         // An unrolled footprint is measured on the lattice, against footW and footH, not in space.
-        private bool InFoot(UnityEngine.Vector2 lattice, Vector3 c, float margin)
+        private bool InFoot(Vector2 lattice, Vector3 c, float margin)
         {
             if (!S.Unrolled)
                 return Inside(c, margin);
@@ -401,8 +401,8 @@ namespace AblatorDecals
                 return g;
             float cellSize = Math.Max(2.5f * s, 0.05f);
             float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
-            foreach (UnityEngine.Vector2[] loop in r.Loops)
-                foreach (UnityEngine.Vector2 q in loop)
+            foreach (Vector2[] loop in r.Loops)
+                foreach (Vector2 q in loop)
                 {
                     minX = Math.Min(minX, q.x); minY = Math.Min(minY, q.y);
                     maxX = Math.Max(maxX, q.x); maxY = Math.Max(maxY, q.y);
@@ -415,18 +415,18 @@ namespace AblatorDecals
                 X0 = minX, Y0 = minY, Cell = cellSize,
                 W = (int)((maxX - minX) / cellSize) + 3, H = (int)((maxY - minY) / cellSize) + 3
             };
-            g.Edges = new List<(UnityEngine.Vector2, UnityEngine.Vector2)>[g.W * g.H];
+            g.Edges = new List<(Vector2, Vector2)>[g.W * g.H];
             g.Inside = new bool[g.W * g.H];
             for (int k = 0; k < g.Edges.Length; k++)
-                g.Edges[k] = new List<(UnityEngine.Vector2, UnityEngine.Vector2)>();
+                g.Edges[k] = new List<(Vector2, Vector2)>();
             // Each edge is listed in every cell of its bounding box plus one ring around it, so a
             // lookup from any nearby point sees it.
-            foreach (UnityEngine.Vector2[] loop in r.Loops)
+            foreach (Vector2[] loop in r.Loops)
             {
                 int m = 0, j = loop.Length - 1;
                 while (m < loop.Length)
                 {
-                    UnityEngine.Vector2 q = loop[j], p = loop[m];
+                    Vector2 q = loop[j], p = loop[m];
                     int cx0 = Math.Max(0, (int)((Math.Min(q.x, p.x) - minX) / cellSize) - 1);
                     int cx1 = Math.Min(g.W - 1, (int)((Math.Max(q.x, p.x) - minX) / cellSize) + 1);
                     int cy0 = Math.Max(0, (int)((Math.Min(q.y, p.y) - minY) / cellSize) - 1);
@@ -442,14 +442,14 @@ namespace AblatorDecals
             for (int cx = 0; cx < g.W; cx++)
                 for (int cy = 0; cy < g.H; cy++)
                 {
-                    UnityEngine.Vector2 c = new UnityEngine.Vector2(minX + (cx + 0.5f) * cellSize, minY + (cy + 0.5f) * cellSize);
+                    Vector2 c = new Vector2(minX + (cx + 0.5f) * cellSize, minY + (cy + 0.5f) * cellSize);
                     bool inside = false;
-                    foreach (UnityEngine.Vector2[] loop in r.Loops)
+                    foreach (Vector2[] loop in r.Loops)
                     {
                         int m = 0, j = loop.Length - 1;
                         while (m < loop.Length)
                         {
-                            UnityEngine.Vector2 q = loop[j], p = loop[m];
+                            Vector2 q = loop[j], p = loop[m];
                             if ((p.y > c.y) != (q.y > c.y) && c.x < p.x + (c.y - p.y) * (q.x - p.x) / (q.y - p.y))
                                 inside = !inside;
                             j = m;
@@ -464,12 +464,12 @@ namespace AblatorDecals
 
         // distance to the outline measured against the edges listed in the point's cell, capped at one cell, and one
         // cell off the grid. negative means the point is inside
-        private float RegionDistFast(CoverRegion r, Vector3 p, out UnityEngine.Vector4 plane)
+        private float RegionDistFast(CoverRegion r, Vector3 p, out Vector4 plane)
         {
-            plane = default(UnityEngine.Vector4);
+            plane = default(Vector4);
             float best = float.MinValue;
             if (r.Domain != null)
-                foreach (UnityEngine.Vector4 dp in r.Domain)
+                foreach (Vector4 dp in r.Domain)
                 {
                     float m = dp.x * p.x + dp.y * p.y + dp.z * p.z + dp.w;
                     if (m > best)
@@ -480,27 +480,27 @@ namespace AblatorDecals
                 }
             RegionGrid g = GridOf(r);
             Vector3 d = p - r.O;
-            UnityEngine.Vector2 q = new UnityEngine.Vector2(Vector3.Dot(d, r.A), Vector3.Dot(d, r.B));
+            Vector2 q = new Vector2(Vector3.Dot(d, r.A), Vector3.Dot(d, r.B));
             int cx = (int)Math.Floor((q.x - g.X0) / g.Cell), cy = (int)Math.Floor((q.y - g.Y0) / g.Cell);
             // A point off the grid is outside by at least one cell, or by the domain value if that
             // is larger.
             if (cx < 0 || cy < 0 || cx >= g.W || cy >= g.H)
                 return Math.Max(best, g.Cell);
-            UnityEngine.Vector2 c = new UnityEngine.Vector2(g.X0 + (cx + 0.5f) * g.Cell, g.Y0 + (cy + 0.5f) * g.Cell);
+            Vector2 c = new Vector2(g.X0 + (cx + 0.5f) * g.Cell, g.Y0 + (cy + 0.5f) * g.Cell);
             bool inside = g.Inside[cy * g.W + cx];
             // The distance is capped at one cell. A point with no listed edge nearer than that
             // gets ±Cell and a default plane.
             float bestSq = g.Cell * g.Cell;
-            UnityEngine.Vector2 a = default, b = default;
+            Vector2 a = default, b = default;
             bool found = false;
             // Parity starts at the cell centre's known inside flag and toggles for each listed
             // edge crossed on the way from the centre to the point.
-            foreach ((UnityEngine.Vector2 pe, UnityEngine.Vector2 pf) in g.Edges[cy * g.W + cx])
+            foreach ((Vector2 pe, Vector2 pf) in g.Edges[cy * g.W + cx])
             {
                 if (SegmentsCross(c, q, pe, pf))
                     inside = !inside;
-                UnityEngine.Vector2 e = pf - pe;
-                float par = e.sqrMagnitude > 1e-12f ? Mathf.Clamp01(UnityEngine.Vector2.Dot(q - pe, e) / e.sqrMagnitude) : 0f;
+                Vector2 e = pf - pe;
+                float par = e.sqrMagnitude > 1e-12f ? Mathf.Clamp01(Vector2.Dot(q - pe, e) / e.sqrMagnitude) : 0f;
                 float dd = (pe + e * par - q).sqrMagnitude;
                 if (dd < bestSq)
                 {
@@ -529,14 +529,14 @@ namespace AblatorDecals
             // The edge normal is flipped so the returned plane reads positive outside the outline.
             if (inside == Vector3.Dot(edge, p - bp) > 0f)
                 edge = -edge;
-            plane = new UnityEngine.Vector4(edge.x, edge.y, edge.z, -Vector3.Dot(edge, bp));
+            plane = new Vector4(edge.x, edge.y, edge.z, -Vector3.Dot(edge, bp));
             return near;
         }
 
         // proper crossing, endpoints count once and collinear overlaps never toggle
-        private static bool SegmentsCross(UnityEngine.Vector2 p, UnityEngine.Vector2 q, UnityEngine.Vector2 a, UnityEngine.Vector2 b)
+        private static bool SegmentsCross(Vector2 p, Vector2 q, Vector2 a, Vector2 b)
         {
-            float Cross(UnityEngine.Vector2 o, UnityEngine.Vector2 u, UnityEngine.Vector2 v) { return (u.x - o.x) * (v.y - o.y) - (u.y - o.y) * (v.x - o.x); }
+            float Cross(Vector2 o, Vector2 u, Vector2 v) { return (u.x - o.x) * (v.y - o.y) - (u.y - o.y) * (v.x - o.x); }
             float d1 = Cross(a, b, p), d2 = Cross(a, b, q);
             float d3 = Cross(p, q, a), d4 = Cross(p, q, b);
             // The strict > 0 tests put a point lying exactly on a line on one side only. A shared
@@ -556,18 +556,18 @@ namespace AblatorDecals
                 // afterwards.
                 best = float.MaxValue;
                 if (S.ClipPlanes != null)
-                    foreach (UnityEngine.Vector4 pl in S.ClipPlanes)
+                    foreach (Vector4 pl in S.ClipPlanes)
                         best = Math.Min(best, pl.x * p.x + pl.y * p.y + pl.z * p.z + pl.w);
                 if (S.Regions != null)
                     foreach (CoverRegion r in S.Regions)
                     {
-                        UnityEngine.Vector4 unused;
+                        Vector4 unused;
                         best = Math.Min(best, RegionDistFast(r, p, out unused));
                     }
             }
             // the cut planes can only push it further out
             if (cuts != null)
-                foreach (UnityEngine.Vector4 pl in cuts)
+                foreach (Vector4 pl in cuts)
                     best = Math.Max(best, pl.x * p.x + pl.y * p.y + pl.z * p.z + pl.w);
             return best;
         }
@@ -579,12 +579,12 @@ namespace AblatorDecals
 
         // along the face plane, signed distance to the outline in metres, negative inside. The plane of the
         // nearest edge, facing out of the outline, goes back too
-        public static float RegionDist(CoverRegion r, Vector3 p, out UnityEngine.Vector4 plane)
+        public static float RegionDist(CoverRegion r, Vector3 p, out Vector4 plane)
         {
-            plane = default(UnityEngine.Vector4);
+            plane = default(Vector4);
             float best = float.MinValue;
             if (r.Domain != null)
-                foreach (UnityEngine.Vector4 dp in r.Domain)
+                foreach (Vector4 dp in r.Domain)
                 {
                     float m = dp.x * p.x + dp.y * p.y + dp.z * p.z + dp.w;
                     if (m > best)
@@ -594,20 +594,20 @@ namespace AblatorDecals
                     }
                 }
             Vector3 d = p - r.O;
-            UnityEngine.Vector2 q = new UnityEngine.Vector2(Vector3.Dot(d, r.A), Vector3.Dot(d, r.B));
+            Vector2 q = new Vector2(Vector3.Dot(d, r.A), Vector3.Dot(d, r.B));
             bool inside = false;
             float bestSq = float.MaxValue;
-            UnityEngine.Vector2 ba = default, bb = default;
-            foreach (UnityEngine.Vector2[] loop in r.Loops)
+            Vector2 ba = default, bb = default;
+            foreach (Vector2[] loop in r.Loops)
             {
                 int m = 0, j = loop.Length - 1;
                 while (m < loop.Length)
                 {
-                    UnityEngine.Vector2 a = loop[j], b = loop[m];
+                    Vector2 a = loop[j], b = loop[m];
                     if ((b.y > q.y) != (a.y > q.y) && q.x < a.x + (q.y - a.y) * (b.x - a.x) / (b.y - a.y))
                         inside = !inside;
-                    UnityEngine.Vector2 e = b - a;
-                    float par = e.sqrMagnitude > 1e-12f ? Mathf.Clamp01(UnityEngine.Vector2.Dot(q - a, e) / e.sqrMagnitude) : 0f;
+                    Vector2 e = b - a;
+                    float par = e.sqrMagnitude > 1e-12f ? Mathf.Clamp01(Vector2.Dot(q - a, e) / e.sqrMagnitude) : 0f;
                     float dd = (a + e * par - q).sqrMagnitude;
                     if (dd < bestSq)
                     {
@@ -631,7 +631,7 @@ namespace AblatorDecals
             float toP = Vector3.Dot(edge, p - bp);
             if (inside == toP > 0f)
                 edge = -edge;
-            plane = new UnityEngine.Vector4(edge.x, edge.y, edge.z, -Vector3.Dot(edge, bp));
+            plane = new Vector4(edge.x, edge.y, edge.z, -Vector3.Dot(edge, bp));
             return near;
         }
 
