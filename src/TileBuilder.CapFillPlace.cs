@@ -440,7 +440,7 @@ namespace AblatorDecals
         {
             if (S.Obstacle == null || S.Overlay) return false;
             var org = p + n * 0.002f;
-            if (!surface.Raycast(org, n, EmptyGrow, -1.01f, out var hit, false)
+            if (!surface.Raycast(org, n, 1.5f, -1.01f, out var hit, false)
                 || !Obstacle(hit.Owner) || (S.PassUnder != null && hit.Owner < S.PassUnder.Length && S.PassUnder[hit.Owner]))
                 return false;
             var perp = Tangent(decalU, n); if (perp == Vector3.zero) perp = Tangent(decalV, n);
@@ -448,7 +448,7 @@ namespace AblatorDecals
             // All four rays, tilted 60 degrees from the normal, must also hit obstacles for the
             // point to count as under one.
             foreach (var d in new[] { n * 0.5f + perp * 0.866f, n * 0.5f - perp * 0.866f, n * 0.5f + perp2 * 0.866f, n * 0.5f - perp2 * 0.866f })
-                if (!surface.Raycast(org, d, EmptyGrow, -1.01f, out var h, false) || !Obstacle(h.Owner)) return false;
+                if (!surface.Raycast(org, d, 1.5f, -1.01f, out var h, false) || !Obstacle(h.Owner)) return false;
             return true;
         }
 

@@ -174,9 +174,9 @@ namespace AblatorDecals
                 // of 2 and 3 give 3.
                 bare[owner] = (bare.TryGetValue(owner, out float a) ? a : 0f) + 0.5f * Vector3.Cross(tb - ta, tc - ta).magnitude;
             }
-            // Sources on walked bodies survive only with bare area of at least CreaseDeg *
+            // Sources on walked bodies survive only with bare area of at least 20 *
             // CellArea and no main tile nearby.
-            sources.RemoveAll(sp => walked.Contains(sp.owner) && (!bare.TryGetValue(sp.owner, out float b) || b < CreaseDeg * pat.CellArea || nearMain(sp.q, sp.n)));
+            sources.RemoveAll(sp => walked.Contains(sp.owner) && (!bare.TryGetValue(sp.owner, out float b) || b < 20f * pat.CellArea || nearMain(sp.q, sp.n)));
             // in order, and the closest anchor wins
             for (int g = 0; g < 48 && !hitLimit && sources.Count > 0; g++)
             {

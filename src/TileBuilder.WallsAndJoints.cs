@@ -240,8 +240,8 @@ namespace AblatorDecals
                         var sa = Mathf.Sin(a);
                         q = new Vector2(q.x * ca - q.y * sa, q.x * sa + q.y * ca);
                     }
-                    var x = Mathf.Clamp(q.x / pat.AtlasEdge + 0.5f, MinPiece, 0.996f);
-                    var z = Mathf.Clamp(q.y / pat.AtlasEdge + 0.5f, MinPiece, 0.996f);
+                    var x = Mathf.Clamp(q.x / pat.AtlasEdge + 0.5f, 0.004f, 0.996f);
+                    var z = Mathf.Clamp(q.y / pat.AtlasEdge + 0.5f, 0.004f, 0.996f);
                     return new Vector2((cell % cc + x) / cc, (cell / cc + z) / cr);
                 case UvMode.Across:
                     var global = pat.Position(t.A, t.B) + o;
@@ -361,8 +361,8 @@ namespace AblatorDecals
                     for (var k = 0; k < tri.Count; k++)
                     {
                         var u = tri[k]; var v = tri[(k + 1) % tri.Count];
-                        var du = Vector3.Dot((Vector3)pl, u) + pl.w;
-                        var dv = Vector3.Dot((Vector3)pl, v) + pl.w;
+                        var du = Vector3.Dot(pl, u) + pl.w;
+                        var dv = Vector3.Dot(pl, v) + pl.w;
                         // This is one Sutherland–Hodgman pass per plane: vertices with a
                         // non-positive value are kept and crossings are interpolated. A triangle
                         // clipped away entirely leaves an empty list and adds no faces.
