@@ -12,7 +12,7 @@ namespace AblatorDecals
             var hull = new Vector2[3 * n];
             var hp = new Vector3[3 * n];
             var hf = new Vector3[3 * n];
-            bool[] live = new bool[3 * n];
+            bool[] landed = new bool[3 * n];
 
             // Three samples per outline edge, each dropped onto the surface.
             bool atRest = true;
@@ -21,9 +21,9 @@ namespace AblatorDecals
                 // Sample i lies on edge i / 3 at 0, 1/3 or 2/3 of the way along. With n = 4 there
                 // are 12 samples, and sample 7 sits a third along edge 2.
                 hull[i] = Vector2.Lerp(t.O[i / 3], t.O[((i / 3) + 1) % n], (i % 3) / 3f);
-                live[i] = Drop(t, hull[i], out SurfaceHit h, GapMode(t, t.Tags[i / 3]));
+                landed[i] = Drop(t, hull[i], out SurfaceHit h, GapMode(t, t.Tags[i / 3]));
                 hp[i] = h.P; hf[i] = h.FaceN;
-                atRest &= live[i];
+                atRest &= landed[i];
             }
             // This is the area of the outline before clipping replaces t.O; the clipped area is
             // scaled by it below.
@@ -44,7 +44,7 @@ namespace AblatorDecals
             {
                 // Keep the samples that landed, with the tag of their edge.
                 // Where landing changes along the outline, bisect for the last
-                // point that lands; the cut leaving a landed run is tagged -4.
+                // point that lands; the cut leaving a landed run is tagged TagCut.
                 var pts = new List<Vector2>(24);
                 var outwall = new List<Vector3>(24);
                 var tags = new List<int>(24);
@@ -54,29 +54,29 @@ namespace AblatorDecals
                     for (int i = 0; i < c; i++)
                     {
                         int j = (i + 1) % c, e = t.Tags[i / 3];
-                        if (live[i])
+                        if (landed[i])
                         {
                             pts.Add(hull[i]);
                             outwall.Add(hp[i]);
                             tags.Add(e);
                             fs.Add(hf[i]);
                         }
-                        if (live[i] != live[j])
+                        if (landed[i] != landed[j])
                         {
-                            // a0 is always the sample that landed and live1 the one that did not,
+                            // a0 is always the sample that landed and missed the one that did not,
                             // so lo stays on the landed side. Ten halvings leave the cut within
                             // 1/1024 of the sample spacing.
-                            Vector2 a0 = live[i] ? hull[i] : hull[j], live1 = live[i] ? hull[j] : hull[i];
+                            Vector2 a0 = landed[i] ? hull[i] : hull[j], missed = landed[i] ? hull[j] : hull[i];
                             // These start from the landed sample's hit, so if no midpoint lands,
                             // the cut at lo = 0 still has a surface point and a face.
-                            Vector3 hos = live[i] ? hp[i] : hp[j];
-                            Vector3 hfs = live[i] ? hf[i] : hf[j];
+                            Vector3 hos = landed[i] ? hp[i] : hp[j];
+                            Vector3 hfs = landed[i] ? hf[i] : hf[j];
                             float lo = 0, hi = 1;
                             int mode = GapMode(t, t.Tags[i / 3]);
                             for (int k = 0; k < 10; k++)
                             {
                                 float mid = (lo + hi) * 0.5f;
-                                if (Drop(t, Vector2.Lerp(a0, live1, mid), out SurfaceHit g, mode))
+                                if (Drop(t, Vector2.Lerp(a0, missed, mid), out SurfaceHit g, mode))
                                 {
                                     lo = mid;
                                     hos = g.P;
@@ -87,13 +87,13 @@ namespace AblatorDecals
                                     hi = mid;
                                 }
                             }
-                            pts.Add(Vector2.Lerp(a0, live1, lo));
+                            pts.Add(Vector2.Lerp(a0, missed, lo));
                             outwall.Add(hos);
                             fs.Add(hfs);
                             // The cut leaving a landed run starts the edge across the gap. The cut
                             // entering a run starts an edge along the same outline edge as the
                             // sample before it, so it keeps that edge's tag.
-                            tags.Add(live[i] ? -4 : e);
+                            tags.Add(landed[i] ? TagCut : e);
                         }
                     }
                 }
@@ -108,7 +108,7 @@ namespace AblatorDecals
                     // Too little of the cell landed: cut the piece radially
                     // around a point of it that does land.
                     if (!Radial(t, pts, outwall, tags))
-                    { t.State = 0; return; }
+                    { t.State = State.Empty; return; }
                     // Radial gives no face normals, so each point takes the cell's normal to keep
                     // hf at one entry per point.
                     fs.Clear();
@@ -120,7 +120,7 @@ namespace AblatorDecals
                 t.O = pts.ToArray(); t.Tags = tags.ToArray();
                 float got = Math.Abs(Shoelace(t.O));
                 if (got < MinPiece * pat.CellArea)
-                    { t.State = 0; return; }
+                    { t.State = State.Empty; return; }
                 t.Seg2 = new Vector2[t.O.Length][]; t.SegHull = new Vector3[t.O.Length][];
                 for (int i = 0; i < t.O.Length; i++)
                 {
@@ -132,7 +132,7 @@ namespace AblatorDecals
                 // The placed area is scaled by the share kept: whole 1.0, got 0.4 and MidArea 0.9
                 // give Area 0.36. A zero whole keeps the raw area.
                 t.Area = whole > 0 ? got * t.MidArea / whole : got;
-                t.State = 2;
+                t.State = State.Partial;
             }
 
             // Hit point and owner: the centroid if it lands, else the mean of
@@ -232,7 +232,7 @@ namespace AblatorDecals
                     if (!close && !straight) continue;
                     // Point i's tag is the edge from it to the next point. Once it goes, prev's
                     // edge covers that span, so the cut moves there.
-                    if (close && tg[i] == -4) tg[prev] = -4;
+                    if (close && tg[i] == TagCut) tg[prev] = TagCut;
                     p2.RemoveAt(i); p3.RemoveAt(i); tg.RemoveAt(i); pf.RemoveAt(i);
                     changed = true;
                 }
@@ -295,12 +295,12 @@ namespace AblatorDecals
                 }
                 p2.Add(Vector2.Lerp(o, q, lo));
                 p3.Add(keep);
-                under[i] = -4;
+                under[i] = TagCut;
             }
             // Neighbouring rays that agree keep their tag; elsewhere the edge
             // between them is a cut.
             for (int i = 0; i < 24; i++)
-                tg.Add(under[i] == under[(i + 1) % 24] ? under[i] : -4);
+                tg.Add(under[i] == under[(i + 1) % 24] ? under[i] : TagCut);
             return true;
         }
 
@@ -360,9 +360,9 @@ namespace AblatorDecals
         private static Vector2 Centroid(Vector2[] p)
         {
             // This is the mean of the vertices, not the area centroid.
-            Vector2 s = Vector2.zero;
-            foreach (Vector2 v in p) s += v;
-            return s / p.Length;
+            Vector2 sum = Vector2.zero;
+            foreach (Vector2 v in p) sum += v;
+            return sum / p.Length;
         }
 
         // =====================================================================
@@ -373,7 +373,7 @@ namespace AblatorDecals
         private void Regrow()
         {
             empty = new HashSet<Tile>();
-            foreach (Tile t in tiles) if (t.State == 0 && !t.Lost) empty.Add(t);
+            foreach (Tile t in tiles) if (t.State == State.Empty && !t.Lost) empty.Add(t);
             if (empty.Count == 0) return;
 
             foreach (Tile t in tiles)
@@ -384,8 +384,8 @@ namespace AblatorDecals
                     if (o != null && o.TrueForAll(empty.Contains)) spent = true;
                 if (!spent) continue;
                 // The tile is placed again only if its new cell survives.
-                t.State = 1; Cell(t);
-                if (t.State > 0) Place(t);
+                t.State = State.Intact; Cell(t);
+                if (t.State > State.Empty) Place(t);
             }
         }
 
@@ -410,10 +410,10 @@ namespace AblatorDecals
                     O = sheet.O0, Tags = sheet.Tags0,
                     Body = sheet.SplitOther, Region = sheet.Region,
                     HP = sheet.HP, HF = sheet.HF,
-                    Lost = sheet.Lost, State = 1
+                    Lost = sheet.Lost, State = State.Intact
                 };
                 Place(t);
-                if (t.State != 0) { tiles.Add(t); AddToHash(t); }
+                if (t.State != State.Empty) { tiles.Add(t); AddToHash(t); }
             }
         }
 
@@ -422,7 +422,7 @@ namespace AblatorDecals
         // borders it as a strip.
         private bool OnStripFace(Tile t)
         {
-            if (t.State == 0) return false;
+            if (t.State == State.Empty) return false;
 
             bool turns = false;
             for (int i = 0; i < pat.StepA.Length && !turns; i++)
@@ -541,23 +541,23 @@ namespace AblatorDecals
                 var next = new List<Tile>();
                 foreach (Tile t in parents)
                 {
-                    if (!t.Drawn || t.State != 2) continue;
+                    if (!t.Drawn || t.State != State.Partial) continue;
                     int n = t.O.Length;
                     // Edge i continues a run when it and the edge before it are both cuts and turn
                     // by under 30 degrees (cos 0.866).
-                    bool Joins(int i) => t.Tags[i] == -4 && t.Tags[(i + n - 1) % n] == -4
+                    bool Joins(int i) => t.Tags[i] == TagCut && t.Tags[(i + n - 1) % n] == TagCut
                         && Vector2.Dot((t.O[(i + 1) % n] - t.O[i]).normalized, (t.O[i] - t.O[(i + n - 1) % n]).normalized) > 0.866f;
                     for (int i = 0; i < n; i++)
                     {
                         // A run starts only at a cut edge that does not continue one; if every
                         // edge joins, no run starts.
-                        if (t.Tags[i] != -4 || Joins(i)) continue;
+                        if (t.Tags[i] != TagCut || Joins(i)) continue;
                         int j = i + 1;
                         while (j - i < n && Joins(j % n)) j++;
-                        Tile s = MakeStrip(t, t.SegHull[i][0], t.SegHull[j % n][0]);
-                        if (s == null) continue;
-                        s.Parent = t; s.K0 = i; s.K1 = j;
-                        next.Add(s);
+                        Tile strip = MakeStrip(t, t.SegHull[i][0], t.SegHull[j % n][0]);
+                        if (strip == null) continue;
+                        strip.Parent = t; strip.K0 = i; strip.K1 = j;
+                        next.Add(strip);
                         t.StripCut = t.StripCut ?? new bool[n];
                         // This marks edges i to j - 1 as covered by this strip.
                         for (int k = i; k < j; k++) t.StripCut[k % n] = true;
@@ -570,40 +570,40 @@ namespace AblatorDecals
                 parents = next;
             }
             // Strips meet their parents at the crease once all passes are done.
-            foreach (Tile s in made) MeetAtCrease(s);
+            foreach (Tile strip in made) MeetAtCrease(strip);
         }
 
         // Where parent and strip meet at a shallow crease, both outlines pull
         // back from it so their lifted tops meet instead of crossing.
-        private void MeetAtCrease(Tile s)
+        private void MeetAtCrease(Tile strip)
         {
-            Tile p = s.Parent;
+            Tile p = strip.Parent;
             // ang is half the angle between the planes. With offset plus thickness 0.01 and planes
             // 60 degrees apart, r = 0.01 * tan 30° - Gap / 2, about 0.0058 - Gap / 2.
-            float ang = Mathf.Acos(Mathf.Clamp(Vector3.Dot(p.TileN, s.TileN), -1, 1)) / 2;
+            float ang = Mathf.Acos(Mathf.Clamp(Vector3.Dot(p.TileN, strip.TileN), -1, 1)) / 2;
             float r = (S.SurfaceOffset + S.Thickness) * Mathf.Tan(ang) - S.Gap / 2;
             // Nothing moves when r is not positive or the planes are more than 80 degrees apart.
             if (r <= 0 || ang > 40 * Mathf.Deg2Rad) return;
 
             int n = p.O.Length;
-            Vector2 a = p.O[s.K0 % n], b = p.O[s.K1 % n];
+            Vector2 a = p.O[strip.K0 % n], b = p.O[strip.K1 % n];
             Vector2 c = (b - a).normalized;
             Vector2 o = new Vector2(c.y, -c.x);
             // o points away from the parent's centroid, so vertices K0 to K1, ends included, move
             // outward by r.
             if (Vector2.Dot(o, (a + b) * 0.5f - Centroid(p.O)) < 0) o = -o;
-            for (int i = s.K0; i <= s.K1; i++) p.O[i % n] += o * r;
+            for (int i = strip.K0; i <= strip.K1; i++) p.O[i % n] += o * r;
             Resample(p);
 
-            for (int i = 0; i < s.O.Length; i++)
+            for (int i = 0; i < strip.O.Length; i++)
             {
-                // Tag -5 marks the strip's edge against the parent; both its ends move by r
+                // TagStrip marks the strip's edge against the parent; both its ends move by r
                 // against SO.
-                if (s.Tags[i] != -5) continue;
-                s.O[i] -= s.SO * r;
-                s.O[(i + 1) % s.O.Length] -= s.SO * r;
+                if (strip.Tags[i] != TagStrip) continue;
+                strip.O[i] -= strip.SO * r;
+                strip.O[(i + 1) % strip.O.Length] -= strip.SO * r;
             }
-            Resample(s);
+            Resample(strip);
         }
 
         private static void Resample(Tile t)
@@ -652,7 +652,7 @@ namespace AblatorDecals
             var strip = new Tile
             {
                 A = p.A, B = p.B, Virtual = true, Strip = true,
-                Lost = p.Lost, State = 1, Body = p.Body,
+                Lost = p.Lost, State = State.Intact, Body = p.Body,
                 C = h.P, N = f, F = f,
                 U = Tangent(p.U, f), Halves = new List<Half>(), EdgeOwners = new List<Tile>[pat.Edges.Length]
             };
@@ -691,26 +691,26 @@ namespace AblatorDecals
             if (ea < 0.0005f) ea = best;
             if (eb < 0.0005f) eb = best;
             Vector2[] hull = { a, b, b + o * Math.Max(eb - 0.0005f, 0), mid + o * Math.Max(em - 0.0005f, 0), a + o * Math.Max(ea - 0.0005f, 0) };
-            // The tags are for a→b (-5, against the parent), b→far b (-6), the two far edges (-4)
-            // and far a→a (-6).
-            int[] tag = { -5, -6, -4, -4, -6 };
+            // The tags are for a→b (TagStrip, against the parent), b→far b (TagStripSide), the two far edges (TagCut)
+            // and far a→a (TagStripSide).
+            int[] tag = { TagStrip, TagStripSide, TagCut, TagCut, TagStripSide };
             // Keep the outline's winding positive; the tags follow the reversed order.
             if (Shoelace(hull) < 0)
             {
                 Array.Reverse(hull);
-                // Reversed, the points run far a, far mid, far b, b, a, so the edges read -4, -4,
-                // -6, -5, -6.
-                tag = new[] { -4, -4, -6, -5, -6 };
+                // Reversed, the points run far a, far mid, far b, b, a, so the edges read TagCut, TagCut,
+                // TagStripSide, TagStrip, TagStripSide.
+                tag = new[] { TagCut, TagCut, TagStripSide, TagStrip, TagStripSide };
             }
             t.O = hull;
             t.Tags = tag;
             t.MidArea = Math.Abs(Shoelace(hull));
             if (t.MidArea < MinPiece * pat.CellArea) return false;
-            t.State = 1;
+            t.State = State.Intact;
             Place(t);
             // Place may drop the tile.
-            if (t.State == 0) return false;
-            t.State = 2;
+            if (t.State == State.Empty) return false;
+            t.State = State.Partial;
             return true;
         }
     }

@@ -43,7 +43,7 @@ namespace AblatorDecals
                 acc.AreaVecs.Add(t.TileN * t.Area);
                 acc.Covered += t.Area;
                 EmitTile(t, acc, outlines);
-                result.TileCount++; if (t.State == TileBuilder.State.Partial) result.PartialCount++; result.CoveredArea += t.Area;
+                result.TileCount++; if (t.State == State.Partial) result.PartialCount++; result.CoveredArea += t.Area;
             }
             if (S.CeramicSideDeg > 0f && shellTris != null && shellTris.Count > 0)
                 EmitCeramicShell(accs, owners,result, outlines);
@@ -84,17 +84,17 @@ namespace AblatorDecals
             var cO = Centroid(oP);
             // a cut edge lying on one of the shell's cut planes is a joint: no bevel there
             bool joint = false;
-            // Only edges tagged -4 are tested. Their midpoints at height 0 count as joints when
+            // Only edges tagged TagCut are tested. Their midpoints at height 0 count as joints when
             // within 0.08 of a cut plane, with the plane given as (n, w) and the test n·p + w.
-            if (cuts != null && Array.IndexOf(t.Tags, -4) >= 0)
+            if (cuts != null && Array.IndexOf(t.Tags, TagCut) >= 0)
                 for (int k = 0; k < m && !joint; k++)
                 {
-                    if (t.Tags[k] != -4) continue;
+                    if (t.Tags[k] != TagCut) continue;
                     var mp = OnPlane(t, (oP[k] + oP[(k + 1) % m]) * 0.5f, 0f);
                     foreach (var pl in cuts) if (Mathf.Abs(pl.x * mp.x + pl.y * mp.y + pl.z * mp.z + pl.w) < 0.08f) { joint = true; break; }
                 }
-            // Any edge tagged -3 disables the bevel for the whole tile.
-            bool edgeBevel = S.BevelWidth > 0f && S.BevelDepth > 0f && Array.IndexOf(t.Tags, -3) < 0 && !joint;
+            // Any edge tagged TagFootprint disables the bevel for the whole tile.
+            bool edgeBevel = S.BevelWidth > 0f && S.BevelDepth > 0f && Array.IndexOf(t.Tags, TagFootprint) < 0 && !joint;
             float rim = edgeBevel ? t.Htop - S.BevelDepth : t.Htop; // top rim sits on the sag plane
             var inner = oP; Vector2[] innerSeen = null;
             if (edgeBevel)
@@ -128,7 +128,7 @@ namespace AblatorDecals
                 // Htop.
                 if (!edgeBevel) { inner = oP; rim = t.Htop; }
             }
-            bool intact = t.State == TileBuilder.State.Intact;
+            bool intact = t.State == State.Intact;
             // damaged tiles fan from their centre point; intact tiles are fanned from a corner
             int centre = intact ? -1 : Add(acc, OnPlane(t, cO, t.Htop), Nt, Uv(t, cO));
             int outer0 = acc.V.Count;
@@ -167,10 +167,10 @@ namespace AblatorDecals
                 // wall.
                 if (outN == Vector3.zero) continue;
                 // a taper edge facing the next strip is left open
-                if (t.Tags[i] == -6 && NextStrip(t, OnPlane(t, (oP[i] + oP[j]) * 0.5f, 0f)
+                if (t.Tags[i] == TagStripSide && NextStrip(t, OnPlane(t, (oP[i] + oP[j]) * 0.5f, 0f)
                                                      + outN * (S.Gap + 0.002f))) continue;
                 bool strip = (t.StripCut != null && t.StripCut[i])
-                             || (t.Strip && t.Tags[i] == -5);
+                             || (t.Strip && t.Tags[i] == TagStrip);
                 var segp = t.Seg2[i];
                 var segh = t.SegHull[i];
                 // A corbel wall spans corner i to corner j in a single quad, ignoring the
@@ -180,18 +180,18 @@ namespace AblatorDecals
                 // The loop runs to sj inclusive so the last pair is the next corner with its first
                 // hull point. Each step adds a top vertex then a bottom vertex, which is why the
                 // quads use a, a+1, a+2 and a+3.
-                for (int s = 0; s <= sj; s++)
+                for (int k = 0; k <= sj; k++)
                 {
-                    var p = s < sj ? segp[s] : oP[j];
-                    var hd = s < sj ? segh[s] : t.SegHull[j][0];
+                    var p = k < sj ? segp[k] : oP[j];
+                    var hd = k < sj ? segh[k] : t.SegHull[j][0];
                     var u = Uv(t, p);
                     Add(acc, OnPlane(t, p, rim), outN, u);
                     // Strip edges sink 0.002 below the hull instead of sitting at SurfaceOffset.
                     Add(acc, hd + Nt * (strip ? -0.002f : S.SurfaceOffset), outN, u);
                 }
-                for (int s = 0; s < sj; s++)
+                for (int k = 0; k < sj; k++)
                 {
-                    int a = v0 + 2 * s;
+                    int a = v0 + 2 * k;
                     Tri(acc, tris, a, a + 2, a + 3, outN);
                     Tri(acc, tris, a, a + 3, a + 1, outN);
                 }
@@ -200,13 +200,13 @@ namespace AblatorDecals
             // the joint face just under the rim; a partial tile adds prism walls on its cut sides
             Vector3[] slot = null;
             var sg = t.Halves;
-            if (t.State == TileBuilder.State.Partial)
+            if (t.State == State.Partial)
             {
                 // Copied so the prism planes do not go into t.Halves.
                 sg = new List<Half>(t.Halves);
                 float ccw = Shoelace(oP) >= 0f ? 1f : -1f;
                 for (int i = 0; i < m; i++)                 // prism walls on cut sides and strip perimeter
-                    if (t.Tags[i] == -4 || t.Strip)
+                    if (t.Tags[i] == TagCut || t.Strip)
                     {
                         var e = oP[(i + 1) % m] - oP[i];
                         if (e.sqrMagnitude < 1e-10f) continue;
@@ -217,12 +217,12 @@ namespace AblatorDecals
                         // Positive offsets push the prism plane outward. Strip cuts move it
                         // 5.5e-3; taper edges move it half the gap plus JointReach plus 5e-4.
                         float d2 = Vector2.Dot(oP[i], out2) + (sc ? 5.5e-3f :
-                                   (t.Tags[i] == -6 ? S.Gap * 0.5f + JointReach + 5e-4f : 0f)); // keep the prism off the taper run
-                        sg.Add(new Half { N = out2, HTile = d2, HMid = d2, Raw = d2, Tag = -4 });
+                                   (t.Tags[i] == TagStripSide ? S.Gap * 0.5f + JointReach + 5e-4f : 0f)); // keep the prism off the taper run
+                        sg.Add(new Half { N = out2, HTile = d2, HMid = d2, Raw = d2, Tag = TagCut });
                     }
             }
             var back = ClipCell(sg, 2, out var corner, hp => JointDistance(t, hp));
-            if (back != null && (t.State == TileBuilder.State.Partial || !AllFull(t)))
+            if (back != null && (t.State == State.Partial || !AllFull(t)))
                 for (int i = 0; i < back.Length; i++)       // pull points that leave the hull back towards the centre
                     if (!OverHull(t, back[i]))
                     {
@@ -259,7 +259,7 @@ namespace AblatorDecals
                 for (int i = 0; i < m; i++) ob[i] = t.SegHull[i][0];
                 outlines.Add(new TileOutline
                 {
-                    A = t.A, B = t.B, Owner = t.Owner, Partial = t.State == TileBuilder.State.Partial, Virtual = t.Virtual, Strip = t.Strip,
+                    A = t.A, B = t.B, Owner = t.Owner, Partial = t.State == State.Partial, Virtual = t.Virtual, Strip = t.Strip,
                     Center = t.Hit, N = Nt, TopPoint = OnPlane(t, cO, t.Htop), Outline = bot, Joint = slot, Hull = ob,
                     Area = t.Area, MaxGap = MaxGap(t, border: true), MaxSag = MaxGap(t, border: false)
                 });
@@ -278,11 +278,11 @@ namespace AblatorDecals
             {
                 if (OnCrease(t, t.Tags[i])) continue;
                 if (border && GapMode(t, t.Tags[i]) != 1) continue;
-                var S = t.SegHull[i];
+                var seg = t.SegHull[i];
                 // When the previous edge is a crease, this edge's first hull point is the corner
                 // shared with it, so that point is skipped too.
-                for (int k = OnCrease(t, t.Tags[(i + n - 1) % n]) ? 1 : 0; k < S.Length; k++)
-                    g = Math.Max(g, rest - Vector3.Dot(S[k] - t.C, t.TileN));
+                for (int k = OnCrease(t, t.Tags[(i + n - 1) % n]) ? 1 : 0; k < seg.Length; k++)
+                    g = Math.Max(g, rest - Vector3.Dot(seg[k] - t.C, t.TileN));
             }
             return g;
         }
@@ -395,7 +395,7 @@ namespace AblatorDecals
                                         // Intact tiles keep their own outline, turned
                                         // counter-clockwise in U, V; other tiles use the convex
                                         // hull of their points.
-                                        if (t.State == TileBuilder.State.Intact && q.Length >= 3)
+                                        if (t.State == State.Intact && q.Length >= 3)
                                         {
                                             poly = new List<Vector2>(q.Length);
                                             foreach (var v in q) poly.Add(new Vector2(Vector3.Dot(v, U), Vector3.Dot(v, V)));

@@ -113,14 +113,14 @@ namespace AblatorDecals
             var hull = new List<Vector3>();
             foreach (var tri in t.Shell)
             {
-                Vector3 fileN = Vector3.Cross(tri.B - tri.A, tri.C - tri.A);
+                Vector3 facetN = Vector3.Cross(tri.B - tri.A, tri.C - tri.A);
                 Vector3 A = tri.A + tri.NA * lift, B = tri.B + tri.NB * lift, C = tri.C + tri.NC * lift;
                 // B and C are assumed to get index + 1 and index + 2, so these three Add calls
                 // must stay back to back.
                 int index = Add(acc, A, tri.NA, tri.HasUv ? tri.UA : (t.Filler ? Uv(t, Vector2.zero) : Uv(t, Flat(tri.A))));
                 Add(acc, B, tri.NB, tri.HasUv ? tri.UB : (t.Filler ? Uv(t, Vector2.zero) : Uv(t, Flat(tri.B))));
                 Add(acc, C, tri.NC, tri.HasUv ? tri.UC : (t.Filler ? Uv(t, Vector2.zero) : Uv(t, Flat(tri.C))));
-                Tri(acc, tris, index, index + 1, index + 2, fileN);
+                Tri(acc, tris, index, index + 1, index + 2, facetN);
                 outline.Add(A); outline.Add(B); outline.Add(C);
                 hull.Add(tri.A); hull.Add(tri.B); hull.Add(tri.C);
                 Vector3 cen = (tri.A + tri.B + tri.C) / 3f;
@@ -134,7 +134,7 @@ namespace AblatorDecals
                     Vector3 nb = side == 0 ? tri.NB : (side == 1 ? tri.NC : tri.NA);
                     // The wall normal is perpendicular to both the edge and the facet normal, and
                     // is flipped to point away from the facet centre.
-                    Vector3 f = Vector3.Cross(b - a, fileN);
+                    Vector3 f = Vector3.Cross(b - a, facetN);
                     if (Vector3.Dot(f, a - cen) < 0f) f = -f;
                     f.Normalize();
                     // Four vertices, lifted a, lifted b, base a and base b, make a wall quad from
@@ -440,7 +440,7 @@ namespace AblatorDecals
         {
             if (S.Obstacle == null || S.Overlay) return false;
             var org = p + n * 0.002f;
-            if (!surface.Raycast(org, n, EmptyGrow, -1.01f, out var hit, false)
+            if (!surface.Raycast(org, n, 1.5f, -1.01f, out var hit, false)
                 || !Obstacle(hit.Owner) || (S.PassUnder != null && hit.Owner < S.PassUnder.Length && S.PassUnder[hit.Owner]))
                 return false;
             var perp = Tangent(decalU, n); if (perp == Vector3.zero) perp = Tangent(decalV, n);
@@ -448,17 +448,17 @@ namespace AblatorDecals
             // All four rays, tilted 60 degrees from the normal, must also hit obstacles for the
             // point to count as under one.
             foreach (var d in new[] { n * 0.5f + perp * 0.866f, n * 0.5f - perp * 0.866f, n * 0.5f + perp2 * 0.866f, n * 0.5f - perp2 * 0.866f })
-                if (!surface.Raycast(org, d, EmptyGrow, -1.01f, out var h, false) || !Obstacle(h.Owner)) return false;
+                if (!surface.Raycast(org, d, 1.5f, -1.01f, out var h, false) || !Obstacle(h.Owner)) return false;
             return true;
         }
 
         private static bool OnCrease(Tile t, int tag) => tag >= 0 && t.Crease != null && tag < t.Crease.Length && t.Crease[tag];
 
-        private int GapMode(Tile t, int tag) => (tag == -1 || tag == -3 || tag == -4) ? 1 : 0;
+        private int GapMode(Tile t, int tag) => (tag == TagBorder || tag == TagFootprint || tag == TagCut) ? 1 : 0;
 
         private bool BorderEdge(Tile t, int tag)
         {
-            if (tag == -1 || tag == -3 || tag == -4) return true;
+            if (tag == TagBorder || tag == TagFootprint || tag == TagCut) return true;
             if (tag < 0 || t.EdgeOwners == null || tag >= t.EdgeOwners.Length || t.EdgeOwners[tag] == null) return false;
             // A border needs every owner virtual and none flooding. No owners at all also counts
             // as a border.
